@@ -163,6 +163,9 @@ namespace OpenCierzo
         }
     }
 
+    /// <summary>What a probe finds of an item that should be back.</summary>
+    internal enum RestorePresence { Missing, Initializing, WrongContainer, Present }
+
     /// <summary>
     /// Tracks saved items that should reappear after loading. Each missing item is resubmitted at
     /// most twice, first 4 s after construction and then 8 s after the previous try. If any item is

@@ -252,14 +252,14 @@ namespace OpenCierzo
         }
         /// <summary>
         /// On success, pending is only kept when a regional clock record exists, and it is then
-        /// reduced to the outdoor snapshot. On failure the whole __state is kept. retained gets a
-        /// separate copy so later edits to pending do not reach the records merged into the next
-        /// save.
+        /// reduced to the outdoor snapshot, which keeps the saved gate state. On failure the whole
+        /// __state is kept. retained gets a separate copy so later edits to pending do not reach
+        /// the records merged into the next save.
         /// </summary>
         private static void AfterEnvironment(EnvironmentSave __instance, bool __result, WorldRecords __state) {
             if (__state == null) return;
             __state.RestoreLists(__instance);
-            pending = __result ? (__state.HasRegionalClock ? __state.OutdoorSnapshot() : null) : __state;
+            pending = __result ? (__state.HasRegionalClock ? __state.OutdoorSnapshot(__state.GateOpen) : null) : __state;
             if (pending != null) pending.ReplayStates = __result;
             retained = pending == null ? null : pending.Snapshot();
         }
@@ -381,14 +381,14 @@ namespace OpenCierzo
             Waiting = false; Ready = true;
             return true;
         }
-        private static RestorePresence ProbeItem(string id, string parent) {
+        internal static RestorePresence ProbeItem(string id, string parent) {
             Item live = ItemManager.Instance.GetItem(id);
             if (!live) return RestorePresence.Missing;
             if (!live.IsFirstSyncDone) return RestorePresence.Initializing;
             // An item that exists but sits in the wrong container counts as not restored and is
             // reported for another attempt.
             if (parent != null && (!live.ParentContainer || live.ParentContainer.UID != parent)) return RestorePresence.WrongContainer;
-            return RestorePresence.Ready;
+            return RestorePresence.Present;
         }
         private static void RetryItems(List<BasicSaveData> records) {
             Plugin.Instance.SetStatus("Recovery retry for " + records.Count + " missing or detached world items, preserving original IDs and saved state.");

@@ -358,7 +358,7 @@ namespace OpenCierzo
         }
 
         // Invoke only the depth-order method that the scene deferred. This avoids replaying Start.
-        private static void ReplayAwake(MonoBehaviour script)
+        internal static void ReplayAwake(MonoBehaviour script)
         {
             Type type = script.GetType();
             // Runs the most derived Awake declared below MonoBehaviour, then stops, so base Awakes

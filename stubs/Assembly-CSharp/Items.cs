@@ -31,6 +31,7 @@ public partial class Item : MonoBehaviour
     {
         if (m_initialized) return;
         m_initialized = true;
+        if (!string.IsNullOrEmpty(HolderUID)) m_uid = HolderUID;
         if (ItemManager.Instance) { ItemManager.Instance.Register(this); m_uidRegistered = true; }
         IsFirstSyncDone = true;
     }
@@ -43,6 +44,21 @@ public partial class Item : MonoBehaviour
         return new BasicSaveData(UID, "<Item><ID>" + ItemID + "</ID><Hierarchy>" + hierarchy + "</Hierarchy><Position>" +
             string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", p.x, p.y, p.z) + "</Position></Item>");
     }
+    /// <summary>The item's sync row: ID, UID, position, owner and hierarchy.</summary>
+    public string ToSyncInfo()
+    {
+        var record = ToSaveData().SyncData; var p = transform.position; var owner = OwnerCharacter;
+        string hierarchy = System.Text.RegularExpressions.Regex.Match(record, "<Hierarchy>(.*)</Hierarchy>").Groups[1].Value;
+        return ItemID + "|" + UID + "|" + string.Format(CultureInfo.InvariantCulture, "{0};{1};{2}", p.x, p.y, p.z) + "|" + (owner ? (string)owner.UID : "") + "|" + hierarchy;
+    }
+    /// <summary>Items below this height have fallen out of the world.</summary>
+    public const float FallLimit = -100f;
+    void Update() { if (IsInWorld && transform.position.y < FallLimit) OnFellOutOfWorld(); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void OnFellOutOfWorld() { Destroy(gameObject); }
+    /// <summary>Moves the item into a container (a pick-up puts it in the character's pouch).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChangeParentContainer(ItemContainer container) { transform.SetParent(container ? container.transform : null, true); }
     /// <summary>The UID of an item sync row "ID|UID|...".</summary>
     public static string GetItemUIDFromSyncInfo(string[] info) => info.Length > 1 ? info[1] : null;
     void OnDestroy() { ItemManager.Instance?.Unregister(this); }
@@ -95,12 +111,24 @@ public partial class ItemManager : MonoBehaviour
     readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
     public bool IsAllItemSynced { get; set; } = true;
     public bool SceneLoaded { get; set; } = true;
-    void Awake() { Instance = this; }
+    public const byte SyncEvent = 201;
+    void Awake() { Instance = this; PhotonNetwork.OnEventCall += OnEvent; }
+    void OnDestroy() { PhotonNetwork.OnEventCall -= OnEvent; }
+    void OnEvent(byte code, object content, int sender) { if (code == SyncEvent && content is object[] d) OnReceiveItemSync((string)d[0], (ItemSyncType)(int)d[1], (string)d[2]); }
+    /// <summary>The host's sync of the area's world items to one player, ended by DONE.</summary>
+    public void SyncItemsToPlayer(int player) => SendItemSyncToPlayer(player, string.Join("~", WorldItems().Select(i => i.ToSyncInfo()).Concat(new[] { "DONE" })), ItemSyncType.World, "");
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SendItemSyncToPlayer(int player, string data, ItemSyncType type, string owner)
+    {
+        if (string.IsNullOrEmpty(data)) return;
+        PhotonNetwork.RaiseEvent(SyncEvent, new object[] { data, (int)type, owner }, true, new RaiseEventOptions { TargetActors = new[] { player } });
+    }
     internal void Register(Item item) { if (!string.IsNullOrEmpty(item.UID)) items[item.UID] = item; }
     internal void Unregister(Item item) { if (item.UID != null && items.TryGetValue(item.UID, out var i) && i == item) items.Remove(item.UID); }
     /// <summary>Items that a save of the area holds: all but those carried by players.</summary>
     public IEnumerable<Item> WorldItems() => items.Values.Where(i => i && (!i.OwnerCharacter || i.OwnerCharacter.IsAI)).ToArray();
     public Item GetItem(string uid) => uid != null && items.TryGetValue(uid, out var i) && i ? i : null;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyItem(string uid) { var i = GetItem(uid); if (i) { items.Remove(uid); Destroy(i.gameObject); } }
     /// <summary>Re-creates or updates items from their save records, under their own UIDs.</summary>
     public void LoadItems(List<BasicSaveData> records, bool clear)

@@ -69,7 +69,9 @@ public partial class PhotonView : MonoBehaviour
 {
     [SerializeField] int m_viewID;
     public int viewID { get => m_viewID; set { if (m_viewID == value) return; PhotonNetwork.networkingPeer.Unregister(this); m_viewID = value; if (value > 0 && isActiveAndEnabled) PhotonNetwork.networkingPeer.RegisterPhotonView(this); } }
-    public bool isMine => PhotonNetwork.isMasterClient;
+    /// <summary>The actor number of the player who owns the view.</summary>
+    public int ownerId = 1;
+    public bool isMine => ownerId == PhotonNetwork.player.ID;
     void Awake() { if (m_viewID > 0) PhotonNetwork.networkingPeer.RegisterPhotonView(this); }
     void OnDestroy() { PhotonNetwork.networkingPeer.Unregister(this); }
     public static PhotonView Find(int id) => PhotonNetwork.networkingPeer.Get(id);

@@ -423,9 +423,25 @@ public partial class TerrainMeshRenderControl : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMeshToRender(Mesh mesh) { var f = GetComponent<MeshFilter>(); if (f) f.sharedMesh = mesh; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void ReceiveMeshAsset(Mesh mesh) { SetMeshToRender(mesh); }
+    internal void ReceiveMeshAsset(Mesh mesh) { SetMeshToRender(mesh); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ReceiveGameObjectAsset(GameObject asset) { }
+}
+
+/// <summary>The streaming terrain: meshes read from the area's stream go to their tiles, a batch a frame.</summary>
+public partial class TerrainManager : MonoBehaviour
+{
+    readonly List<KeyValuePair<TerrainMeshRenderControl, Mesh>> pending = new List<KeyValuePair<TerrainMeshRenderControl, Mesh>>();
+    /// <summary>What the stream has read for a tile; it is sent on the next streaming step.</summary>
+    public void Enqueue(TerrainMeshRenderControl tile, Mesh mesh) => pending.Add(new KeyValuePair<TerrainMeshRenderControl, Mesh>(tile, mesh));
+    public int Pending => pending.Count;
+    void Update() { StreamTiles(); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void StreamTiles()
+    {
+        var batch = pending.ToArray(); pending.Clear();
+        foreach (var entry in batch) if (entry.Key) entry.Key.ReceiveMeshAsset(entry.Value);
+    }
 }
 
 public partial class UILocalize : MonoBehaviour { }
