@@ -123,10 +123,10 @@ namespace OpenCierzo {
                 // blocked rather than the hooks being removed.
                 if(op==null)throw new InvalidOperationException("Unity returned no scene-loading operation.");StartCoroutine(FinishPreload(op));
             }catch(Exception e){
-                // Harmony patches are removed only when the failure came before Armed was set;
-                // once armed, the patched guards must stay in place to keep saving blocked for the
-                // rest of the session.
-                if(!Armed&&patches!=null)patches.UnpatchSelf();
+                // Harmony patches are removed only when the failure came before Armed was set, and
+                // forgotten so the next attempt installs them again; once armed, the patched guards
+                // must stay in place to keep saving blocked for the rest of the session.
+                if(!Armed&&patches!=null){patches.UnpatchSelf();patches=null;}
                 Fail(Armed?"Preload failed. Restart the game; saving remains blocked.":"Test could not start. No area was loaded. Restart before retrying.",e);
             }
         }

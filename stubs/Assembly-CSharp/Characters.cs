@@ -122,7 +122,7 @@ public partial class CharacterManager : MonoBehaviour
     public bool ShouldTriggerDefeat() => Characters.Values.Where(c => c && c.OwnerPlayerSys != null).All(c => c.IsDead) && Characters.Values.Any(c => c && c.OwnerPlayerSys != null);
     void UpdateRest() { }
     void CheckPlayersDeath() { if (ShouldTriggerDefeat() && DefeatScenariosManager.Instance) DefeatScenariosManager.Instance.BeingDefeated = true; }
-    void OnReceiveStartSleep(int ambushRisk, string ambushEvent) { AmbushProbabilityDisplayed = ambushRisk; }
+    void OnReceiveStartSleep(int ambushRisk, float hours, string ambushEvent) { AmbushProbabilityDisplayed = ambushRisk; }
 }
 
 public class SplitPlayer { public Character AssignedCharacter; public int RewiredID; }

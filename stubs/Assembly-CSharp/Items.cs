@@ -74,9 +74,14 @@ public partial class Weapon : Equipment
     public WeaponType Type;
 }
 public partial class Armor : Equipment { }
-public partial class Bag : Equipment { }
-public class ItemContainer : Item { }
-public class SelfFilledItemContainer : ItemContainer { [SerializeField] string m_questEventOnGather; }
+public partial class Bag : Equipment
+{
+    /// <summary>A bag left behind returns to the area's spawn point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TeleportToSpawn() { var spawn = SpawnPointManager.Instance; if (spawn && spawn.SpawnPoints.Length > 0 && SceneManagerHelper.ActiveSceneName != null) transform.position = spawn.SpawnPoints[0].position; }
+}
+public partial class ItemContainer : Item { }
+public partial class SelfFilledItemContainer : ItemContainer { [SerializeField] string m_questEventOnGather; }
 public class ItemExtension : MonoBehaviour { }
 public class ItemDropper : MonoBehaviour { }
 
@@ -159,3 +164,5 @@ public partial class ItemManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void OnReceiveItemSync(string data, ItemSyncType type, string owner) { if (!string.IsNullOrEmpty(data)) Received.Add(data); }
 }
+public partial class Gatherable : SelfFilledItemContainer { }
+public partial class TreasureChest : SelfFilledItemContainer { }

@@ -122,7 +122,7 @@ public partial class GC_NeedLevel : MonoBehaviour { }
 public partial class GameDisplayInUI : MonoBehaviour { }
 public partial class GatherWaterInteraction : MonoBehaviour { }
 public partial class GatherWaterInteractionTrigger : MonoBehaviour { }
-public partial class Gatherable : MonoBehaviour { }
+public partial class Gatherable { }
 public partial class GizmoMarker : MonoBehaviour { }
 public partial class Global : MonoBehaviour { }
 public partial class GlobalAudioManager : MonoBehaviour { }
@@ -275,7 +275,7 @@ public partial class TimeOfDayCondition : MonoBehaviour { }
 public partial class Trainer : MonoBehaviour { }
 public partial class TrapContraption : MonoBehaviour { }
 public partial class TrapTrigger : MonoBehaviour { }
-public partial class TreasureChest : MonoBehaviour { }
+public partial class TreasureChest { }
 public partial class TreeProximity : MonoBehaviour { }
 public partial class UBER_GlobalParams : MonoBehaviour { }
 public partial class UBER_MaterialPresetCollectionReference : MonoBehaviour { }
@@ -303,12 +303,12 @@ public partial class WorldItems : MonoBehaviour { }
 namespace NodeCanvas.BehaviourTrees
 {
     public partial class BehaviourTree : MonoBehaviour { }
-    public partial class BehaviourTreeOwner : MonoBehaviour { }
+    public partial class BehaviourTreeOwner { }
 }
 namespace NodeCanvas.DialogueTrees
 {
     public partial class DialogueActor : MonoBehaviour { }
-    public partial class DialogueTreeController : MonoBehaviour { }
+    public partial class DialogueTreeController { }
     public partial class DialogueTreeExt : MonoBehaviour { }
 }
 namespace NodeCanvas.Framework

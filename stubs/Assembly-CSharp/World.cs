@@ -470,3 +470,5 @@ namespace NodeCanvas.Tasks.Actions
         protected override void OnExecute() { agent.gameObject.SetActive(Active); EndAction(); }
     }
 }
+namespace NodeCanvas.BehaviourTrees { public partial class BehaviourTreeOwner : NodeCanvas.Framework.GraphOwner { } }
+namespace NodeCanvas.DialogueTrees { public partial class DialogueTreeController : NodeCanvas.Framework.GraphOwner { } }
