@@ -13,19 +13,39 @@ using Object = UnityEngine.Object;
 
 static class Program
 {
-    const string Town = "CierzoNewTerrain";
-
     static int Main(string[] args)
     {
-        Application.dataPath = args.Length > 0 ? Path.GetFullPath(args[0]) : Directory.CreateTempSubdirectory("cierzo-data").FullName;
-        Paths.BepInExRootPath = Directory.CreateTempSubdirectory("BepInEx").FullName;
-        Console.WriteLine("Game data folder: " + Application.dataPath);
+        var player = Game.Start(args.Length > 0 ? Path.GetFullPath(args[0]) : Directory.CreateTempSubdirectory("cierzo-data").FullName, Directory.CreateTempSubdirectory("BepInEx").FullName);
+        Game.LoadTown();
+        // Frames until the plug-in settles: loading is over and the notices stop changing.
+        int seen = 0, quiet = 0;
+        for (int frame = 0; frame < 3600 && quiet < 120; frame++)
+        {
+            Engine.Step();
+            int now = player.CharacterUI.Notifications.Count;
+            quiet = now == seen && !NetworkLevelLoader.Instance.IsGameplayLoading && frame > 60 ? quiet + 1 : 0;
+            seen = now;
+        }
+        Console.WriteLine("Player's notifications: " + (seen == 0 ? "(none)" : string.Join(" | ", player.CharacterUI.Notifications)));
+        Console.WriteLine("Saving allowed: " + (SaveManager.Instance.SaveSync() ? "yes" : "no"));
+        return 0;
+    }
+}
 
-        // The loader's part.
+/// <summary>The loader's and the game's part of the start.</summary>
+public static class Game
+{
+    public const string Town = "CierzoNewTerrain", MainMenu = NetworkLevelLoader.MainMenu;
+
+    /// <summary>The loader adds the plug-in; the game creates its managers, the areas with their (blank) loading art and one local player.</summary>
+    public static Character Start(string dataPath, string loaderRoot)
+    {
+        Application.dataPath = dataPath;
+        Paths.BepInExRootPath = loaderRoot;
+        Console.WriteLine("Game data folder: " + Application.dataPath);
         var plugins = Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "OpenCierzo.dll"));
         Console.WriteLine("Loaded plug-ins: " + string.Join(", ", plugins.Select(p => p.GetType().FullName)));
 
-        // The game's part: managers, the areas with their (blank) loading art, one local player.
         var game = new GameObject("Game");
         Object.DontDestroyOnLoad(game);
         foreach (var manager in new[] { typeof(CharacterManager), typeof(SplitScreenManager), typeof(SaveManager), typeof(ItemManager), typeof(ResourcesPrefabManager),
@@ -40,23 +60,15 @@ static class Program
 
         var player = NewPlayer();
         SplitScreenManager.Instance.AddLocalPlayer(new SplitPlayer { AssignedCharacter = player });
+        return player;
+    }
 
-        // No scene files exist here: the town loads empty.
+    /// <summary>No scene files exist here: the town and the main menu load empty unless a builder was registered.</summary>
+    public static void LoadTown()
+    {
         SceneManager.RegisterBuilder(Town, scene => { });
+        SceneManager.RegisterBuilder(MainMenu, scene => { }, 0);
         NetworkLevelLoader.Instance.LoadLevel(Town, 0);
-
-        // Frames until the plug-in settles: its start either ends or the notices stop changing.
-        int seen = 0, quiet = 0;
-        for (int frame = 0; frame < 3600 && quiet < 120; frame++)
-        {
-            Engine.Step();
-            int now = player.CharacterUI.Notifications.Count;
-            quiet = now == seen && !NetworkLevelLoader.Instance.IsGameplayLoading && frame > 60 ? quiet + 1 : 0;
-            seen = now;
-        }
-        Console.WriteLine("Player's notifications: " + (seen == 0 ? "(none)" : string.Join(" | ", player.CharacterUI.Notifications)));
-        Console.WriteLine("Saving allowed: " + (SaveManager.Instance.SaveSync() ? "yes" : "no"));
-        return 0;
     }
 
     static Character NewPlayer()

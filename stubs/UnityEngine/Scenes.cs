@@ -36,6 +36,7 @@ namespace UnityEngine.SceneManagement
         internal sealed class Data { public string name; public bool loaded; public int buildIndex = -1; public readonly List<GameObject> roots = new List<GameObject>(); }
         static readonly Dictionary<int, Data> scenes = new Dictionary<int, Data>();
         static readonly Dictionary<string, Action<Scene>> builders = new Dictionary<string, Action<Scene>>();
+        static readonly Dictionary<string, int> buildIndices = new Dictionary<string, int>();
         static int nextHandle = 1, active;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
@@ -46,7 +47,7 @@ namespace UnityEngine.SceneManagement
         internal static Scene DontDestroyScene { get { var s = GetSceneByName("DontDestroyOnLoad"); return s.IsValid() ? s : CreateScene("DontDestroyOnLoad"); } }
 
         /// <summary>Registers what a scene holds: the stand-in for its file. A load runs the builder into the new scene.</summary>
-        public static void RegisterBuilder(string name, Action<Scene> build) => builders[name] = build;
+        public static void RegisterBuilder(string name, Action<Scene> build, int buildIndex = -1) { builders[name] = build; buildIndices[name] = buildIndex; }
 
         public static int sceneCount => scenes.Values.Count(d => d.loaded && d.name != "DontDestroyOnLoad");
         public static Scene GetSceneAt(int i) => new Scene(scenes.Where(p => p.Value.loaded && p.Value.name != "DontDestroyOnLoad").ElementAt(i).Key);
@@ -85,7 +86,7 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single)
                 foreach (var h in scenes.Where(p => p.Value.loaded && p.Value.name != "DontDestroyOnLoad").Select(p => p.Key).ToArray()) Unload(new Scene(h));
             int handle = nextHandle++;
-            var data = new Data { name = name };
+            var data = new Data { name = name, buildIndex = buildIndices.TryGetValue(name, out var index) ? index : -1 };
             scenes[handle] = data;
             var scene = new Scene(handle);
             Engine.Build(() => { int previous = active; active = handle; try { build(scene); } finally { active = previous; } }, scene);
