@@ -30,6 +30,8 @@ public partial class Character : MonoBehaviour
     public enum Factions { NONE, Player, Bandits, Deer, Hyena, Any }
     [SerializeField] UID m_uid;
     [SerializeField] string m_name = "";
+    // The default armour spawned at initialisation, by item ID text.
+    [SerializeField] string m_defaultHelmVisual = "", m_defaultBodyVisual = "", m_defaultFootVisual = "";
     public UID UID => m_uid;
     public string Name => m_name;
     public void SetUID(UID uid) { m_uid = uid; }
@@ -384,11 +386,15 @@ public partial class EquipmentSlot : MonoBehaviour
 {
     public enum EquipmentSlotIDs { Helmet, Chest, Legs, Foot, Hands, RightHand, LeftHand, Back, Quiver }
     [SerializeField] Equipment m_equippedItem;
+    [SerializeField] Equipment m_lastEquippedItem, m_editorEquippedItem;
     public EquipmentSlotIDs SlotType;
     public Equipment EquippedItem { get => m_equippedItem; set => m_equippedItem = value; }
 }
 public partial class StartingEquipment : MonoBehaviour
 {
+    bool m_initialized;
+    /// <summary>Equips the starting items once the item manager has synchronised.</summary>
+    void Update() { if (!m_initialized && ItemManager.Instance && ItemManager.Instance.IsAllItemSynced) InitWanted(); }
     public Equipment[] OverrideStartingEquipments = new Equipment[0];
     public DropTable OverrideStartingEquipmentsTable;
     public List<ItemQuantity> StartingPouchItems = new List<ItemQuantity>();
@@ -397,8 +403,8 @@ public partial class StartingEquipment : MonoBehaviour
     public Recipe[] StartingRecipes = new Recipe[0];
     public Skill[] StartingSkills = new Skill[0];
     public int SilverInPouch, GoldInPouch;
-    public bool Initialized { get; private set; }
-    public void InitWanted() { Initialized = true; }
+    public bool Initialized => m_initialized;
+    public void InitWanted() { m_initialized = true; }
 }
 [Serializable] public class ItemQuantity { public Item Item; public int Quantity; }
 public class Recipe : ScriptableObject { }
@@ -407,7 +413,9 @@ public class Skill : Item { }
 public partial class CharacterVisuals : MonoBehaviour
 {
     [SerializeField] Material m_skinMat;
-    [SerializeField] CharacterVisualData m_editorDefaultVisuals = new CharacterVisualData();
+    [SerializeField] ArmorVisuals[] m_editorDefaultVisuals = new ArmorVisuals[5];
+    [SerializeField] ArmorVisuals[] m_editorEquippedVisuals = new ArmorVisuals[3];
+    [SerializeField] ArmorVisuals[] m_equippedHelmVisuals, m_equippedBodyVisuals, m_equippedFootVisuals, m_defaultHelmVisuals, m_defaultBodyVisuals, m_defaultFootVisuals;
     [SerializeField] Transform m_head;
     public bool UseDefaultVisuals;
     public bool DefaultsInitialized { get; private set; }
@@ -420,7 +428,13 @@ public partial class CharacterVisuals : MonoBehaviour
     public CharacterVisualData() { }
     public CharacterVisualData(CharacterVisualData other) { if (other == null) return; Gender = other.Gender; HeadVariationIndex = other.HeadVariationIndex; HairStyleIndex = other.HairStyleIndex; HairColorIndex = other.HairColorIndex; SkinIndex = other.SkinIndex; }
 }
-public class VisualSlot : MonoBehaviour { [SerializeField] Item m_currentItem; public bool StoreOnDisable = true; public Item CurrentItem => m_currentItem; }
+public class VisualSlot : MonoBehaviour
+{
+    [SerializeField] Item m_currentItem;
+    [SerializeField] ItemVisual m_currentVisual, m_editorCurrentVisuals;
+    public bool StoreOnDisable = true;
+    public Item CurrentItem => m_currentItem;
+}
 public partial class ArmorVisuals : ItemVisual { }
 public partial class ItemVisual : MonoBehaviour { public bool StoreOnDisable = true; public int ItemID; }
 public class CharacterNoRootMotion : MonoBehaviour

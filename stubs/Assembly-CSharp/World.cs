@@ -258,11 +258,19 @@ public class EventContextData
 public partial class AISquadManager : MonoBehaviour
 {
     public static AISquadManager Instance;
-    bool m_lateInitDone;
+    bool m_lateInitDone, m_firstSpawnDone;
+    readonly Dictionary<string, AISquad> m_allSquads = new Dictionary<string, AISquad>();
+    AISquadSpawnPoint[] m_spawnPoints = new AISquadSpawnPoint[0];
     public bool AllSquadInitialized = true, RandomSpawnEnabled = true;
     public List<AISquad> SquadsInPlay = new List<AISquad>(), SquadsInReserve = new List<AISquad>();
     void Awake() { if (!Instance) Instance = this; }
-    void Start() { m_lateInitDone = true; }
+    /// <summary>Registers the squads and spawn points under it, then spawns once.</summary>
+    void Start()
+    {
+        foreach (var squad in GetComponentsInChildren<AISquad>(true)) { m_allSquads[(string)squad.UID ?? squad.name] = squad; (squad.gameObject.activeSelf ? SquadsInPlay : SquadsInReserve).Add(squad); }
+        m_spawnPoints = GetComponentsInChildren<AISquadSpawnPoint>(true);
+        m_lateInitDone = true; m_firstSpawnDone = RandomSpawnEnabled;
+    }
 }
 public partial class AISquad : MonoBehaviour
 {

@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace OpenCierzo.Tests
+{
+    public class EnvironmentTests : Stage
+    {
+        [Fact]
+        public void PathsStartAtTheSceneRoot()
+        {
+            NewScene("Paths");
+            var root = Node("StaticMapMarkers");
+            var leaf = Node("StaticMapMarkers", Node("Holder", root.transform).transform);
+            Assert.Equal("StaticMapMarkers/Holder/StaticMapMarkers", OutdoorEnvironment.PathOf(leaf.transform));
+            Assert.Equal("StaticMapMarkers", OutdoorEnvironment.PathOf(root.transform));
+        }
+
+        // What PrepareRegion does to the donor: every script quarantined, every root but Environment hidden.
+        static void ShutDown(Scene region)
+        {
+            foreach (var root in region.GetRootGameObjects())
+            {
+                foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) World.Plugin.Quarantine(script);
+                foreach (var particles in root.GetComponentsInChildren<ParticleSystem>(true)) particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+                if (root.name != "Environment") root.SetActive(false);
+            }
+        }
+
+        static Action<MonoBehaviour> Release() =>
+            (Action<MonoBehaviour>)Delegate.CreateDelegate(typeof(Action<MonoBehaviour>), World.Plugin, typeof(Plugin).GetMethod("ReleaseResourceScript", BindingFlags.Instance | BindingFlags.NonPublic));
+
+        [Fact]
+        public void EnvironmentScriptsPastTheSeamAreAdoptedAndStartOnce()
+        {
+            World.InstallGuards();
+            var city = NewScene("CierzoNewTerrain");
+            var region = NewScene("ChersoneseNewTerrain");
+            Node("Environment");
+            var props = Node("Chersonese_Props").transform;
+            var far = With<SoundPlayer>("Birds", props, new Vector3(20, 0, 0));
+            var light = With<LightQuality>("Lamp", props, new Vector3(30, 0, 0));
+            var near = With<SoundPlayer>("Wind", props, new Vector3(2, 0, 0));
+            var environment = new OutdoorEnvironment();
+            var previous = World.Get<OutdoorEnvironment>("outdoorEnvironment");
+            World.Use("outdoorEnvironment", environment);
+            Plugin.Armed = true;
+            try
+            {
+                environment.Capture(region);
+                ShutDown(region);
+                var log = new List<string>();
+                environment.Activate(city, Vector3.zero, Vector3.right, Release(), log.Add);
+                Engine.Step(); Engine.Step();
+                Assert.True(environment.Owns(far) && environment.Owns(light) && !environment.Owns(near));
+                Assert.Equal(city, far.gameObject.scene); Assert.Equal(city, light.gameObject.scene);
+                Assert.True(far.Awoken);
+                Assert.Equal(1, far.Starts); Assert.Equal(1, light.Starts); Assert.Equal(0, near.Starts);
+                typeof(SoundPlayer).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(far, null);
+                Assert.Equal(1, far.Starts);
+                Assert.Contains("1 sound emitters, 1 light-quality scripts", log.Single());
+            }
+            finally { Plugin.Armed = false; World.Use("outdoorEnvironment", previous); }
+        }
+
+        [Fact]
+        public void ParticlesPlayAgainOnlyUnderMovedResources()
+        {
+            var region = NewScene("ChersoneseNewTerrain");
+            var moved = Node("Gatherable", null, new Vector3(20, 0, 0));
+            var retired = Node("LooseItem", null, new Vector3(25, 0, 0));
+            var sparks = With<ParticleSystem>("Sparks", moved.transform); sparks.Play();
+            var smoke = With<ParticleSystem>("Smoke", retired.transform); smoke.Play();
+            var effects = new ResourceEffects();
+            effects.Capture(region);
+            ShutDown(region);
+            moved.SetActive(true);
+            var log = new List<string>();
+            effects.Activate(c => c.transform.root == moved.transform || c.transform.root == retired.transform, log.Add);
+            Assert.True(sparks.isPlaying);
+            Assert.False(smoke.isPlaying);
+            Assert.Contains("1 particle systems", log.Single());
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+
+namespace OpenCierzo.Tests
+{
+    /// <summary>The game as the host starts it, once per test run: the loader adds the plug-in, the game its managers and player.</summary>
+    internal static class World
+    {
+        static Character player;
+        static bool guards;
+        internal static readonly List<string> Log = new List<string>();
+
+        internal static Character Player { get { Start(); return player; } }
+        internal static Plugin Plugin { get { Start(); return Plugin.Instance; } }
+
+        internal static void Start()
+        {
+            if (player) return;
+            ManualLogSource.Console = false;
+            ManualLogSource.Entries += (s, e) => Log.Add(e.Data == null ? "" : e.Data.ToString());
+            player = Game.Start(Directory.CreateTempSubdirectory("cierzo-test").FullName, Directory.CreateTempSubdirectory("bepinex-test").FullName);
+        }
+
+        /// <summary>What StartPreload installs after the game-build verification, called directly.</summary>
+        internal static void InstallGuards()
+        {
+            Start();
+            if (guards) return;
+            guards = true;
+            var patches = new Harmony("tests.guards");
+            Guards.Install(patches);
+            DroppedItemRecovery.Install(patches);
+        }
+
+        /// <summary>A helper instance of the plug-in's session, for tests that hand it their own.</summary>
+        internal static void Use<T>(string field, T value) =>
+            typeof(Plugin).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Plugin, value);
+        internal static T Get<T>(string field) =>
+            (T)typeof(Plugin).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin);
+    }
+}
