@@ -338,6 +338,8 @@ public partial class NetworkLevelLoader : MonoBehaviour
     public bool IsGameplayPaused { get; set; }
     public bool IsSaveInProgress => SaveManager.Instance && SaveManager.Instance.SaveInProgress;
     public bool AllPlayerDoneLoading { get; private set; }
+    /// <summary>The game's setting to wait for the player's confirmation after a load.</summary>
+    public bool WaitForContinue { get; set; }
     public string LastLoadedLevelName => m_lastLoadedLevelName;
     public int SpawnPoint { get; private set; } = -1;
     void Awake() { Instance = this; }
@@ -369,9 +371,8 @@ public partial class NetworkLevelLoader : MonoBehaviour
         while (!op.isDone) { if (fade) fade.ReportProgress(op.progress * .5f); yield return null; }
         ApplySave();
         IsGameplayLoading = false; AllPlayerDoneLoading = true;
-        if (fade) fade.ReportProgress(1f);
-        // Play continues once the loading picture was told to go on, or right away without one.
-        while (fade && fade.IsActive && !m_continueAfterLoading) { fade.ReportProgress(1f); yield return null; }
+        // With the game's "press to continue" setting the picture stays until told to go on.
+        do { if (fade) fade.ReportProgress(1f); yield return null; } while (WaitForContinue && fade && fade.IsActive && !m_continueAfterLoading);
         if (fade) fade.StopLoading();
         m_loadingLevel = false; IsOverallLoadingDone = true;
         foreach (var manager in FindObjectsOfType<CampingEventManager>()) manager.SendMessage("OnGameplayLoadingDone", SendMessageOptions.DontRequireReceiver);
