@@ -406,6 +406,14 @@ public partial class MapDisplay : MonoBehaviour
     [SerializeField] StaticMapMarkerHolder m_staticMarkerHolder;
     [SerializeField] List<MapMarkerSimpleDisplay> m_staticMarkers = new List<MapMarkerSimpleDisplay>();
     void Awake() { Instance = this; }
+    /// <summary>The scene whose map is open.</summary>
+    public string CurrentSceneName { get; private set; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Show() { CurrentSceneName = FetchMap(); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    string FetchMap() => SceneManagerHelper.ActiveSceneName;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnHide() { CurrentSceneName = null; }
     public void RegisterStaticMarkers(StaticMapMarkerHolder holder) { m_staticMarkerHolder = holder; m_staticMarkers.AddRange(holder.GetComponentsInChildren<MapMarkerSimpleDisplay>(true)); }
 }
 public partial class StaticMapMarkerHolder : MonoBehaviour { }

@@ -59,6 +59,9 @@ namespace OpenCierzo.Tests
 
         public virtual void Dispose()
         {
+            // A fault a test provoked is cleared the way a return to the main menu clears it.
+            WorldPersistence.Faulted = false;
+            if (Plugin.Instance) World.Use("failed", false);
             for (int i = SceneManager.sceneCount - 1; i >= 0; i--) SceneManager.UnloadScene(SceneManager.GetSceneAt(i));
         }
     }
