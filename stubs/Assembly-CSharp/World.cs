@@ -134,6 +134,10 @@ public partial class Contraption : MonoBehaviour
     public enum PositionType { FIXED, MOVING }
     [SerializeField] Vector3 m_startPos, m_endPos;
     public PositionType PosType;
+    public Vector3 StartPosition { get => m_startPos; set => m_startPos = value; }
+    public int Starts { get; private set; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { Starts++; }
 }
 public partial class Merchant : MonoBehaviour { [SerializeField] UID m_holderUID; public UID HolderUID => m_holderUID; public ItemContainer MerchantPouch; }
 public partial class MerchantFastTravel : MonoBehaviour { public int Refreshes { get; private set; } public void RefreshTravelDestinations() { Refreshes++; } }

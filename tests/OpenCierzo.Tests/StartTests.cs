@@ -27,13 +27,16 @@ namespace OpenCierzo.Tests
             int before = notices.Count;
 
             Game.LoadTown();
-            bool noticeShown = false;
+            bool noticeShown = false; float held = 0f;
             Assert.True(Run(600, () =>
             {
-                noticeShown |= World.Plugin.transform.Find("OpenCierzo_LoadingNotice");
+                // While the plug-in holds the game's loading picture, it stays up at 0.95.
+                if (World.Plugin.transform.Find("OpenCierzo_LoadingNotice")) { noticeShown = true; if (MenuManager.Instance.MasterLoading.IsActive) held = MenuManager.Instance.MasterLoading.Progress; }
                 return notices.Count > before;
             }));
             Assert.True(noticeShown);
+            Assert.Equal(.95f, held);
+            Assert.False(MenuManager.Instance.MasterLoading.IsActive);
             Assert.Equal("Cierzo", MenuManager.Instance.MasterLoading.Title);
             Assert.Equal(Stopped, notices.Last());
             Assert.Contains(World.Log, l => l.Contains("Joined load phase") && l.EndsWith("Preparing the world..."));

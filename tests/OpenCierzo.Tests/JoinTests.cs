@@ -1,0 +1,108 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace OpenCierzo.Tests
+{
+    public class JoinTests : Stage
+    {
+        static Transform Path(string path, Transform parent = null)
+        {
+            foreach (var name in path.Split('/')) parent = (parent ? parent.Find(name) : null) ?? Node(name, parent).transform;
+            return parent;
+        }
+
+        [Fact]
+        public void ThePhysicalJoinOpensTheEntranceTrimsTheTownAndBuildsAHingedGate()
+        {
+            World.Start();
+            var city = NewScene(Plugin.City);
+            var environment = Node("Environment").transform;
+            var cityBounds = Path("MapBounds", environment);
+            var cityEntrance = With<BoxCollider>("Cube (2)", cityBounds);
+            var cityWall = With<BoxCollider>("Cube (3)", cityBounds, new Vector3(0, 0, 40));
+            var town = Tile("TownTile", Path("Assets/Terrain", environment), Grid(-18, 18, -16, 16, 4, 0f));
+            var house = With<MeshRenderer>("House", Path("Assets/Buildings", environment), new Vector3(10, 1, 0));
+            house.gameObject.AddComponent<MeshFilter>().sharedMesh = Grid(-1, 1, -1, 1, 1, 0f);
+            var houseCollider = house.gameObject.AddComponent<BoxCollider>();
+            var gate = Path(WorldJoin.GatePath.Substring("Environment/".Length), environment);
+            var model = With<MeshRenderer>("mdl_env_buildingWoodWallGateA_LOD0", gate);
+            model.sharedMaterials = Enumerable.Range(0, 4).Select(i => new Material((Shader)null)).ToArray();
+            GateFiles.Write(Application.dataPath, gate);
+
+            var region = NewScene("ChersoneseNewTerrain");
+            var regionEnvironment = Node("Environment").transform;
+            var regionEntrance = With<BoxCollider>("Cube (76)", Path("MapBounds", regionEnvironment));
+            var ground = Tile("RegionTile", Path("Assets/Terrain", regionEnvironment), Grid(-15, 15, -15, 15, 3, .3f));
+            var copy = Path("Assets/Cierzo", regionEnvironment).gameObject;
+
+            var log = new List<string>();
+            var hinged = WorldJoin.Build(city, region, Vector3.zero, Vector3.right, c => c.enabled = false, log.Add);
+
+            Assert.False(house.enabled); Assert.False(houseCollider.enabled);
+            Assert.True(town.sharedMesh.bounds.max.x <= 1e-4f);
+            Assert.True(ground.sharedMesh.bounds.min.x >= -1e-4f);
+            Assert.False(copy.activeSelf);
+            Assert.False(cityEntrance.enabled); Assert.False(regionEntrance.enabled); Assert.True(cityWall.enabled);
+            Assert.Equal(2, log.Count(l => l.StartsWith("Base-join boundary audit")));
+            Assert.False(hinged.IsOpen);
+            Assert.Equal("Open Gate", hinged.Prompt);
+            Assert.NotNull(gate.Find("OpenCierzo_LeftDoorHinge"));
+            Assert.False(model.enabled);
+            Assert.Contains(log, l => l.StartsWith("Physical join built"));
+        }
+    }
+}
+
+namespace OpenCierzo.Tests
+{
+    public class OutdoorFixtureTests : Stage
+    {
+        public override void Dispose() { Plugin.Armed = false; World.Use("resources", new WorldResources()); World.Use("fixtures", new WorldFixtures()); base.Dispose(); }
+
+        [Fact]
+        public void AGatherableAndALeverPastTheSeamMoveIntoTheTownWithStableIDsAndStartOnce()
+        {
+            World.InstallGuards();
+            var city = NewScene(Plugin.City);
+            var region = NewScene("ChersoneseNewTerrain");
+            Node("Environment");
+            var interactions = Node("Interactions").transform;
+            var bush = With<Gatherable>("Bush", Node("Gatherables", interactions).transform, new Vector3(20, 0, 0));
+            bush.UID = "BushSource"; bush.ScenePersistent = true;
+            var lever = Node("GateLeverTemplate_D6Exit", interactions, new Vector3(30, 0, 0));
+            var trigger = lever.AddComponent<InteractionTriggerBase>();
+            typeof(InteractionTriggerBase).GetField("m_UID", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(trigger, (UID)"LeverSource");
+            var contraption = lever.AddComponent<Contraption>();
+            contraption.PosType = Contraption.PositionType.FIXED; contraption.StartPosition = new Vector3(30, 0, 0);
+            var resources = new WorldResources(); var fixtures = new WorldFixtures();
+            World.Use("resources", resources); World.Use("fixtures", fixtures);
+            resources.Capture(region); fixtures.Capture(region);
+            Plugin.Armed = true;
+            foreach (var root in region.GetRootGameObjects())
+            {
+                foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) World.Plugin.Quarantine(script);
+                if (root.name != "Environment") root.SetActive(false);
+            }
+            var release = (System.Action<MonoBehaviour>)System.Delegate.CreateDelegate(typeof(System.Action<MonoBehaviour>), World.Plugin,
+                typeof(Plugin).GetMethod("ReleaseResourceScript", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic));
+            var log = new List<string>();
+            resources.Activate(city, Vector3.zero, Vector3.right, release, log.Add);
+            fixtures.Activate(city, Vector3.zero, Vector3.right, new Vector3(-100, 0, 0), release, log.Add, null, null);
+            Engine.Step(); Engine.Step();
+
+            string bushID = WorldResources.ImportedUID("ChersoneseNewTerrain", "BushSource");
+            Assert.Equal(city, bush.gameObject.scene);
+            Assert.Equal(bushID, bush.UID);
+            Assert.Equal(bush, ItemManager.Instance.GetItem(bushID));
+            Assert.Equal(new[] { bushID }, World.Plugin.ResourceIDs.ToArray());
+            Assert.Equal(city, lever.scene);
+            Assert.Equal(WorldResources.ImportedUID("ChersoneseNewTerrain.Fixture.Trigger", "LeverSource"), (string)trigger.Uid);
+            Assert.Equal(new Vector3(-70, 0, 0), contraption.StartPosition);
+            Assert.Equal(1, contraption.Starts);
+            typeof(Contraption).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(contraption, null);
+            Assert.Equal(1, contraption.Starts);
+        }
+    }
+}
