@@ -155,7 +155,7 @@ namespace UnityEngine
         public float stepOffset { get; set; } = .3f;
         public float slopeLimit { get; set; } = 45f;
         public float skinWidth { get; set; } = .08f;
-        public bool isGrounded { get; private set; }
+        public bool isGrounded { get; private set; } = true;
         public Vector3 velocity { get; private set; }
         public bool detectCollisions { get; set; } = true;
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), new Vector3(radius * 2f, height, radius * 2f));
