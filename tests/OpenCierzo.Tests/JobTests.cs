@@ -68,6 +68,33 @@ namespace OpenCierzo.Tests
         }
 
         [Fact]
+        public void AMenuReturnWaitsForFallenItemsBeforeTheQuitSave()
+        {
+            var gate = ReadyGate(new Vector3(0, 0, -3));
+            var ground = With<BoxCollider>("Ground", null, new Vector3(0, -.5f, 0)); ground.size = new Vector3(100, 1, 100);
+            var lantern = new GameObject("Lantern").AddComponent<Item>(); lantern.UID = "MenuLantern";
+            Frames(1);
+            lantern.transform.position = new Vector3(2, -150, 2);
+            Frames(2);
+            string area = NetworkLevelLoader.Instance.LastLoadedLevelName; int before = World.Log.Count;
+            NetworkLevelLoader.Instance.GoMainMenu();
+            Assert.Equal(area, NetworkLevelLoader.Instance.LastLoadedLevelName);
+            Assert.Contains(World.Log.Skip(before), l => l.StartsWith("Recovering fallen items before the native quit save"));
+            // The plug-in finishes the recovery itself, then continues the menu return.
+            Frames(10);
+            Assert.NotNull(ItemManager.Instance.GetItem("MenuLantern"));
+            Assert.True(World.Plugin.ItemsSafeToSave);
+            Assert.Contains(World.Log.Skip(before), l => l.StartsWith("Returning to the main menu; waiting for the native save"));
+
+            // Leave the menu return finished for the tests that follow.
+            Plugin.Armed = false;
+            SceneManager.RegisterBuilder(Game.MainMenu, scene => { }, 0);
+            NetworkLevelLoader.Instance.GoMainMenu();
+            for (int i = 0; i < 600 && !(World.Log.Last().StartsWith("Main menu ready") && NetworkLevelLoader.Instance.IsOverallLoadingDone); i++) Engine.Step();
+            Assert.StartsWith("Main menu ready", World.Log.Last());
+        }
+
+        [Fact]
         public void CrossingTheGateSwitchesTheRegionalEnvironmentWithHysteresis()
         {
             World.Start();
