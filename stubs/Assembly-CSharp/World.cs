@@ -226,6 +226,7 @@ public partial class DefeatScenariosManager : MonoBehaviour
 public partial class DefeatScenariosContainer : MonoBehaviour
 {
     public string State = "";
+    void Start() { if (DefeatScenariosManager.Instance) DefeatScenariosManager.Instance.Container = this; }
     public string ToSaveData() => State;
     public void LoadEventSaveData(string data) { State = data; }
 }
@@ -243,6 +244,8 @@ public partial class CampingEventManager : MonoBehaviour
 public partial class CampingEventHolder : MonoBehaviour
 {
     public string State = "";
+    /// <summary>The area's holder registers with the camping manager when it starts.</summary>
+    void Start() { if (CampingEventManager.Instance) CampingEventManager.Instance.Holder = this; }
     public string ToSaveData() => State;
     public void LoadEventSaveData(string data) { State = data; }
 }
@@ -281,6 +284,7 @@ public partial class AISquad : MonoBehaviour
     [SerializeField] UID m_uid;
     public UID UID => m_uid;
     public List<AISquadMember> Members = new List<AISquadMember>();
+    void Awake() { Members = GetComponentsInChildren<AISquadMember>(true).ToList(); }
     public int MemberCount => Members.Count;
     public bool SquadAlive(bool all) => all ? Members.All(m => m && m.Character && m.Character.Alive) : Members.Any(m => m && m.Character && m.Character.Alive);
     [MethodImpl(MethodImplOptions.NoInlining)]
