@@ -28,48 +28,63 @@ namespace OpenCierzo.Tests
             return c;
         }
 
-        [Fact]
-        public void TheRegionsSquadsAndCampingAreImportedStartedAndSwitchAtTheGate()
+        sealed class ActorWorld
         {
+            internal UnityEngine.SceneManagement.Scene City, Region;
+            internal WorldActors Actors;
+            internal AISquadManager Manager;
+            internal CampingEventManager CampingManager;
+            internal DefeatScenariosManager DefeatManager;
+            internal CampingEventHolder TownCamping, OutdoorCamping;
+            internal DefeatScenariosContainer OutdoorDefeat;
+            internal CampingEvent Ambush;
+            internal readonly List<string> Log = new List<string>();
+        }
+
+        // The town's event managers and the region's 76 actors in 41 squads, imported and
+        // completed as FinishPreload does, with the saved characters applied.
+        static ActorWorld Build(IEnumerable<CharacterSaveData> saved = null)
+        {
+            var w = new ActorWorld();
             World.InstallGuards();
-            var city = NewScene(Plugin.City);
+            w.City = NewScene(Plugin.City);
             var hosts = Node("Managers");
-            var campingManager = hosts.AddComponent<CampingEventManager>();
-            var townCamping = Node("TownCamping", hosts.transform).AddComponent<CampingEventHolder>();
-            campingManager.Holder = townCamping;
-            var defeatManager = hosts.AddComponent<DefeatScenariosManager>();
-            defeatManager.Container = Node("TownDefeat", hosts.transform).AddComponent<DefeatScenariosContainer>();
+            w.CampingManager = hosts.AddComponent<CampingEventManager>();
+            w.TownCamping = Node("TownCamping", hosts.transform).AddComponent<CampingEventHolder>();
+            w.CampingManager.Holder = w.TownCamping;
+            w.DefeatManager = hosts.AddComponent<DefeatScenariosManager>();
+            w.DefeatManager.Container = Node("TownDefeat", hosts.transform).AddComponent<DefeatScenariosContainer>();
             Engine.Step();
 
             // The region is built as the engine loads it: its scripts wait as donors.
             Plugin.Armed = true;
-            var region = NewScene("ChersoneseNewTerrain");
+            w.Region = NewScene("ChersoneseNewTerrain");
             var spawns = With<SpawnPointManager>("SpawnPoints", Node("Environment").transform);
             spawns.SpawnPoints = new[] { Node("Spawn0", spawns.transform).transform };
             var structure = Node("AISquadManagerStructure").transform;
-            var manager = structure.gameObject.AddComponent<AISquadManager>();
+            w.Manager = structure.gameObject.AddComponent<AISquadManager>();
             structure.gameObject.AddComponent<AISceneManager>();
             var entry = Node("Tree_Behavior_RegionCheck", structure);
             entry.AddComponent<NodeCanvas.BehaviourTrees.BehaviourTreeOwner>(); entry.AddComponent<NodeTreeWaitForLoading>();
             for (int s = 0, n = 0; s < 41; s++)
             {
-                var squad = Node("Squad" + s, structure, new Vector3(100 + s, 0, 0));
+                var squad = Node("Squad" + s, structure, new Vector3(1600 + s, 0, 1660));
                 squad.AddComponent<AISquad>();
                 for (int m = 0; m < (s < 35 ? 2 : 1); m++) Actor("Bandit" + n++, squad.transform);
             }
             for (int i = 0; i < 154; i++) Node("Point" + i, structure).AddComponent<AISquadSpawnPoint>();
             for (int i = 0; i < 3; i++) Node("Npc" + i, structure).AddComponent<SNPC>();
             var campingRoot = Node("_CampingEvents_Holder");
-            var outdoorCamping = campingRoot.AddComponent<CampingEventHolder>();
-            var ambush = Node("Ambush", campingRoot.transform).AddComponent<CampingEvent>();
-            typeof(CampingEvent).GetField("m_uid", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ambush, (UID)"BanditAmbush");
-            var outdoorDefeat = Node("_DefeatScenario_Holder").AddComponent<DefeatScenariosContainer>();
+            w.OutdoorCamping = campingRoot.AddComponent<CampingEventHolder>();
+            w.Ambush = Node("Ambush", campingRoot.transform).AddComponent<CampingEvent>();
+            typeof(CampingEvent).GetField("m_uid", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(w.Ambush, (UID)"BanditAmbush");
+            w.OutdoorDefeat = Node("_DefeatScenario_Holder").AddComponent<DefeatScenariosContainer>();
 
-            var actors = new WorldActors();
-            World.Use("actors", actors);
-            actors.Capture(region);
-            NativeTravel.Capture(region);
-            foreach (var root in region.GetRootGameObjects())
+            w.Actors = new WorldActors();
+            World.Use("actors", w.Actors);
+            w.Actors.Capture(w.Region);
+            NativeTravel.Capture(w.Region);
+            foreach (var root in w.Region.GetRootGameObjects())
             {
                 foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) World.Plugin.Quarantine(script);
                 foreach (var resident in root.GetComponentsInChildren<Character>(true)) resident.gameObject.SetActive(false);
@@ -77,33 +92,65 @@ namespace OpenCierzo.Tests
             }
             var release = (System.Action<MonoBehaviour>)System.Delegate.CreateDelegate(typeof(System.Action<MonoBehaviour>), World.Plugin,
                 typeof(Plugin).GetMethod("ReleaseResourceScript", BindingFlags.Instance | BindingFlags.NonPublic));
-            var log = new List<string>();
-            ActorEvents.Prepare(actors, new List<BasicSaveData>());
-            actors.Activate(city, release, null, log.Add);
+            ActorEvents.Prepare(w.Actors, new List<BasicSaveData>());
+            w.Actors.Activate(w.City, release, saved, w.Log.Add);
             Engine.Step();
-            actors.Complete(log.Add);
+            w.Actors.Complete(w.Log.Add);
             ActorEvents.Complete(true);
+            UnityEngine.SceneManagement.SceneManager.SetActiveScene(w.City);
+            return w;
+        }
 
-            Assert.Equal(city, manager.gameObject.scene);
-            Assert.Equal(city, outdoorCamping.gameObject.scene);
-            Assert.True(actors.Ready);
-            Assert.Equal(41, manager.SquadsInPlay.Count);
-            Assert.Contains(log, l => l.StartsWith("Outdoor actor initialization finished: 41 registered squads, 154 active"));
-            Assert.Equal(outdoorCamping, campingManager.Holder);
-            Assert.Equal(outdoorDefeat, defeatManager.Container);
+        [Fact]
+        public void TheRegionsSquadsAndCampingAreImportedStartedAndSwitchAtTheGate()
+        {
+            var w = Build();
+            Assert.Equal(w.City, w.Manager.gameObject.scene);
+            Assert.Equal(w.City, w.OutdoorCamping.gameObject.scene);
+            Assert.True(w.Actors.Ready);
+            Assert.Equal(41, w.Manager.SquadsInPlay.Count);
+            Assert.Contains(w.Log, l => l.StartsWith("Outdoor actor initialization finished: 41 registered squads, 154 active"));
+            Assert.Equal(w.OutdoorCamping, w.CampingManager.Holder);
+            Assert.Equal(w.OutdoorDefeat, w.DefeatManager.Container);
             ActorEvents.Update(false);
-            Assert.Equal(townCamping, campingManager.Holder);
+            Assert.Equal(w.TownCamping, w.CampingManager.Holder);
             ActorEvents.Update(true);
-            Assert.Equal(outdoorCamping, campingManager.Holder);
+            Assert.Equal(w.OutdoorCamping, w.CampingManager.Holder);
 
             // A camping ambush outside queues the wake-up notice for the first player.
             World.Use("ready", true);
-            UnityEngine.SceneManagement.SceneManager.SetActiveScene(city);
-            typeof(CampingEvent).GetMethod("OnActivate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ambush, null);
+            typeof(CampingEvent).GetMethod("OnActivate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(w.Ambush, null);
             int before = World.Player.CharacterUI.Notifications.Count;
             CampingNotice.Tick();
             Assert.Equal("You were ambushed!", World.Player.CharacterUI.Notifications.Last());
             Assert.Equal(before + 1, World.Player.CharacterUI.Notifications.Count);
+        }
+
+        [Fact]
+        public void ASaveOfTheJoinedTownWritesItsRecordsAndItsLoadRestoresTheOutdoorActors()
+        {
+            var w = Build();
+            World.Use("ready", true); WorldPersistence.Ready = true;
+            var wounded = CharacterManager.Instance.GetCharacter("Outdoor_Bandit0");
+            wounded.Stats.SetHealth(40f);
+            var save = new EnvironmentSave();
+            save.PrepareSave();
+            var ids = save.InteractionActivatorList.Select(r => r.Identifier.ToString()).ToList();
+            foreach (var record in new[] { WorldPersistence.GateRecord, "Torletra.OpenCierzo.Actors.v1", RegionReset.Record, RecoveryLedger.RecordId })
+                Assert.Contains(record, ids);
+            Assert.Contains(save.InteractionActivatorList, r => ActorEvents.IsRecord(r));
+            Assert.Equal(76, save.CharList.Count);
+
+            // Loading that save defers the outdoor actors until the joined world is rebuilt.
+            ActorEvents.Dispose(); Plugin.Armed = false; World.Use("ready", false); WorldPersistence.EndSession();
+            foreach (var scene in new[] { w.City, w.Region }) UnityEngine.SceneManagement.SceneManager.UnloadScene(scene);
+            NewScene(Plugin.City);
+            EnvironmentConditions.GameTime = save.GameTime;
+            save.ApplyData(0);
+            Assert.Equal(76, WorldPersistence.SavedCharacters.Count());
+            var rebuilt = Build(WorldPersistence.SavedCharacters);
+            Assert.Equal(40f, CharacterManager.Instance.GetCharacter("Outdoor_Bandit0").Stats.CurrentHealth);
+            Assert.Equal(100f, CharacterManager.Instance.GetCharacter("Outdoor_Bandit1").Stats.CurrentHealth);
         }
     }
 }
