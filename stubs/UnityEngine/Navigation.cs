@@ -167,6 +167,25 @@ namespace UnityEngine.AI
                 foreach (var v in new[] { tris[i].a, tris[i].b, tris[i].c }) foreach (var j in byVertex[Round(v)]) if (j != i) shared[j] = shared.TryGetValue(j, out int n) ? n + 1 : 1;
                 neighbours[i].AddRange(shared.Where(s => s.Value >= 2).Select(s => s.Key));
             }
+            // Overlapping or touching triangles at nearly the same height are joined too, as a bake
+            // of overlapping sources would join them.
+            var cells = new Dictionary<(int, int), List<int>>();
+            for (int i = 0; i < tris.Count; i++)
+            {
+                var t = tris[i];
+                int x0 = Mathf.FloorToInt(Mathf.Min(t.a.x, t.b.x, t.c.x) / 4f), x1 = Mathf.FloorToInt(Mathf.Max(t.a.x, t.b.x, t.c.x) / 4f);
+                int z0 = Mathf.FloorToInt(Mathf.Min(t.a.z, t.b.z, t.c.z) / 4f), z1 = Mathf.FloorToInt(Mathf.Max(t.a.z, t.b.z, t.c.z) / 4f);
+                for (int x = x0; x <= x1; x++) for (int z = z0; z <= z1; z++) { if (!cells.TryGetValue((x, z), out var l)) cells[(x, z)] = l = new List<int>(); l.Add(i); }
+            }
+            var tested = new HashSet<(int, int)>();
+            foreach (var cell in cells.Values)
+                for (int i = 0; i < cell.Count; i++)
+                    for (int j = i + 1; j < cell.Count; j++)
+                    {
+                        int a = cell[i], b = cell[j];
+                        if (!tested.Add((a, b)) || neighbours[a].Contains(b)) continue;
+                        if (Touch(tris[a], tris[b])) { neighbours[a].Add(b); neighbours[b].Add(a); }
+                    }
             foreach (var link in links.Values.Where(l => l.agentTypeID == agent && (mask & (1 << l.area)) != 0))
             {
                 int a = Nearest(tris, link.startPosition, 1f), b = Nearest(tris, link.endPosition, 1f);
@@ -201,6 +220,15 @@ namespace UnityEngine.AI
             var list = new List<Vector3> { e };
             for (int k = end; k != start; k = prev[k]) if (k != end) list.Add(tris[k].Center);
             list.Add(s); list.Reverse(); return list.ToArray();
+        }
+        // Whether two triangles overlap or touch in XZ where their heights differ by less than 0.5 m.
+        static bool Touch(Tri p, Tri q)
+        {
+            foreach (var v in new[] { p.a, p.b, p.c, (p.a + p.b) * .5f, (p.b + p.c) * .5f, (p.c + p.a) * .5f })
+            { var c = Closest(v, q.a, q.b, q.c); if (new Vector2(c.x - v.x, c.z - v.z).magnitude < .02f && Mathf.Abs(c.y - v.y) < .5f) return true; }
+            foreach (var v in new[] { q.a, q.b, q.c, (q.a + q.b) * .5f, (q.b + q.c) * .5f, (q.c + q.a) * .5f })
+            { var c = Closest(v, p.a, p.b, p.c); if (new Vector2(c.x - v.x, c.z - v.z).magnitude < .02f && Mathf.Abs(c.y - v.y) < .5f) return true; }
+            return false;
         }
         static Vector3 Round(Vector3 v) => new Vector3((float)Math.Round(v.x, 3), (float)Math.Round(v.y, 3), (float)Math.Round(v.z, 3));
         static int Nearest(List<Tri> tris, Vector3 p, float max = 2f)
