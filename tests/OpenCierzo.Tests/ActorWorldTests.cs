@@ -11,7 +11,7 @@ namespace OpenCierzo.Tests
         public override void Dispose()
         {
             ActorEvents.Dispose(); CampingNotice.Clear();
-            Plugin.Armed = false; World.Use("actors", new WorldActors()); World.Use("ready", false);
+            World.Use("actors", new WorldActors());
             base.Dispose();
         }
 

@@ -15,8 +15,7 @@ namespace OpenCierzo.Tests
 
         public override void Dispose()
         {
-            Coop.Reset(); PhotonNetwork.LeaveRoom(); WorldPersistence.EndSession();
-            Plugin.Armed = false; World.Use("ready", false); World.Use<HingedGate>("physicalGate", null);
+            Coop.Reset(); PhotonNetwork.LeaveRoom(); World.Use<HingedGate>("physicalGate", null);
             base.Dispose();
         }
 

@@ -13,12 +13,10 @@ namespace OpenCierzo.Tests
     {
         public override void Dispose()
         {
-            Plugin.Armed = false;
-            World.Use("ready", false); World.Use<Character>("player", null); World.Use<HingedGate>("physicalGate", null);
+            World.Use<Character>("player", null); World.Use<HingedGate>("physicalGate", null);
             World.Use("regionOffset", Vector3.zero);
             ControlsInput.SetInteract(0, false);
             QuestEventManager.Instance.RemoveEvent(GatePermission.FirstDeparture);
-            WorldPersistence.EndSession();
             base.Dispose();
         }
 

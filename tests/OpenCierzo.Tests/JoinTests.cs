@@ -59,7 +59,7 @@ namespace OpenCierzo.Tests
 {
     public class OutdoorFixtureTests : Stage
     {
-        public override void Dispose() { Plugin.Armed = false; World.Use("resources", new WorldResources()); World.Use("fixtures", new WorldFixtures()); base.Dispose(); }
+        public override void Dispose() { World.Use("resources", new WorldResources()); World.Use("fixtures", new WorldFixtures()); base.Dispose(); }
 
         [Fact]
         public void AGatherableAndALeverPastTheSeamMoveIntoTheTownWithStableIDsAndStartOnce()

@@ -38,7 +38,7 @@ namespace OpenCierzo.Tests
             return false;
         }
 
-        public override void Dispose() { WorldPersistence.EndSession(); QuestEventManager.Instance.RemoveEvent(GatePermission.FirstDeparture); base.Dispose(); }
+        public override void Dispose() { QuestEventManager.Instance.RemoveEvent(GatePermission.FirstDeparture); base.Dispose(); }
 
         [Fact]
         public void SavedOutdoorItemsAreDeferredAndRestoredWithoutRetries()

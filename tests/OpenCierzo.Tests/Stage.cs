@@ -59,9 +59,12 @@ namespace OpenCierzo.Tests
 
         public virtual void Dispose()
         {
-            // A fault a test provoked is cleared the way a return to the main menu clears it.
+            // The joined world a test armed ends, and a fault it provoked is cleared, the way an
+            // unload and a return to the main menu do.
+            Plugin.Armed = false;
+            WorldPersistence.EndSession();
             WorldPersistence.Faulted = false;
-            if (Plugin.Instance) World.Use("failed", false);
+            if (Plugin.Instance) { World.Use("failed", false); World.Use("ready", false); }
             for (int i = SceneManager.sceneCount - 1; i >= 0; i--) SceneManager.UnloadScene(SceneManager.GetSceneAt(i));
         }
     }
