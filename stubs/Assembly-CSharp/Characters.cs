@@ -66,9 +66,15 @@ public partial class Character : MonoBehaviour
     public bool Ragdoll { get; private set; }
 
     void Awake() { if (m_uid.IsNull) m_uid = UID.Generate(); CharacterManager.Instance?.AddCharacter(this); }
-    void Start() { ProcessInit(); IsStartInitDone = true; Invoke("LateInit", 0f); }
+    void Start() { ProcessInit(); Invoke("LateInit", 0f); }
     void OnDestroy() { CharacterManager.Instance?.RemoveCharacter(this); }
-    public void ProcessInit() { Initialized = true; }
+    /// <summary>The start initialisation: the inventory gets its pouch.</summary>
+    public void ProcessInit()
+    {
+        if (Inventory && !Inventory.Pouch) { var pouch = new GameObject("Pouch").AddComponent<ItemContainer>(); pouch.transform.SetParent(transform, false); pouch.UID = "Pouch_" + (string)m_uid; }
+        Initialized = IsStartInitDone = true;
+    }
+    void OnOverallLoadingDone() { }
     public void LateInit() { IsLateInitDone = true; }
     public void Teleport(Vector3 position, Quaternion rotation)
     {

@@ -341,7 +341,18 @@ namespace UnityEngine.AI
         public NavMeshPath path { get => current; set => SetPath(value); }
         public Vector3 destination { get => hasPath ? target : transform.position; set => SetDestination(value); }
         public Vector3 nextPosition { get => transform.position; set { if (isOnNavMesh) transform.position = value; } }
-        public Vector3 steeringTarget => hasPath && current.points.Length > 1 ? current.points[1] : transform.position;
+        int corner = 1;
+        /// <summary>The next corner of the path not yet reached; corners within 15 cm count as reached.</summary>
+        public Vector3 steeringTarget
+        {
+            get
+            {
+                if (!hasPath || current.points.Length < 2) return transform.position;
+                var p = transform.position;
+                while (corner < current.points.Length - 1 && new Vector2(current.points[corner].x - p.x, current.points[corner].z - p.z).magnitude < .15f) corner++;
+                return current.points[Mathf.Min(corner, current.points.Length - 1)];
+            }
+        }
         public float remainingDistance { get { if (!hasPath) return float.PositiveInfinity; float d = 0; var pts = current.points; for (int i = 1; i < pts.Length; i++) d += Vector3.Distance(pts[i - 1], pts[i]); return d; } }
         /// <summary>On the mesh while active and enabled with navigation of its type under it.</summary>
         public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, Mathf.Max(.1f, height * .5f), new NavMeshQueryFilter { agentTypeID = agentTypeID, areaMask = -1 });
@@ -350,9 +361,9 @@ namespace UnityEngine.AI
             if (!isOnNavMesh) { Debug.LogError("\"SetDestination\" can only be called on an active agent that has been placed on a NavMesh."); return false; }
             var path = new NavMeshPath();
             if (!NavMesh.FindPath(transform.position, p, agentTypeID, areaMask, path)) return false;
-            current = path; target = path.points[path.points.Length - 1]; hasPath = true; return true;
+            current = path; target = path.points[path.points.Length - 1]; hasPath = true; corner = 1; return true;
         }
-        public bool SetPath(NavMeshPath p) { if (!isOnNavMesh || p == null || p.points.Length == 0) return false; current = p; target = p.points[p.points.Length - 1]; hasPath = true; return true; }
+        public bool SetPath(NavMeshPath p) { if (!isOnNavMesh || p == null || p.points.Length == 0) return false; current = p; target = p.points[p.points.Length - 1]; hasPath = true; corner = 1; return true; }
         public void ResetPath() { hasPath = false; current = new NavMeshPath(); }
         public bool Warp(Vector3 p)
         {

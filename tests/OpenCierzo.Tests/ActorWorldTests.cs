@@ -15,7 +15,7 @@ namespace OpenCierzo.Tests
             base.Dispose();
         }
 
-        static Character Actor(string name, Transform squad)
+        internal static Character Actor(string name, Transform squad)
         {
             var go = Node(name, squad, squad.position);
             go.AddComponent<CharacterStats>();
@@ -28,7 +28,7 @@ namespace OpenCierzo.Tests
             return c;
         }
 
-        sealed class ActorWorld
+        internal sealed class ActorWorld
         {
             internal UnityEngine.SceneManagement.Scene City, Region;
             internal WorldActors Actors;
@@ -43,7 +43,7 @@ namespace OpenCierzo.Tests
 
         // The town's event managers and the region's 76 actors in 41 squads, imported and
         // completed as FinishPreload does, with the saved characters applied.
-        static ActorWorld Build(IEnumerable<CharacterSaveData> saved = null)
+        internal static ActorWorld Build(IEnumerable<CharacterSaveData> saved = null, System.Action<int, Character> customize = null, System.Action<UnityEngine.SceneManagement.Scene> town = null, System.Action<Transform> regionEnvironment = null, System.Action<ActorWorld> beforeActivate = null)
         {
             var w = new ActorWorld();
             World.InstallGuards();
@@ -54,12 +54,15 @@ namespace OpenCierzo.Tests
             w.CampingManager.Holder = w.TownCamping;
             w.DefeatManager = hosts.AddComponent<DefeatScenariosManager>();
             w.DefeatManager.Container = Node("TownDefeat", hosts.transform).AddComponent<DefeatScenariosContainer>();
+            town?.Invoke(w.City);
             Engine.Step();
 
             // The region is built as the engine loads it: its scripts wait as donors.
             Plugin.Armed = true;
             w.Region = NewScene("ChersoneseNewTerrain");
-            var spawns = With<SpawnPointManager>("SpawnPoints", Node("Environment").transform);
+            var environment = Node("Environment").transform;
+            regionEnvironment?.Invoke(environment);
+            var spawns = With<SpawnPointManager>("SpawnPoints", environment);
             spawns.SpawnPoints = new[] { Node("Spawn0", spawns.transform).transform };
             var structure = Node("AISquadManagerStructure").transform;
             w.Manager = structure.gameObject.AddComponent<AISquadManager>();
@@ -70,7 +73,7 @@ namespace OpenCierzo.Tests
             {
                 var squad = Node("Squad" + s, structure, new Vector3(1600 + s, 0, 1660));
                 squad.AddComponent<AISquad>();
-                for (int m = 0; m < (s < 35 ? 2 : 1); m++) Actor("Bandit" + n++, squad.transform);
+                for (int m = 0; m < (s < 35 ? 2 : 1); m++, n++) { var actor = Actor("Bandit" + n, squad.transform); customize?.Invoke(n, actor); }
             }
             for (int i = 0; i < 154; i++) Node("Point" + i, structure).AddComponent<AISquadSpawnPoint>();
             for (int i = 0; i < 3; i++) Node("Npc" + i, structure).AddComponent<SNPC>();
@@ -92,6 +95,7 @@ namespace OpenCierzo.Tests
             }
             var release = (System.Action<MonoBehaviour>)System.Delegate.CreateDelegate(typeof(System.Action<MonoBehaviour>), World.Plugin,
                 typeof(Plugin).GetMethod("ReleaseResourceScript", BindingFlags.Instance | BindingFlags.NonPublic));
+            beforeActivate?.Invoke(w);
             ActorEvents.Prepare(w.Actors, new List<BasicSaveData>());
             w.Actors.Activate(w.City, release, saved, w.Log.Add);
             Engine.Step();

@@ -8,7 +8,7 @@ namespace OpenCierzo.Tests
 {
     public class TownNavigationTests : Stage
     {
-        static NavMeshData Plane(float x0, float x1, float z0, float z1)
+        internal static NavMeshData Plane(float x0, float x1, float z0, float z1)
         {
             var grid = Grid(x0, x1, z0, z1, 5, 0f);
             var data = new NavMeshData { name = "NavMesh" };
