@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace OpenCierzo.Tests
@@ -79,7 +80,56 @@ namespace OpenCierzo.Tests
         }
 
         [Fact]
-        public void AGuardEngagesAnIntruderStaysInsideReturnsToItsPostAndHeals()
+        public void AGuardEngagesAnIntruderStaysInsideReturnsToItsPostAndHeals() => WithGuards((guard, hyena, npc, log) =>
+        {
+            guard.Stats.SetHealth(50f);
+            float start = Vector3.Distance(guard.transform.position, hyena.transform.position);
+            for (int i = 0; i < 40; i++) Engine.Step(.05f);
+            Assert.Contains(log, l => l == "City defender engaging intruder: HumanSNPC_CierzoGuard_Gate -> Outdoor_Bandit1");
+            Assert.True(Vector3.Distance(guard.transform.position, hyena.transform.position) < start - 3f);
+
+            // An intruder at the gate whose body reaches past it is chased only up to the gate line.
+            hyena.Teleport(new Vector3(-1.5f, 0, 0), Quaternion.identity);
+            hyena.GetComponentInChildren<LockingPoint>().transform.localPosition = new Vector3(4, 0, 0);
+            float farthest = float.NegativeInfinity;
+            for (int i = 0; i < 200; i++) { Engine.Step(.05f); farthest = Mathf.Max(farthest, guard.transform.position.x); }
+            Assert.InRange(farthest, -2f, -.8f + 1e-3f);
+
+            // Once the intruder leaves the town, the guard walks back to its post and heals after the quiet delay.
+            hyena.Teleport(new Vector3(20, 0, 0), Quaternion.identity);
+            for (int i = 0; i < 300; i++) Engine.Step(.05f);
+            Assert.Contains(log, l => l == "City defender returning to post: HumanSNPC_CierzoGuard_Gate");
+            Assert.True(new Vector2(guard.transform.position.x - npc.transform.position.x, guard.transform.position.z - npc.transform.position.z).magnitude < .7f);
+            Assert.Equal(50f, guard.Stats.CurrentHealth);
+            for (int i = 0; i < 700; i++) Engine.Step(.1f);
+            Assert.True(guard.Stats.CurrentHealth > 50f);
+        });
+
+        [Fact]
+        public void AMenuReturnReleasesTheJoinedWorldAndTheNextTownLoadRebuildsIt() => WithGuards((guard, hyena, npc, log) =>
+        {
+            WorldPersistence.Ready = true;
+            Assert.True(World.Plugin.CanTravel);
+            SceneManager.RegisterBuilder(Game.MainMenu, scene => { }, 0);
+            NetworkLevelLoader.Instance.GoMainMenu();
+            Assert.Contains(World.Log, l => l.StartsWith("Returning to the main menu; waiting for the native save"));
+            for (int i = 0; i < 300 && !(World.Log.Last().StartsWith("Main menu ready") && NetworkLevelLoader.Instance.IsOverallLoadingDone); i++) Engine.Step();
+            Assert.Contains(World.Log, l => l == "Native quit save finished; joined-world systems released for the main menu.");
+            Assert.False(Plugin.Armed);
+            Assert.False(World.Plugin.WorldReady);
+            Assert.StartsWith("Main menu ready", World.Log.Last());
+
+            int before = World.Log.Count;
+            Game.LoadTown();
+            for (int i = 0; i < 600 && !World.Log.Skip(before).Any(l => l.StartsWith("Test could not start")); i++) Engine.Step();
+            Assert.Contains(World.Log.Skip(before), l => l.Contains("Joined load phase") && l.EndsWith("Preparing the world..."));
+            NetworkLevelLoader.Instance.GoMainMenu();
+            for (int i = 0; i < 300 && !(World.Log.Last().StartsWith("Main menu ready") && NetworkLevelLoader.Instance.IsOverallLoadingDone); i++) Engine.Step();
+        });
+
+        // The joined town with its guards prepared and completed as FinishPreload does, then the
+        // scenario run with the world ready and armed.
+        void WithGuards(System.Action<Character, Character, SNPC, List<string>> scenario)
         {
             SNPC npc = null;
             var log = new List<string>();
@@ -123,32 +173,10 @@ namespace OpenCierzo.Tests
                 Assert.NotNull(guard);
                 Assert.Equal(2000100, guard.CurrentWeapon.ItemID);
 
-                // The joined world runs: the intruder inside the town is engaged.
                 World.Use("ready", true); World.Use("player", World.Player); World.Use("outward", Vector3.right);
                 Plugin.Armed = true;
                 World.Player.Teleport(new Vector3(-30, 0, 20), Quaternion.identity);
-                var hyena = CharacterManager.Instance.GetCharacter("Outdoor_Bandit1");
-                guard.Stats.SetHealth(50f);
-                float start = Vector3.Distance(guard.transform.position, hyena.transform.position);
-                for (int i = 0; i < 40; i++) Engine.Step(.05f);
-                Assert.Contains(log, l => l == "City defender engaging intruder: HumanSNPC_CierzoGuard_Gate -> Outdoor_Bandit1");
-                Assert.True(Vector3.Distance(guard.transform.position, hyena.transform.position) < start - 3f);
-
-                // An intruder at the gate whose body reaches past it is chased only up to the gate line.
-                hyena.Teleport(new Vector3(-1.5f, 0, 0), Quaternion.identity);
-                hyena.GetComponentInChildren<LockingPoint>().transform.localPosition = new Vector3(4, 0, 0);
-                float farthest = float.NegativeInfinity;
-                for (int i = 0; i < 200; i++) { Engine.Step(.05f); farthest = Mathf.Max(farthest, guard.transform.position.x); }
-                Assert.InRange(farthest, -2f, -.8f + 1e-3f);
-
-                // Once the intruder leaves the town, the guard walks back to its post and heals after the quiet delay.
-                hyena.Teleport(new Vector3(20, 0, 0), Quaternion.identity);
-                for (int i = 0; i < 300; i++) Engine.Step(.05f);
-                Assert.Contains(log, l => l == "City defender returning to post: HumanSNPC_CierzoGuard_Gate");
-                Assert.True(new Vector2(guard.transform.position.x - npc.transform.position.x, guard.transform.position.z - npc.transform.position.z).magnitude < .7f);
-                Assert.Equal(50f, guard.Stats.CurrentHealth);
-                for (int i = 0; i < 700; i++) Engine.Step(.1f);
-                Assert.True(guard.Stats.CurrentHealth > 50f);
+                scenario(guard, CharacterManager.Instance.GetCharacter("Outdoor_Bandit1"), npc, log);
             }
             finally { navigation.Dispose(); townMesh.Remove(); outdoorMesh.Remove(); }
         }
