@@ -414,6 +414,8 @@ public partial class MapDisplay : MonoBehaviour
     [SerializeField] StaticMapMarkerHolder m_staticMarkerHolder;
     [SerializeField] List<MapMarkerSimpleDisplay> m_staticMarkers = new List<MapMarkerSimpleDisplay>();
     void Awake() { Instance = this; }
+    public StaticMapMarkerHolder MarkerHolder => m_staticMarkerHolder;
+    public IReadOnlyList<MapMarkerSimpleDisplay> Markers => m_staticMarkers;
     /// <summary>The scene whose map is open.</summary>
     public string CurrentSceneName { get; private set; }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -188,8 +188,18 @@ namespace OpenCierzo.Tests
         public void TheMapOutsideShowsTheRegionWithShiftedMarkers()
         {
             World.InstallGuards();
+            var region = NewScene("ChersoneseNewTerrain");
+            var imported = With<StaticMapMarkerHolder>("StaticMapMarkers", Node("Holder", Node("StaticMapMarkers").transform).transform);
+            var outdoorMarker = With<MapMarkerSimpleDisplay>("Camp", imported.transform);
             NewScene(Plugin.City);
             var display = With<MapDisplay>("Map");
+            var town = With<StaticMapMarkerHolder>("TownMarkers");
+            With<MapMarkerSimpleDisplay>("Gate", town.transform);
+            display.RegisterStaticMarkers(town);
+            var markers = new RegionalMapMarkers();
+            World.Use("mapMarkers", markers);
+            markers.Capture(region);
+            markers.Activate(s => { }, s => { });
             var marker = With<MapWorldMarker>("Marker", null, new Vector3(10, 0, 20));
             var scene = new MapDependingScene { MarkerScale = Vector2.one };
             World.Use("player", World.Player); World.Use("ready", true); World.Use("regionOffset", new Vector3(100, 0, 50));
@@ -197,12 +207,17 @@ namespace OpenCierzo.Tests
             World.Player.Teleport(PersistenceTests.Outside, Quaternion.identity);
             display.Show();
             Assert.Equal("ChersoneseNewTerrain", display.CurrentSceneName);
+            Assert.Equal(imported, display.MarkerHolder);
+            Assert.Equal(new[] { outdoorMarker }, display.Markers.ToArray());
             typeof(MapWorldMarker).GetMethod("CalculateMapPosition", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(marker, new object[] { scene });
             Assert.Equal(new Vector2(-90, -30), marker.MapPosition);
             display.OnHide();
             World.Player.Teleport(new Vector3(1400, 0, 1660), Quaternion.identity);
             display.Show();
             Assert.Equal(Plugin.City, display.CurrentSceneName);
+            Assert.Equal(town, display.MarkerHolder);
+            Assert.False(imported.gameObject.activeSelf);
+            markers.Dispose(); World.Use("mapMarkers", new RegionalMapMarkers());
         }
 
         [Fact]
@@ -234,9 +249,13 @@ namespace OpenCierzo.Tests
             WorldPersistence.Waiting = true;
             int written = SaveManager.Instance.SavesWritten;
             SaveManager.Instance.Save(); SaveManager.Instance.SaveSync(); SaveManager.Instance.ForceSaveEnvironment();
-            NetworkLevelLoader.Instance.Save();
+            NetworkLevelLoader.Instance.Save(); NetworkLevelLoader.Instance.ForceSaveEnvironment();
+            SaveManager.Instance.SetSaveRequired();
             Assert.Equal(written, SaveManager.Instance.SavesWritten);
+            Assert.False(SaveManager.Instance.SaveRequired);
             Assert.False(new SaveInstance(new CharacterSave()).Save());
+            Assert.False(new SaveInstance(new CharacterSave()).PrepareSave());
+            Assert.False(new CharacterSaveInstanceHolder().Save());
 
             // The ledger a save of the joined town carries repairs a later save that lost its records.
             var save = new EnvironmentSave { AreaName = Plugin.City, GameTime = 12, ItemList = new List<BasicSaveData> { PersistenceTests.ItemRecord("OutdoorLoot", PersistenceTests.Outside) },
