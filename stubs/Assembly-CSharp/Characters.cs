@@ -37,7 +37,6 @@ public partial class Character : MonoBehaviour
     public void SetUID(UID uid) { m_uid = uid; }
     public PlayerSystem OwnerPlayerSys { get; set; }
     public bool IsAI => OwnerPlayerSys == null;
-    public bool IsLocalPlayer => OwnerPlayerSys != null;
     public Factions Faction = Factions.NONE;
     public CharacterStats Stats => GetComponent<CharacterStats>();
     public CharacterInventory Inventory => GetComponent<CharacterInventory>();
@@ -149,7 +148,6 @@ public static class ControlsInput
     static readonly Dictionary<int, bool> interact = new Dictionary<int, bool>(), quickSlot = new Dictionary<int, bool>();
     /// <summary>Set by the input stand-in's caller (a test or the host): whether the player holds interact.</summary>
     public static void SetInteract(int player, bool held) => interact[player] = held;
-    public static void SetQuickSlotToggled(int player, bool on) => quickSlot[player] = on;
     public static bool InteractHold(int player) => interact.TryGetValue(player, out var v) && v;
     public static bool QuickSlotToggled(int player) => quickSlot.TryGetValue(player, out var v) && v;
 }
@@ -215,9 +213,7 @@ public partial class CharacterAI : MonoBehaviour
     public NavMeshAgent NavMeshAgent => m_navMeshAgent;
     public bool NavMeshAgentValid => m_navMeshAgent && m_navMeshAgent.enabled && m_navMeshAgent.isOnNavMesh;
     public AIState CurrentAiState => m_currentState;
-    public AIState[] AiStates => m_aiStates;
     public Vector3 CurrentDestination => m_currentDestination;
-    public Vector3 CurrentMoveTarget => m_currentMoveTarget;
     public Vector3 CurrentLookTarget;
     public AIRoot AIStatesPrefab;
     public AISquad AISquad => GetComponent<AISquadMember>() ? GetComponentInParent<AISquad>() : null;
@@ -439,7 +435,6 @@ public class VisualSlot : MonoBehaviour
     [SerializeField] Item m_currentItem;
     [SerializeField] ItemVisual m_currentVisual, m_editorCurrentVisuals;
     public bool StoreOnDisable = true;
-    public Item CurrentItem => m_currentItem;
 }
 public partial class ArmorVisuals : ItemVisual { }
 public partial class ItemVisual : MonoBehaviour { public bool StoreOnDisable = true; public int ItemID; }

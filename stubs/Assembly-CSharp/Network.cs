@@ -71,7 +71,6 @@ public partial class PhotonView : MonoBehaviour
     public int viewID { get => m_viewID; set { if (m_viewID == value) return; PhotonNetwork.networkingPeer.Unregister(this); m_viewID = value; if (value > 0 && isActiveAndEnabled) PhotonNetwork.networkingPeer.RegisterPhotonView(this); } }
     /// <summary>The actor number of the player who owns the view.</summary>
     public int ownerId = 1;
-    public bool isMine => ownerId == PhotonNetwork.player.ID;
     void Awake() { if (m_viewID > 0) PhotonNetwork.networkingPeer.RegisterPhotonView(this); }
     void OnDestroy() { PhotonNetwork.networkingPeer.Unregister(this); }
     public static PhotonView Find(int id) => PhotonNetwork.networkingPeer.Get(id);
@@ -112,16 +111,13 @@ namespace uNature.Core.FoliageClasses
         public Dictionary<int, Mesh> meshInstances = new Dictionary<int, Mesh>();
         public Vector3 pos => _pos;
         public FoliageGrassMap grassMap => _grassMap;
-        public FoliageWorldMaps worldMaps => _worldMaps;
         /// <summary>Sets the authored maps, as the foliage asset load does.</summary>
-        public void SetMaps(FoliageGrassMap grass, FoliageWorldMaps world) { _grassMap = grass; _worldMaps = world; }
     }
     public partial class FoliageCore_Chunk : MonoBehaviour
     {
         [SerializeField] Vector3 worldPosition;
         FoliageManagerInstance attachedFoliageInstance;
         bool foliageInstancedAttached;
-        public FoliageManagerInstance AttachedInstance => foliageInstancedAttached ? attachedFoliageInstance : null;
     }
     public partial class FoliageCore_MainManager : MonoBehaviour { public static FoliageCore_MainManager instance; void Awake() { instance = this; } }
     public static class FoliageMeshManager

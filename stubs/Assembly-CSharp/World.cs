@@ -31,7 +31,6 @@ public partial class EnvironmentConditions : MonoBehaviour
     public int SeasonAreaID;
     public bool Refresh, RefreshAtmosphere;
     public float TimeOfDay => (float)(GameTime % 24.0);
-    public int CurrentAtmosphereIndex => m_currentAtmoTODID;
     public readonly HashSet<string> UsedSoulSpots = new HashSet<string>();
     public void LoadSoulSpots(IEnumerable<string> used) { UsedSoulSpots.Clear(); UsedSoulSpots.UnionWith(used); }
     void Awake() { Instance = this; }
@@ -62,7 +61,6 @@ public partial class WaterRender : MonoBehaviour
 {
     Bounds[] m_bounds = new Bounds[0];
     public BoxCollider[] BoundsColliders;
-    public Bounds[] ReflectionBounds => m_bounds;
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start() { }
 }
@@ -325,7 +323,6 @@ public partial class MenuManager : MonoBehaviour
     public void HideMasterLoadingScreen() { m_masterLoading.StopLoading(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowProloguePanel(EventContextData.ContextScreen[] screens, UnityEngine.Events.UnityAction done) { IsProloguePanelDisplayed = screens != null && screens.Length > 0; if (!IsProloguePanelDisplayed) done?.Invoke(); }
-    public void CloseProloguePanel() { IsProloguePanelDisplayed = false; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BackToMainMenu() { NetworkLevelLoader.Instance.GoMainMenu(); }
 }

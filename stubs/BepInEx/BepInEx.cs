@@ -76,10 +76,8 @@ namespace BepInEx
                 LogEvent?.Invoke(this, e); Entries?.Invoke(this, e);
             }
             public void LogInfo(object data) => Log(LogLevel.Info, data);
-            public void LogMessage(object data) => Log(LogLevel.Message, data);
             public void LogWarning(object data) => Log(LogLevel.Warning, data);
             public void LogError(object data) => Log(LogLevel.Error, data);
-            public void LogDebug(object data) => Log(LogLevel.Debug, data);
         }
     }
 }

@@ -131,7 +131,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = .02f;
         internal static void Advance(float dt)
         {
             frameCount++; unscaledDeltaTime = dt; deltaTime = dt * timeScale;
@@ -143,7 +142,6 @@ namespace UnityEngine
     {
         /// <summary>The game's data folder; the host sets it.</summary>
         public static string dataPath { get; set; } = "";
-        public static string persistentDataPath { get; set; } = "";
         public static bool isPlaying => true;
         public static string version { get; set; } = "";
     }

@@ -10,7 +10,6 @@ namespace UnityEngine.AI
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
     public enum NavMeshObstacleShape { Capsule, Box }
     public enum NavMeshBuildSourceShape { Mesh, Terrain, Box, Sphere, Capsule, ModifierBox }
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance, GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance }
 
     public struct NavMeshHit { public Vector3 position, normal; public float distance; public int mask; public bool hit; }
     public struct NavMeshQueryFilter { public int agentTypeID { get; set; } public int areaMask { get; set; } }
@@ -102,7 +101,6 @@ namespace UnityEngine.AI
             int id = nextId++; instances[id] = new Instance { data = data, position = position, rotation = rotation };
             return new NavMeshDataInstance { id = id };
         }
-        public static void RemoveNavMeshData(NavMeshDataInstance i) => RemoveInstance(i.id);
         internal static bool HasInstance(int id) => instances.ContainsKey(id) && instances[id].data;
         internal static void RemoveInstance(int id) => instances.Remove(id);
         public static NavMeshLinkInstance AddLink(NavMeshLinkData link) { int id = nextId++; links[id] = link; return new NavMeshLinkInstance { id = id }; }
@@ -112,7 +110,6 @@ namespace UnityEngine.AI
         public static NavMeshBuildSettings CreateSettings() { var s = settings[0]; s.agentTypeID = nextAgentType++; settings[s.agentTypeID] = s; return s; }
         public static NavMeshBuildSettings GetSettingsByID(int id) => settings.TryGetValue(id, out var s) ? s : new NavMeshBuildSettings { agentTypeID = -1 };
         public static void RemoveSettings(int id) { if (id != 0) settings.Remove(id); }
-        public static int GetSettingsCount() => settings.Count;
 
         static IEnumerable<Tri> Triangles()
         {
@@ -273,11 +270,6 @@ namespace UnityEngine.AI
     public static class NavMeshBuilder
     {
         static readonly Dictionary<NavMeshData, AsyncOperation> running = new Dictionary<NavMeshData, AsyncOperation>();
-        public static NavMeshData BuildNavMeshData(NavMeshBuildSettings s, List<NavMeshBuildSource> sources, Bounds bounds, Vector3 position, Quaternion rotation)
-        {
-            var data = new NavMeshData(s.agentTypeID) { position = position, rotation = rotation }; Fill(data, s, sources, bounds); return data;
-        }
-        public static bool UpdateNavMeshData(NavMeshData data, NavMeshBuildSettings s, List<NavMeshBuildSource> sources, Bounds bounds) { Fill(data, s, sources, bounds); return true; }
         public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings s, List<NavMeshBuildSource> sources, Bounds bounds)
         {
             var copy = sources.ToList();
@@ -321,19 +313,10 @@ namespace UnityEngine.AI
         public int agentTypeID { get; set; }
         public int areaMask { get; set; } = -1;
         public float speed { get; set; } = 3.5f;
-        public float angularSpeed { get; set; } = 120f;
-        public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public float radius { get; set; } = .5f;
         public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
-        public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
         public bool isStopped { get; set; }
-        public int avoidancePriority { get; set; } = 50;
-        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; }
         public Vector3 velocity { get; set; }
         public bool pathPending => false;
         public bool hasPath { get; private set; }
@@ -353,7 +336,6 @@ namespace UnityEngine.AI
                 return current.points[Mathf.Min(corner, current.points.Length - 1)];
             }
         }
-        public float remainingDistance { get { if (!hasPath) return float.PositiveInfinity; float d = 0; var pts = current.points; for (int i = 1; i < pts.Length; i++) d += Vector3.Distance(pts[i - 1], pts[i]); return d; } }
         /// <summary>On the mesh while active and enabled with navigation of its type under it.</summary>
         public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, Mathf.Max(.1f, height * .5f), new NavMeshQueryFilter { agentTypeID = agentTypeID, areaMask = -1 });
         public bool SetDestination(Vector3 p)

@@ -21,7 +21,6 @@ namespace UnityEngine
         public Object() { if (!(this is Component) && !(this is GameObject)) assets.Add(new WeakReference<Object>(this)); }
         string objectName = "";
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
 
         static bool IsNull(Object o) => o is null || o.destroyed;
@@ -293,7 +292,6 @@ namespace UnityEngine
         internal bool awoken, started, onEnabled;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal readonly List<KeyValuePair<string, float>> invokes = new List<KeyValuePair<string, float>>();
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -304,7 +302,6 @@ namespace UnityEngine
             Engine.Advance(c);
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; coroutines.Remove(c); } }
         public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
         public void Invoke(string method, float delay) => invokes.Add(new KeyValuePair<string, float>(method, Time.time + delay));
         public bool IsInvoking(string method) => invokes.Any(i => i.Key == method);

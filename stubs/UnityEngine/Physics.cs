@@ -153,8 +153,6 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public Vector3 center { get; set; }
         public float stepOffset { get; set; } = .3f;
-        public float slopeLimit { get; set; } = 45f;
-        public float skinWidth { get; set; } = .08f;
         public bool isGrounded { get; private set; } = true;
         public Vector3 velocity { get; private set; }
         public bool detectCollisions { get; set; } = true;
@@ -165,14 +163,12 @@ namespace UnityEngine
             transform.position += motion; velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
             isGrounded = motion.y <= 0f; return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
-        public bool SimpleMove(Vector3 speed) { Move(speed * Time.deltaTime); return true; }
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~4, AllLayers = -1, IgnoreRaycastLayer = 4;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public static bool autoSyncTransforms { get; set; }
         public static void SyncTransforms() { }
 
         static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) =>
@@ -217,7 +213,5 @@ namespace UnityEngine
                 for (int i = 0; i <= 8; i++) { var p = Vector3.LerpUnclamped(point0, point1, i / 8f); if (b.SqrDistance(p) <= radius * radius) return true; }
                 return false;
             }).ToArray();
-        public static Collider[] OverlapSphere(Vector3 p, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapCapsule(p, p, radius, layerMask, q);
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
     }
 }

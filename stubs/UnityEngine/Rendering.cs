@@ -32,7 +32,6 @@ namespace UnityEngine
         public int blendShapeCount { get; set; }
         public Bounds bounds { get; set; }
         public Rendering.IndexFormat indexFormat { get; set; }
-        public int vertexCount => v.Length;
         public int subMeshCount
         {
             get => subs.Count;
@@ -53,7 +52,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> list) => normals = list.ToArray();
         public void SetTangents(List<Vector4> list) => tangents = list.ToArray();
         public void SetColors(List<Color> list) => colors = list.ToArray();
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(v); }
         public void GetUVs(int channel, List<Vector4> list) { list.Clear(); list.AddRange(uvs[channel]); }
         public void GetUVs(int channel, List<Vector2> list) { list.Clear(); list.AddRange(uvs[channel].Select(x => (Vector2)x)); }
         public void SetUVs(int channel, List<Vector4> list) { uvs[channel].Clear(); uvs[channel].AddRange(list); }
@@ -62,7 +60,6 @@ namespace UnityEngine
         public void SetUVs(int channel, Vector2[] list) => SetUVs(channel, list.ToList());
         public MeshTopology GetTopology(int submesh) => topology[submesh];
         public int[] GetTriangles(int submesh) => topology[submesh] == MeshTopology.Triangles ? (int[])subs[submesh].Clone() : new int[0];
-        public int[] GetIndices(int submesh) => (int[])subs[submesh].Clone();
         public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh, true);
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
@@ -72,11 +69,6 @@ namespace UnityEngine
             foreach (var i in tris) if (i < 0 || i >= v.Length) throw new ArgumentException("Mesh.SetTriangles: index out of bounds");
             subs[submesh] = (int[])tris.Clone(); topology[submesh] = MeshTopology.Triangles;
             if (calculateBounds) RecalculateBounds();
-        }
-        public void SetIndices(int[] indices, MeshTopology t, int submesh)
-        {
-            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
-            subs[submesh] = (int[])indices.Clone(); topology[submesh] = t; RecalculateBounds();
         }
         public void Clear() { v = new Vector3[0]; n = new Vector3[0]; tan = new Vector4[0]; col = new Color[0]; foreach (var u in uvs) u.Clear(); subs = new List<int[]> { new int[0] }; topology = new List<MeshTopology> { MeshTopology.Triangles }; bounds = default; }
         public void RecalculateBounds()
@@ -105,8 +97,6 @@ namespace UnityEngine
             var dir = n.Length == v.Length ? n : new Vector3[v.Length];
             tan = dir.Select(x => { var t = Vector3.Cross(Vector3.up, x); if (t.sqrMagnitude < 1e-8f) t = Vector3.right; t = t.normalized; return new Vector4(t.x, t.y, t.z, 1f); }).ToArray();
         }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
         internal override Object CopyAsset()
         {
             var copy = new Mesh { v = (Vector3[])v.Clone(), n = (Vector3[])n.Clone(), tan = (Vector4[])tan.Clone(), col = (Color[])col.Clone(), subs = subs.Select(s => (int[])s.Clone()).ToList(), topology = topology.ToList(), bounds = bounds, indexFormat = indexFormat, isReadable = isReadable };
@@ -134,10 +124,7 @@ namespace UnityEngine
             this.width = width; this.height = height; this.format = format; pixels = new Color32[width * height];
         }
         public bool isReadable { get; set; } = true;
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] p) { if (p.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size mismatch"); pixels = (Color32[])p.Clone(); }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
         public void Apply() { }
         internal override Object CopyAsset() { var c = (Texture2D)base.CopyAsset(); c.pixels = (Color32[])pixels.Clone(); return c; }
@@ -150,7 +137,6 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
     }
 
     public struct TreeInstance { public Vector3 position; public float widthScale, heightScale, rotation; public Color32 color, lightmapColor; public int prototypeIndex; }
@@ -166,8 +152,6 @@ namespace UnityEngine
         public TreeInstance[] treeInstances { get; set; } = new TreeInstance[0];
         public bool[,] GetHoles(int x, int y, int w, int h) { var r = new bool[h, w]; for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j, i] = holes[y + j, x + i]; return r; }
         public void SetHoles(int x, int y, bool[,] value) { for (int j = 0; j < value.GetLength(0); j++) for (int i = 0; i < value.GetLength(1); i++) holes[y + j, x + i] = value[j, i]; }
-        public float[,] GetHeights(int x, int y, int w, int h) { var r = new float[h, w]; for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j, i] = heights[y + j, x + i]; return r; }
-        public void SetHeights(int x, int y, float[,] value) { for (int j = 0; j < value.GetLength(0); j++) for (int i = 0; i < value.GetLength(1); i++) heights[y + j, x + i] = value[j, i]; }
         /// <summary>Height in metres at normalized coordinates, bilinear over the grid.</summary>
         public float GetInterpolatedHeight(float u, float v)
         {
@@ -188,17 +172,12 @@ namespace UnityEngine
     public class Terrain : Behaviour
     {
         public TerrainData terrainData { get; set; }
-        public bool drawTreesAndFoliage { get; set; } = true;
-        public bool drawHeightmap { get; set; } = true;
-        public static Terrain activeTerrain => Object.FindObjectOfType<Terrain>();
-        public float SampleHeight(Vector3 world) { var local = world - transform.position; return terrainData.GetInterpolatedHeight(local.x / terrainData.size.x, local.z / terrainData.size.z); }
     }
 
     public class Renderer : Component
     {
         bool on = true;
         public bool enabled { get => on; set => on = value; }
-        public bool isVisible => on && gameObject.activeInHierarchy;
         public virtual Bounds bounds { get => ComputeBounds(); set { } }
         internal virtual Bounds ComputeBounds() => new Bounds(transform.position, Vector3.zero);
         public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
@@ -208,8 +187,6 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public Vector4 lightmapScaleOffset { get; set; }
         /// <summary>Set when the renderer's mesh was combined into a static batch.</summary>
         public bool isPartOfStaticBatch { get; set; }
         public Transform staticBatchRootTransform { get; set; }
@@ -223,7 +200,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
         internal override Bounds ComputeBounds()
         {
             var mesh = GetComponent<MeshFilter>()?.sharedMesh;
@@ -252,18 +228,14 @@ namespace UnityEngine
         LOD[] lods = new LOD[0];
         public bool enabled { get; set; } = true;
         public LOD[] GetLODs() => (LOD[])lods.Clone();
-        public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
     }
 
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public Color color { get; set; } = Color.white;
-        public LightShadows shadows { get; set; }
     }
 
     public class Camera : Behaviour
@@ -273,10 +245,6 @@ namespace UnityEngine
         public static Camera main => allCameras.FirstOrDefault(c => c.tag == "MainCamera") ?? allCameras.FirstOrDefault();
         public static Camera[] allCameras { get { all.RemoveAll(c => !c); return all.Where(c => c.isActiveAndEnabled).ToArray(); } }
         public bool useOcclusionCulling { get; set; } = true;
-        public float farClipPlane { get; set; } = 1000f;
-        public float nearClipPlane { get; set; } = .3f;
-        public float fieldOfView { get; set; } = 60f;
-        public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
     }
 
@@ -287,7 +255,6 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one * 10f;
         public Vector3 center { get; set; }
         public Bounds bounds => new Bounds(transform.position + center, size);
-        public int RenderProbe() => 0;
     }
 
     public class AudioClip : Object { public float length { get; set; } }
@@ -301,7 +268,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float time { get; set; }
-        public bool mute { get; set; }
         public void Play() { isPlaying = enabled && gameObject.activeInHierarchy; }
         public void Stop() { isPlaying = false; }
         public void Pause() { isPlaying = false; }
@@ -345,7 +311,6 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public bool isInitialized => enabled && gameObject.activeInHierarchy && runtimeAnimatorController;
-        public bool keepAnimatorControllerStateOnDisable { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public int layerCount => runtimeAnimatorController ? runtimeAnimatorController.layerCount : 0;
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController ? runtimeAnimatorController.parameters : new AnimatorControllerParameter[0];
@@ -369,8 +334,6 @@ namespace UnityEngine
         public void SetInteger(int h, int v) => values[h] = v;
         public int GetInteger(string n) => GetInteger(StringToHash(n));
         public int GetInteger(int h) => Get(h) is int i ? i : 0;
-        public void SetTrigger(string n) => values[StringToHash(n)] = true;
-        public void ResetTrigger(string n) => values.Remove(StringToHash(n));
         /// <summary>Back to the controller's defaults.</summary>
         public void Rebind() { values.Clear(); stateTime = 0f; }
         public void Update(float dt) { stateTime += dt * speed; }
@@ -383,7 +346,6 @@ namespace UnityEngine
     public class Animation : Behaviour
     {
         public bool isPlaying { get; private set; }
-        public bool playAutomatically { get; set; } = true;
         public bool Play() { isPlaying = true; return true; }
         public void Stop() { isPlaying = false; }
     }
@@ -392,12 +354,10 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
-        public bool isEmitting => isPlaying;
         public bool isStopped => !isPlaying;
         public int particleCount { get; private set; }
         public MainModule main => new MainModule { owner = this };
-        public EmissionModule emission => new EmissionModule { owner = this };
-        internal bool playOnAwake = true, emissionOn = true;
+        internal bool playOnAwake = true;
         public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var p in Systems(withChildren)) p.isPlaying = true; }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
@@ -405,10 +365,8 @@ namespace UnityEngine
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) { foreach (var p in Systems(withChildren)) { p.isPlaying = false; if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.particleCount = 0; } }
         public void Clear(bool withChildren = true) { foreach (var p in Systems(withChildren)) p.particleCount = 0; }
         public void Pause(bool withChildren = true) { foreach (var p in Systems(withChildren)) p.isPlaying = false; }
-        public bool IsAlive(bool withChildren = true) => Systems(withChildren).Any(p => p.isPlaying);
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-        public struct MainModule { internal ParticleSystem owner; public bool playOnAwake { get => owner.playOnAwake; set => owner.playOnAwake = value; } public bool loop { get; set; } }
-        public struct EmissionModule { internal ParticleSystem owner; public bool enabled { get => owner.emissionOn; set => owner.emissionOn = value; } }
+        public struct MainModule { internal ParticleSystem owner; public bool playOnAwake { get => owner.playOnAwake; set => owner.playOnAwake = value; } }
     }
     public class ParticleSystemRenderer : Renderer { }
 
@@ -416,17 +374,9 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
-        public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public RigidbodyConstraints constraints { get; set; }
-        public bool IsSleeping() => velocity == Vector3.zero;
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public void MovePosition(Vector3 p) => transform.position = p;
     }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezeAll = 126 }
 

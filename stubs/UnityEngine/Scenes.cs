@@ -19,7 +19,6 @@ namespace UnityEngine.SceneManagement
         public string path => data == null ? null : "Assets/Scenes/" + data.name + ".unity";
         public bool isLoaded => data != null && data.loaded;
         public int buildIndex => data?.buildIndex ?? -1;
-        public int rootCount => data?.roots.Count ?? 0;
         public bool IsValid() => data != null;
         public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.Where(r => r).ToArray();
         public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
@@ -76,11 +75,6 @@ namespace UnityEngine.SceneManagement
             return new AsyncOperation(() => Load(name, mode, build), 3);
         }
         public static AsyncOperation LoadSceneAsync(string name) => LoadSceneAsync(name, LoadSceneMode.Single);
-        public static void LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            if (!builders.TryGetValue(name, out var build)) throw new ArgumentException("Scene '" + name + "' couldn't be loaded.");
-            Load(name, mode, build);
-        }
         static void Load(string name, LoadSceneMode mode, Action<Scene> build)
         {
             if (mode == LoadSceneMode.Single)

@@ -79,7 +79,6 @@ namespace UnityEngine
             if (o is ISerializationCallbackReceiver r) r.OnAfterDeserialize();
             return o;
         }
-        public static void FromJsonOverwrite(string json, object o) { using (var doc = JsonDocument.Parse(json)) ReadObject(doc.RootElement, o); }
         static void ReadObject(JsonElement e, object o)
         {
             if (e.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON parse error: an object was expected.");

@@ -38,18 +38,9 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Rotate(Vector3 euler) => localRotation = localRot * Quaternion.Euler(euler);
-        public void LookAt(Vector3 target) { var d = target - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d); }
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentTransform) t = t.parentTransform; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-        public int GetSiblingIndex() => parentTransform ? parentTransform.children.IndexOf(this) : 0;
-        public void SetSiblingIndex(int i) { if (!parentTransform) return; parentTransform.children.Remove(this); parentTransform.children.Insert(System.Math.Min(i, parentTransform.children.Count), this); }
         public bool IsChildOf(Transform p) { for (var t = this; t; t = t.parentTransform) if (t == p) return true; return false; }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public void SetParent(Transform p) => SetParent(p, true);
