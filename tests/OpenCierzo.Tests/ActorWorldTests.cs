@@ -87,14 +87,8 @@ namespace OpenCierzo.Tests
             World.Use("actors", w.Actors);
             w.Actors.Capture(w.Region);
             NativeTravel.Capture(w.Region);
-            foreach (var root in w.Region.GetRootGameObjects())
-            {
-                foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) World.Plugin.Quarantine(script);
-                foreach (var resident in root.GetComponentsInChildren<Character>(true)) resident.gameObject.SetActive(false);
-                if (root.name != "Environment") root.SetActive(false);
-            }
-            var release = (System.Action<MonoBehaviour>)System.Delegate.CreateDelegate(typeof(System.Action<MonoBehaviour>), World.Plugin,
-                typeof(Plugin).GetMethod("ReleaseResourceScript", BindingFlags.Instance | BindingFlags.NonPublic));
+            World.ShutDown(w.Region);
+            var release = World.Release();
             beforeActivate?.Invoke(w);
             ActorEvents.Prepare(w.Actors, new List<BasicSaveData>());
             w.Actors.Activate(w.City, release, saved, w.Log.Add);

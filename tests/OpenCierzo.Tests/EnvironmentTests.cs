@@ -20,20 +20,6 @@ namespace OpenCierzo.Tests
             Assert.Equal("StaticMapMarkers", OutdoorEnvironment.PathOf(root.transform));
         }
 
-        // What PrepareRegion does to the donor: every script quarantined, every root but Environment hidden.
-        static void ShutDown(Scene region)
-        {
-            foreach (var root in region.GetRootGameObjects())
-            {
-                foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) World.Plugin.Quarantine(script);
-                foreach (var particles in root.GetComponentsInChildren<ParticleSystem>(true)) particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-                if (root.name != "Environment") root.SetActive(false);
-            }
-        }
-
-        static Action<MonoBehaviour> Release() =>
-            (Action<MonoBehaviour>)Delegate.CreateDelegate(typeof(Action<MonoBehaviour>), World.Plugin, typeof(Plugin).GetMethod("ReleaseResourceScript", BindingFlags.Instance | BindingFlags.NonPublic));
-
         [Fact]
         public void EnvironmentScriptsPastTheSeamAreAdoptedAndStartOnce()
         {
@@ -52,9 +38,9 @@ namespace OpenCierzo.Tests
             try
             {
                 environment.Capture(region);
-                ShutDown(region);
+                World.ShutDown(region);
                 var log = new List<string>();
-                environment.Activate(city, Vector3.zero, Vector3.right, Release(), log.Add);
+                environment.Activate(city, Vector3.zero, Vector3.right, World.Release(), log.Add);
                 Engine.Step(); Engine.Step();
                 Assert.True(environment.Owns(far) && environment.Owns(light) && !environment.Owns(near));
                 Assert.Equal(city, far.gameObject.scene); Assert.Equal(city, light.gameObject.scene);
@@ -77,7 +63,7 @@ namespace OpenCierzo.Tests
             var smoke = With<ParticleSystem>("Smoke", retired.transform); smoke.Play();
             var effects = new ResourceEffects();
             effects.Capture(region);
-            ShutDown(region);
+            World.ShutDown(region);
             moved.SetActive(true);
             var log = new List<string>();
             effects.Activate(c => c.transform.root == moved.transform || c.transform.root == retired.transform, log.Add);

@@ -80,13 +80,8 @@ namespace OpenCierzo.Tests
             World.Use("resources", resources); World.Use("fixtures", fixtures);
             resources.Capture(region); fixtures.Capture(region);
             Plugin.Armed = true;
-            foreach (var root in region.GetRootGameObjects())
-            {
-                foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) World.Plugin.Quarantine(script);
-                if (root.name != "Environment") root.SetActive(false);
-            }
-            var release = (System.Action<MonoBehaviour>)System.Delegate.CreateDelegate(typeof(System.Action<MonoBehaviour>), World.Plugin,
-                typeof(Plugin).GetMethod("ReleaseResourceScript", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic));
+            World.ShutDown(region);
+            var release = World.Release();
             var log = new List<string>();
             resources.Activate(city, Vector3.zero, Vector3.right, release, log.Add);
             fixtures.Activate(city, Vector3.zero, Vector3.right, new Vector3(-100, 0, 0), release, log.Add, null, null);

@@ -36,6 +36,22 @@ namespace OpenCierzo.Tests
             DroppedItemRecovery.Install(patches);
         }
 
+        /// <summary>What PrepareRegion does to the donor: scripts quarantined, particles and residents stopped, every root but Environment hidden.</summary>
+        internal static void ShutDown(UnityEngine.SceneManagement.Scene region)
+        {
+            foreach (var root in region.GetRootGameObjects())
+            {
+                foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) Plugin.Quarantine(script);
+                foreach (var particles in root.GetComponentsInChildren<ParticleSystem>(true)) particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+                foreach (var resident in root.GetComponentsInChildren<Character>(true)) resident.gameObject.SetActive(false);
+                if (root.name != "Environment") root.SetActive(false);
+            }
+        }
+
+        /// <summary>The plug-in's release of a donor script to a helper.</summary>
+        internal static System.Action<MonoBehaviour> Release() =>
+            (System.Action<MonoBehaviour>)System.Delegate.CreateDelegate(typeof(System.Action<MonoBehaviour>), Plugin, typeof(Plugin).GetMethod("ReleaseResourceScript", BindingFlags.Instance | BindingFlags.NonPublic));
+
         /// <summary>A helper instance of the plug-in's session, for tests that hand it their own.</summary>
         internal static void Use<T>(string field, T value) =>
             typeof(Plugin).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Plugin, value);
