@@ -108,7 +108,6 @@ namespace OpenCierzo
             }
         }
 
-
         /// <summary>While a menu return waits (the game may be paused): finishes or gives up within a bounded time.</summary>
         internal void FinishPending(Action<string> status, float now)
         {
