@@ -268,6 +268,7 @@ namespace OpenCierzo {
                 outdoorEnvironment.Capture(scene);
                 regionalEnvironment.Capture(scene);
                 outdoorTerrain.Capture(scene);
+                OutdoorFoliage.Capture(scene);
                 // Every donor script is disabled and its instance ID recorded so IsDonor and the
                 // patched guards keep refusing it until a helper calls ReleaseResourceScript.
                 foreach(var root in roots){

@@ -148,10 +148,22 @@ namespace OpenCierzo
         /// Set only after a Join succeeds. Append does nothing until it is set.
         /// </summary>
         internal static bool Ready;
+        // Instance IDs of the tiles enabled as authored, read before the donor quarantine.
+        private static readonly HashSet<int> authored = new HashSet<int>();
+
+        internal static void Capture(Scene region)
+        {
+            authored.Clear();
+            foreach (GameObject root in region.GetRootGameObjects())
+            foreach (FoliageManagerInstance tile in root.GetComponentsInChildren
+                     <FoliageManagerInstance>(true))
+                if (tile.enabled) authored.Add(tile.GetInstanceID());
+        }
 
         internal static void Clear()
         {
             Ready = false;
+            authored.Clear();
             imported = new uNature.Core.FoliageClasses.FoliageCore_Chunk[0];
         }
 
@@ -189,9 +201,9 @@ namespace OpenCierzo
             foreach (FoliageManagerInstance tile in root.GetComponentsInChildren
                      <FoliageManagerInstance>(true))
             {
-                // Disabled tiles are skipped. Any enabled tile without a grass map or height map
-                // aborts the whole join.
-                if (!tile.enabled) continue;
+                // Tiles disabled as authored are skipped. Any enabled tile without a grass map or
+                // height map aborts the whole join.
+                if (!authored.Contains(tile.GetInstanceID())) continue;
                 FoliageGrassMap regionGrass = (FoliageGrassMap)grassField.GetValue(tile);
                 FoliageWorldMaps regionMaps = (FoliageWorldMaps)mapField.GetValue(tile);
                 if (regionGrass == null || !regionGrass.map || regionMaps == null ||

@@ -112,6 +112,7 @@ namespace uNature.Core.FoliageClasses
         public Vector3 pos => _pos;
         public FoliageGrassMap grassMap => _grassMap;
         /// <summary>Sets the authored maps, as the foliage asset load does.</summary>
+        public void SetMaps(FoliageGrassMap grass, FoliageWorldMaps world) { _grassMap = grass; _worldMaps = world; }
     }
     public partial class FoliageCore_Chunk : MonoBehaviour
     {

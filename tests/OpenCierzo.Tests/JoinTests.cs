@@ -30,12 +30,18 @@ namespace OpenCierzo.Tests
             var model = With<MeshRenderer>("mdl_env_buildingWoodWallGateA_LOD0", gate);
             model.sharedMaterials = Enumerable.Range(0, 4).Select(i => new Material((Shader)null)).ToArray();
             GateFiles.Write(Application.dataPath, gate);
+            With<uNature.Core.FoliageClasses.FoliageCore_MainManager>("FoliageRenderer");
 
             var region = NewScene("ChersoneseNewTerrain");
             var regionEnvironment = Node("Environment").transform;
             var regionEntrance = With<BoxCollider>("Cube (76)", Path("MapBounds", regionEnvironment));
             var ground = Tile("RegionTile", Path("Assets/Terrain", regionEnvironment), Grid(-15, 15, -15, 15, 3, .3f));
             var copy = Path("Assets/Cierzo", regionEnvironment).gameObject;
+            // An authored 8x8 grass tile reaching from 256 units inside the gate to 256 units out.
+            var grass = With<uNature.Core.FoliageClasses.FoliageManagerInstance>("GrassTile", Path("Assets/Foliage", regionEnvironment), new Vector3(-256, 0, -256));
+            grass.attachedTo = With<uNature.Core.FoliageClasses.FoliageCore_Chunk>("GrassChunk", grass.transform);
+            grass.SetMaps(new uNature.Core.FoliageClasses.FoliageGrassMap(new Texture2D(8, 8), Enumerable.Repeat(new Color32(9, 9, 9, 9), 64).ToArray(), grass),
+                new uNature.Core.FoliageClasses.FoliageWorldMaps { heightMapFast = new uNature.Core.FoliageClasses.FoliageHeightMap { map = new Texture2D(8, 8) } });
 
             var log = new List<string>();
             var hinged = WorldJoin.Build(city, region, Vector3.zero, Vector3.right, c => c.enabled = false, log.Add);
@@ -51,6 +57,14 @@ namespace OpenCierzo.Tests
             Assert.NotNull(gate.Find("OpenCierzo_LeftDoorHinge"));
             Assert.False(model.enabled);
             Assert.Contains(log, l => l.StartsWith("Physical join built"));
+
+            // The grass join takes the tiles enabled as authored, after the donor quarantine.
+            OutdoorFoliage.Capture(region);
+            World.ShutDown(region);
+            OutdoorFoliage.Join(region, Vector3.zero, Vector3.right, log.Add);
+            Assert.Equal(0, grass.grassMap.mapPixels[0].a);
+            Assert.Equal(9, grass.grassMap.mapPixels[7 + 3 * 8].a);
+            Assert.Contains(log, l => l.StartsWith("Joined 1 authored outdoor grass tiles"));
         }
     }
 }

@@ -64,6 +64,7 @@ namespace OpenCierzo.Tests
             Plugin.Armed = false;
             WorldPersistence.EndSession();
             WorldPersistence.Faulted = false;
+            OutdoorFoliage.Clear();
             if (Plugin.Instance) { World.Use("failed", false); World.Use("ready", false); }
             for (int i = SceneManager.sceneCount - 1; i >= 0; i--) SceneManager.UnloadScene(SceneManager.GetSceneAt(i));
         }
