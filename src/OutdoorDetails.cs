@@ -18,6 +18,7 @@ namespace OpenCierzo
             internal GameObject Object;
             internal readonly List<KeyValuePair<Behaviour, bool>> Behaviours = new List<KeyValuePair<Behaviour, bool>>();
             internal readonly List<KeyValuePair<AudioSource, bool>> Sounds = new List<KeyValuePair<AudioSource, bool>>();
+            internal readonly List<AudioSource> Playing = new List<AudioSource>();
             internal readonly List<ParticleSystem> Particles = new List<ParticleSystem>();
             internal readonly List<KeyValuePair<MonoBehaviour, bool>> Scripts = new List<KeyValuePair<MonoBehaviour, bool>>();
         }
@@ -41,7 +42,11 @@ namespace OpenCierzo
                 // Only what is visible at capture counts as a detail.
                 foreach (var c in root.GetComponentsInChildren<Behaviour>(false))
                     if (c is Light || c is Animator || c is Animation) detail(c).Behaviours.Add(new KeyValuePair<Behaviour, bool>(c, c.enabled));
-                    else if (c is AudioSource) detail(c).Sounds.Add(new KeyValuePair<AudioSource, bool>((AudioSource)c, ((AudioSource)c).isPlaying));
+                    else if (c is AudioSource)
+                    {
+                        detail(c).Sounds.Add(new KeyValuePair<AudioSource, bool>((AudioSource)c, c.enabled));
+                        if (((AudioSource)c).isPlaying) detail(c).Playing.Add((AudioSource)c);
+                    }
                 foreach (var p in root.GetComponentsInChildren<ParticleSystem>(false))
                     if (p.isPlaying) detail(p).Particles.Add(p);
             }
@@ -69,7 +74,7 @@ namespace OpenCierzo
                     pair.Key.enabled = pair.Value;
                     if (pair.Key is Light) lights++; else if (pair.Key is Animator) animators++; else animations++;
                 }
-                foreach (var pair in d.Sounds.Where(p => p.Key)) { pair.Key.enabled = true; if (pair.Value) pair.Key.Play(); sounds++; }
+                foreach (var pair in d.Sounds.Where(p => p.Key)) { pair.Key.enabled = pair.Value; if (!pair.Value) continue; if (d.Playing.Contains(pair.Key)) pair.Key.Play(); sounds++; }
                 foreach (var p in d.Particles.Where(p => p)) { p.Play(false); particles++; }
             }
             details.Clear();

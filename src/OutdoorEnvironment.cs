@@ -12,7 +12,8 @@ namespace OpenCierzo
     // Awake for those that were active and lets each native Start run once.
     internal sealed class OutdoorEnvironment
     {
-        sealed class Captured { internal MonoBehaviour Script; internal bool Enabled, Active; }
+        // The light on a script's object was turned off with the donor; it gets back its captured state.
+        sealed class Captured { internal MonoBehaviour Script; internal Light Light; internal bool Enabled, Active, Lit; }
         readonly List<Captured> captured = new List<Captured>();
         readonly HashSet<MonoBehaviour> owned = new HashSet<MonoBehaviour>(), started = new HashSet<MonoBehaviour>();
 
@@ -33,7 +34,10 @@ namespace OpenCierzo
                 var followed = new HashSet<SoundPlayer>(root.GetComponentsInChildren<WeatherFollowCharacter>(true).SelectMany(f => f.GetComponentsInChildren<SoundPlayer>(true).Concat(new[] { f.Sound })).Where(s => s));
                 foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true))
                     if (script && (script.GetType() == typeof(SoundPlayer) && !followed.Contains((SoundPlayer)script) || script is LightQuality))
-                        captured.Add(new Captured { Script = script, Enabled = script.enabled, Active = script.gameObject.activeInHierarchy });
+                    {
+                        var light = script.GetComponent<Light>();
+                        captured.Add(new Captured { Script = script, Light = light, Enabled = script.enabled, Active = script.gameObject.activeInHierarchy, Lit = light && light.enabled });
+                    }
             }
         }
 
@@ -55,6 +59,7 @@ namespace OpenCierzo
                 }
                 if (entry.Active) WorldResources.ReplayAwake(script);
                 script.enabled = entry.Enabled;
+                if (entry.Light) entry.Light.enabled = entry.Lit;
                 if (script is LightQuality) lights++; else sounds++;
             }
             captured.Clear();

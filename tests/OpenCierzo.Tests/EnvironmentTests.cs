@@ -31,15 +31,21 @@ namespace OpenCierzo.Tests
             var far = With<SoundPlayer>("Birds", props, new Vector3(20, 0, 0));
             var light = With<LightQuality>("Lamp", props, new Vector3(30, 0, 0));
             var near = With<SoundPlayer>("Wind", props, new Vector3(2, 0, 0));
+            var lamp = light.gameObject.AddComponent<Light>();
+            var campfire = With<AudioSource>("Campfire", props, new Vector3(25, 0, 0)); campfire.Play();
+            var horn = With<AudioSource>("Horn", props, new Vector3(26, 0, 0)); horn.enabled = false;
+            var details = new OutdoorDetails();
             var environment = new OutdoorEnvironment();
             var previous = World.Get<OutdoorEnvironment>("outdoorEnvironment");
             World.Use("outdoorEnvironment", environment);
             Plugin.Armed = true;
             try
             {
+                details.Capture(region);
                 environment.Capture(region);
                 World.ShutDown(region);
                 var log = new List<string>();
+                details.Activate(city, Vector3.zero, Vector3.right, World.Release(), log.Add);
                 environment.Activate(city, Vector3.zero, Vector3.right, World.Release(), log.Add);
                 Engine.Step(); Engine.Step();
                 Assert.True(environment.Owns(far) && environment.Owns(light) && !environment.Owns(near));
@@ -48,7 +54,11 @@ namespace OpenCierzo.Tests
                 Assert.Equal(1, far.Starts); Assert.Equal(1, light.Starts); Assert.Equal(0, near.Starts);
                 typeof(SoundPlayer).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(far, null);
                 Assert.Equal(1, far.Starts);
-                Assert.Contains("1 sound emitters, 1 light-quality scripts", log.Single());
+                Assert.Contains("1 sound emitters, 1 light-quality scripts", log[1]);
+                // The details and the lamp come back as they were captured.
+                Assert.True(campfire.enabled && campfire.isPlaying); Assert.False(horn.enabled);
+                Assert.Contains("0 lights, 1 sound sources", log[0]);
+                Assert.True(lamp.enabled);
             }
             finally { Plugin.Armed = false; World.Use("outdoorEnvironment", previous); }
         }

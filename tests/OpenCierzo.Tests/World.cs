@@ -36,12 +36,14 @@ namespace OpenCierzo.Tests
             DroppedItemRecovery.Install(patches);
         }
 
-        /// <summary>What PrepareRegion does to the donor: scripts quarantined, particles and residents stopped, every root but Environment hidden.</summary>
+        /// <summary>What PrepareRegion does to the donor: scripts quarantined, sounds, lights, particles and residents stopped, every root but Environment hidden.</summary>
         internal static void ShutDown(UnityEngine.SceneManagement.Scene region)
         {
             foreach (var root in region.GetRootGameObjects())
             {
                 foreach (var script in root.GetComponentsInChildren<MonoBehaviour>(true)) Plugin.Quarantine(script);
+                foreach (var sound in root.GetComponentsInChildren<AudioSource>(true)) { sound.Stop(); sound.enabled = false; }
+                foreach (var light in root.GetComponentsInChildren<Light>(true)) light.enabled = false;
                 foreach (var particles in root.GetComponentsInChildren<ParticleSystem>(true)) particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                 foreach (var resident in root.GetComponentsInChildren<Character>(true)) resident.gameObject.SetActive(false);
                 if (root.name != "Environment") root.SetActive(false);
