@@ -115,6 +115,9 @@ public partial class InteractionTriggerBase : MonoBehaviour
     public Collider InteractionCollider;
     public bool CanBeTriggered { [MethodImpl(MethodImplOptions.NoInlining)] get => m_canBeTriggered && enabled; set => m_canBeTriggered = value; }
     public int Activations { get; private set; }
+    public int Starts { get; private set; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { Starts++; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryActivateBasicAction(Character c) { if (!CanBeTriggered) return false; ActivateBasicAction(c); return true; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -124,8 +127,15 @@ public partial class InteractionTriggerBase : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryActivateHoldAction(Character c) => CanBeTriggered;
 }
-public partial class InteractionActivator : MonoBehaviour { public int Activations { get; private set; } public virtual void Activate(Character c) { Activations++; } }
-public class EventActivator : MonoBehaviour { [SerializeField] UID m_uid; public UID UID => m_uid; public string HolderUID { get; private set; } public void SetHolderUID(UID uid) { HolderUID = uid; } }
+public partial class InteractionActivator : MonoBehaviour { public int Activations { get; private set; } public int Starts { get; private set; } [MethodImpl(MethodImplOptions.NoInlining)] void Start() { Starts++; } public virtual void Activate(Character c) { Activations++; } }
+/// <summary>A node-graph owner that runs its graph on an event; its Awake queues LateInit.</summary>
+public class EventActivator : NodeCanvas.Framework.GraphOwner
+{
+    [SerializeField] UID m_uid; public UID UID => m_uid; public string HolderUID { get; private set; } public void SetHolderUID(UID uid) { HolderUID = uid; }
+    public int LateInits { get; private set; }
+    void Awake() { Invoke("LateInit", 0f); }
+    void LateInit() { LateInits++; }
+}
 public partial class SoulSpot : MonoBehaviour { [SerializeField] UID m_uid; public UID UID => m_uid; public bool Initialized { get; private set; } public string HolderUID { get; private set; } public void Init() { Initialized = true; } public void SetHolderUID(UID uid) { HolderUID = uid; } }
 public partial class Contraption : MonoBehaviour
 {
@@ -204,10 +214,9 @@ public partial class SpawnPointManager : MonoBehaviour
 {
     public static SpawnPointManager Instance;
     public Transform[] SpawnPoints = new Transform[0];
-    public int LastSpawnPointUsed = -1;
-    public int GroupsInitialized { get; private set; } = -1;
+    public int LastSpawnPointUsed;
     void Awake() { if (!Instance) Instance = this; }
-    public void InitSpawnTransGroups(int index) { GroupsInitialized = index; }
+    public void InitSpawnTransGroups(int index) { LastSpawnPointUsed = index; }
 }
 
 public partial class DefeatScenariosManager : MonoBehaviour
@@ -228,7 +237,14 @@ public partial class DefeatScenariosContainer : MonoBehaviour
     public string ToSaveData() => State;
     public void LoadEventSaveData(string data) { State = data; }
 }
-public class DefeatScenario : MonoBehaviour { }
+/// <summary>A defeat outcome: from its start it holds a registration for the gameplay-loading-done event, answered once.</summary>
+public class DefeatScenario : MonoBehaviour
+{
+    bool m_registeredGameplayLoadingDoneEvent;
+    public int LoadingDoneAnswers { get; private set; }
+    void Start() { m_registeredGameplayLoadingDoneEvent = true; }
+    void OnGameplayLoadingDone() { if (!m_registeredGameplayLoadingDoneEvent) return; m_registeredGameplayLoadingDoneEvent = false; LoadingDoneAnswers++; }
+}
 public partial class CampingEventManager : MonoBehaviour
 {
     public static CampingEventManager Instance;
@@ -273,7 +289,7 @@ public partial class AISquadManager : MonoBehaviour
     void Start()
     {
         foreach (var squad in GetComponentsInChildren<AISquad>(true)) { m_allSquads[(string)squad.UID ?? squad.name] = squad; (squad.gameObject.activeSelf ? SquadsInPlay : SquadsInReserve).Add(squad); }
-        m_spawnPoints = GetComponentsInChildren<AISquadSpawnPoint>(true);
+        m_spawnPoints = GetComponentsInChildren<AISquadSpawnPoint>(false);
         m_lateInitDone = true; m_firstSpawnDone = RandomSpawnEnabled;
     }
 }
@@ -385,7 +401,8 @@ public partial class NetworkLevelLoader : MonoBehaviour
     void ApplySave()
     {
         var player = CharacterManager.Instance ? CharacterManager.Instance.GetFirstLocalCharacter() : null;
-        if (!player || !SaveManager.Instance) return;
+        // A character save applies to gameplay levels only, not to the main menu.
+        if (!player || !SaveManager.Instance || m_lastLoadedLevelName == MainMenu) return;
         var save = SaveManager.Instance.HolderFor(player.UID).CurrentSave;
         if (save == null) return;
         save.ApplyLoadedSaveToChar(player);
@@ -478,6 +495,9 @@ namespace NodeCanvas.Framework
         public Graph graph;
         public bool isRunning { get; private set; }
         public int Updates { get; private set; }
+        public int Starts { get; private set; }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void Start() { Starts++; }
         public void StartBehaviour() { isRunning = true; }
         public void StopBehaviour(bool resetGraph) { isRunning = false; }
         public void UpdateBehaviour() { Updates++; }

@@ -37,6 +37,7 @@ namespace OpenCierzo.Tests
             internal DefeatScenariosManager DefeatManager;
             internal CampingEventHolder TownCamping, OutdoorCamping;
             internal DefeatScenariosContainer OutdoorDefeat;
+            internal DefeatScenario Defeat;
             internal CampingEvent Ambush;
             internal readonly List<string> Log = new List<string>();
         }
@@ -63,7 +64,7 @@ namespace OpenCierzo.Tests
             var environment = Node("Environment").transform;
             regionEnvironment?.Invoke(environment);
             var spawns = With<SpawnPointManager>("SpawnPoints", environment);
-            spawns.SpawnPoints = new[] { Node("Spawn0", spawns.transform).transform };
+            spawns.SpawnPoints = new[] { Node("Spawn0", spawns.transform).transform, Node("Spawn1", spawns.transform).transform };
             var structure = Node("AISquadManagerStructure").transform;
             w.Manager = structure.gameObject.AddComponent<AISquadManager>();
             structure.gameObject.AddComponent<AISceneManager>();
@@ -76,12 +77,14 @@ namespace OpenCierzo.Tests
                 for (int m = 0; m < (s < 35 ? 2 : 1); m++, n++) { var actor = Actor("Bandit" + n, squad.transform); customize?.Invoke(n, actor); }
             }
             for (int i = 0; i < 154; i++) Node("Point" + i, structure).AddComponent<AISquadSpawnPoint>();
+            Node("ClosedPoint", structure).AddComponent<AISquadSpawnPoint>().gameObject.SetActive(false);
             for (int i = 0; i < 3; i++) Node("Npc" + i, structure).AddComponent<SNPC>();
             var campingRoot = Node("_CampingEvents_Holder");
             w.OutdoorCamping = campingRoot.AddComponent<CampingEventHolder>();
             w.Ambush = Node("Ambush", campingRoot.transform).AddComponent<CampingEvent>();
             typeof(CampingEvent).GetField("m_uid", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(w.Ambush, (UID)"BanditAmbush");
             w.OutdoorDefeat = Node("_DefeatScenario_Holder").AddComponent<DefeatScenariosContainer>();
+            w.Defeat = Node("Robbed", w.OutdoorDefeat.transform).AddComponent<DefeatScenario>();
 
             w.Actors = new WorldActors();
             World.Use("actors", w.Actors);
@@ -90,7 +93,7 @@ namespace OpenCierzo.Tests
             World.ShutDown(w.Region);
             var release = World.Release();
             beforeActivate?.Invoke(w);
-            ActorEvents.Prepare(w.Actors, new List<BasicSaveData>());
+            ActorEvents.Prepare(w.Actors, WorldPersistence.SavedEventStates);
             w.Actors.Activate(w.City, release, saved, w.Log.Add);
             Engine.Step();
             w.Actors.Complete(w.Log.Add);
@@ -102,7 +105,15 @@ namespace OpenCierzo.Tests
         [Fact]
         public void TheRegionsSquadsAndCampingAreImportedStartedAndSwitchAtTheGate()
         {
-            var w = Build();
+            // A defeat arriving in the town is held back while the world loads.
+            var w = Build(beforeActivate: b =>
+            {
+                UnityEngine.SceneManagement.SceneManager.SetActiveScene(b.City);
+                b.DefeatManager.LoadedSceneForDefeat = true;
+                typeof(DefeatScenariosManager).GetMethod("CheckForLoadSceneDefeat", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(b.DefeatManager, null);
+                Assert.False(b.DefeatManager.BeingDefeated);
+            });
+            Assert.Equal(1, w.Defeat.LoadingDoneAnswers);
             Assert.Equal(w.City, w.Manager.gameObject.scene);
             Assert.Equal(w.City, w.OutdoorCamping.gameObject.scene);
             Assert.True(w.Actors.Ready);
@@ -128,11 +139,11 @@ namespace OpenCierzo.Tests
         public void ASaveOfTheJoinedTownWritesItsRecordsAndItsLoadRestoresTheOutdoorActors()
         {
             var w = Build();
-            World.Use("ready", true); WorldPersistence.Ready = true;
+            // The player arrived at the region's second spawn point.
+            NativeTravel.SourceSpawnManager.LastSpawnPointUsed = 1;
             var wounded = CharacterManager.Instance.GetCharacter("Outdoor_Bandit0");
             wounded.Stats.SetHealth(40f);
-            var save = new EnvironmentSave();
-            save.PrepareSave();
+            var save = Save();
             var ids = save.InteractionActivatorList.Select(r => r.Identifier.ToString()).ToList();
             foreach (var record in new[] { WorldPersistence.GateRecord, "Torletra.OpenCierzo.Actors.v1", RegionReset.Record, RecoveryLedger.RecordId })
                 Assert.Contains(record, ids);
@@ -140,15 +151,34 @@ namespace OpenCierzo.Tests
             Assert.Equal(76, save.CharList.Count);
 
             // Loading that save defers the outdoor actors until the joined world is rebuilt.
+            Load(w, save);
+            Assert.Equal(76, WorldPersistence.SavedCharacters.Count());
+            var rebuilt = Build(WorldPersistence.SavedCharacters);
+            Assert.Equal(40f, CharacterManager.Instance.GetCharacter("Outdoor_Bandit0").Stats.CurrentHealth);
+            Assert.Equal(100f, CharacterManager.Instance.GetCharacter("Outdoor_Bandit1").Stats.CurrentHealth);
+            Assert.Equal(1, NativeTravel.SourceSpawnManager.LastSpawnPointUsed);
+
+            // A second save of the loaded world keeps the spawn index and loads again.
+            Load(rebuilt, Save());
+            Build(WorldPersistence.SavedCharacters);
+            Assert.Equal(1, NativeTravel.SourceSpawnManager.LastSpawnPointUsed);
+        }
+
+        static EnvironmentSave Save()
+        {
+            World.Use("ready", true); WorldPersistence.Ready = true;
+            var save = new EnvironmentSave();
+            save.PrepareSave();
+            return save;
+        }
+
+        static void Load(ActorWorld w, EnvironmentSave save)
+        {
             ActorEvents.Dispose(); Plugin.Armed = false; World.Use("ready", false); WorldPersistence.EndSession();
             foreach (var scene in new[] { w.City, w.Region }) UnityEngine.SceneManagement.SceneManager.UnloadScene(scene);
             NewScene(Plugin.City);
             EnvironmentConditions.GameTime = save.GameTime;
             save.ApplyData(0);
-            Assert.Equal(76, WorldPersistence.SavedCharacters.Count());
-            var rebuilt = Build(WorldPersistence.SavedCharacters);
-            Assert.Equal(40f, CharacterManager.Instance.GetCharacter("Outdoor_Bandit0").Stats.CurrentHealth);
-            Assert.Equal(100f, CharacterManager.Instance.GetCharacter("Outdoor_Bandit1").Stats.CurrentHealth);
         }
     }
 }

@@ -110,6 +110,10 @@ namespace OpenCierzo.Tests
         {
             WorldPersistence.Ready = true;
             Assert.True(World.Plugin.CanTravel);
+            // The player plays a save of the town.
+            var holder = SaveManager.Instance.HolderFor((string)World.Player.UID);
+            holder.Saves.Add(new CharacterSave { PSave = new PlayerSaveData { UID = (string)World.Player.UID, AreaName = Plugin.City, Position = World.Player.transform.position, Forward = Vector3.forward } });
+            holder.ChooseCharacterSaveInstance(holder.Saves.Count - 1);
             SceneManager.RegisterBuilder(Game.MainMenu, scene => { }, 0);
             NetworkLevelLoader.Instance.GoMainMenu();
             Assert.Contains(World.Log, l => l.StartsWith("Returning to the main menu; waiting for the native save"));
@@ -118,6 +122,7 @@ namespace OpenCierzo.Tests
             Assert.False(Plugin.Armed);
             Assert.False(World.Plugin.WorldReady);
             Assert.StartsWith("Main menu ready", World.Log.Last());
+            Assert.True(SaveManager.Instance.SaveSync());
 
             int before = World.Log.Count;
             Game.LoadTown();

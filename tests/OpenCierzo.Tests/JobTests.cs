@@ -174,7 +174,7 @@ namespace OpenCierzo.Tests
             Assert.Equal(1, spawn);
             NativeTravel.RestoreArrival(World.Player, region);
             Assert.Equal(new Vector3(20, .2f, 5), World.Player.transform.position);
-            Assert.Equal(2, spawns.GroupsInitialized);
+            Assert.Equal(2, spawns.LastSpawnPointUsed);
 
             // While the joined world is not safe, the game's travel request is refused.
             Plugin.Armed = true;

@@ -76,7 +76,7 @@ namespace OpenCierzo.Tests
         public override void Dispose() { World.Use("resources", new WorldResources()); World.Use("fixtures", new WorldFixtures()); base.Dispose(); }
 
         [Fact]
-        public void AGatherableAndALeverPastTheSeamMoveIntoTheTownWithStableIDsAndStartOnce()
+        public void GatherablesChestsSignsAndALeverPastTheSeamMoveIntoTheTownWithStableIDsAndStartOnce()
         {
             World.InstallGuards();
             var city = NewScene(Plugin.City);
@@ -85,11 +85,21 @@ namespace OpenCierzo.Tests
             var interactions = Node("Interactions").transform;
             var bush = With<Gatherable>("Bush", Node("Gatherables", interactions).transform, new Vector3(20, 0, 0));
             bush.UID = "BushSource"; bush.ScenePersistent = true;
+            var chest = With<TreasureChest>("Chest", interactions, new Vector3(22, 0, 0));
+            chest.UID = "ChestSource"; chest.ScenePersistent = true;
+            var chestTrigger = chest.gameObject.AddComponent<InteractionTriggerBase>();
+            var chestActivator = chest.gameObject.AddComponent<InteractionActivator>();
+            var sign = With<Item>("9200010_Message", interactions, new Vector3(24, 0, 0));
+            sign.ItemID = 9200010; sign.ScenePersistent = true;
+            sign.gameObject.AddComponent<InteractionHelp>().HelpLocKey = "Sign_Text";
+            sign.gameObject.AddComponent<InteractionTriggerBase>().InteractionCollider = sign.gameObject.AddComponent<BoxCollider>();
             var lever = Node("GateLeverTemplate_D6Exit", interactions, new Vector3(30, 0, 0));
             var trigger = lever.AddComponent<InteractionTriggerBase>();
             typeof(InteractionTriggerBase).GetField("m_UID", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(trigger, (UID)"LeverSource");
             var contraption = lever.AddComponent<Contraption>();
             contraption.PosType = Contraption.PositionType.FIXED; contraption.StartPosition = new Vector3(30, 0, 0);
+            var leverEvent = lever.AddComponent<EventActivator>();
+            typeof(EventActivator).GetField("m_uid", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(leverEvent, (UID)"LeverEvent");
             var resources = new WorldResources(); var fixtures = new WorldFixtures();
             World.Use("resources", resources); World.Use("fixtures", fixtures);
             resources.Capture(region); fixtures.Capture(region);
@@ -105,11 +115,17 @@ namespace OpenCierzo.Tests
             Assert.Equal(city, bush.gameObject.scene);
             Assert.Equal(bushID, bush.UID);
             Assert.Equal(bush, ItemManager.Instance.GetItem(bushID));
-            Assert.Equal(new[] { bushID }, World.Plugin.ResourceIDs.ToArray());
+            Assert.Contains(bushID, World.Plugin.ResourceIDs);
+            Assert.Equal(3, World.Plugin.ResourceIDs.Count());
+            Assert.Contains("1 gatherables, 1 native chests, 1 readable boards", log[0]);
+            resources.Validate(new string[0]);
+            Assert.Equal(1, chestTrigger.Starts); Assert.Equal(1, chestActivator.Starts);
             Assert.Equal(city, lever.scene);
             Assert.Equal(WorldResources.ImportedUID("ChersoneseNewTerrain.Fixture.Trigger", "LeverSource"), (string)trigger.Uid);
             Assert.Equal(new Vector3(-70, 0, 0), contraption.StartPosition);
             Assert.Equal(1, contraption.Starts);
+            Assert.Equal(WorldResources.ImportedUID("ChersoneseNewTerrain.Fixture.Activator", "LeverEvent"), leverEvent.HolderUID);
+            Assert.Equal(1, leverEvent.Starts); Assert.Equal(1, leverEvent.LateInits);
             typeof(Contraption).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(contraption, null);
             Assert.Equal(1, contraption.Starts);
         }
