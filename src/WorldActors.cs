@@ -725,10 +725,10 @@ namespace OpenCierzo
                 selected ? selected.GetComponentsInChildren<DefeatScenario>(true)
                     : new DefeatScenario[0]).Distinct();
             foreach (var defeat in defeats) {
-                // Only scenarios still holding a loading-done registration are resumed. The
-                // selected container can add its own scenarios, and Distinct keeps any scenario
-                // from running twice.
-                if (defeat && ((bool)registration.GetValue(defeat))) {
+                // Only scenarios whose loading-done registration is already gone are resumed;
+                // the native event still runs the registered ones. The selected container can add
+                // its own scenarios, and Distinct keeps any scenario from running twice.
+                if (defeat && !((bool)registration.GetValue(defeat))) {
                     // The host instance that received the save update defers activation
                     // while a remote party is active. Its registration is already gone,
                     // so run only the guarded, idempotent outdoor activation after this

@@ -237,13 +237,13 @@ public partial class DefeatScenariosContainer : MonoBehaviour
     public string ToSaveData() => State;
     public void LoadEventSaveData(string data) { State = data; }
 }
-/// <summary>A defeat outcome: from its start it holds a registration for the gameplay-loading-done event, answered once.</summary>
+/// <summary>A defeat outcome: from its start it holds a registration for the gameplay-loading-done event, which an answer clears.</summary>
 public class DefeatScenario : MonoBehaviour
 {
     bool m_registeredGameplayLoadingDoneEvent;
     public int LoadingDoneAnswers { get; private set; }
     void Start() { m_registeredGameplayLoadingDoneEvent = true; }
-    void OnGameplayLoadingDone() { if (!m_registeredGameplayLoadingDoneEvent) return; m_registeredGameplayLoadingDoneEvent = false; LoadingDoneAnswers++; }
+    void OnGameplayLoadingDone() { m_registeredGameplayLoadingDoneEvent = false; LoadingDoneAnswers++; }
 }
 public partial class CampingEventManager : MonoBehaviour
 {

@@ -113,6 +113,11 @@ namespace OpenCierzo.Tests
                 typeof(DefeatScenariosManager).GetMethod("CheckForLoadSceneDefeat", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(b.DefeatManager, null);
                 Assert.False(b.DefeatManager.BeingDefeated);
             });
+            // A scenario still registered is left to the native event; one whose registration
+            // the host already cleared is resumed.
+            Assert.Equal(0, w.Defeat.LoadingDoneAnswers);
+            typeof(DefeatScenario).GetField("m_registeredGameplayLoadingDoneEvent", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(w.Defeat, false);
+            w.Actors.ResumeDeferredDefeat(w.DefeatManager.Container);
             Assert.Equal(1, w.Defeat.LoadingDoneAnswers);
             Assert.Equal(w.City, w.Manager.gameObject.scene);
             Assert.Equal(w.City, w.OutdoorCamping.gameObject.scene);
