@@ -308,6 +308,7 @@ namespace OpenCierzo
             foreach (string id in entries.Keys)
             {
                 Entry entry = entries[id];
+                bool outsideChain = entry.Outside;
                 var seen = new HashSet<string> { id };
                 // The walk stops at a character-owned entry, because that owner decides the
                 // result. The seen set turns a cycle into an error instead of an endless loop.
@@ -330,10 +331,11 @@ namespace OpenCierzo
                         }
                     }
                     entry = next;
+                    outsideChain |= entry.Outside;
                 }
-                // Membership is decided from the last entry reached in the chain, not from the
-                // starting item.
-                if (entry.ActorOwned || (!entry.CharacterOwned && entry.Outside)) outside.Add(id);
+                // Ownership is decided from the last entry reached in the chain; the Outside flags
+                // of the starting item and every ancestor count.
+                if (entry.ActorOwned || (!entry.CharacterOwned && outsideChain)) outside.Add(id);
             }
             return outside;
         }

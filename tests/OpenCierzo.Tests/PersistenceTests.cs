@@ -47,9 +47,13 @@ namespace OpenCierzo.Tests
             NewScene(Plugin.City);
             EnvironmentConditions.GameTime = 10;
             var save = Saved("closed");
+            // An item placed outside but stored in a town chest is deferred too.
+            save.ItemList.Add(ItemRecord("TownChest", Vector3.zero));
+            save.ItemList.Add(ItemRecord("OutdoorC", Outside, "1TownChest;"));
             Assert.True(save.ApplyData(0));
-            Assert.Equal(2, save.ItemList.Count);
+            Assert.Equal(4, save.ItemList.Count);
             Assert.Null(ItemManager.Instance.GetItem("OutdoorA"));
+            Assert.Null(ItemManager.Instance.GetItem("OutdoorC"));
             Assert.True(WorldPersistence.Waiting);
             Assert.False(WorldPersistence.AllowSave());
             int before = World.Log.Count;
@@ -57,6 +61,7 @@ namespace OpenCierzo.Tests
             Assert.True(Poll(.1f, 20));
             Assert.Equal(Outside, ItemManager.Instance.GetItem("OutdoorA").transform.position);
             Assert.NotNull(ItemManager.Instance.GetItem("OutdoorB"));
+            Assert.Equal(ItemManager.Instance.GetItem("TownChest").transform, ItemManager.Instance.GetItem("OutdoorC").transform.parent);
             Assert.DoesNotContain(World.Log.Skip(before), l => l.StartsWith("Recovery retry"));
             Assert.True(WorldPersistence.Ready);
             Assert.True(WorldPersistence.AllowSave());
