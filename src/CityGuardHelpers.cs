@@ -2,13 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Xml.Serialization;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.SceneManagement;
-using UnityEngine.Rendering;
 
 namespace OpenCierzo
 {
@@ -289,11 +283,11 @@ namespace OpenCierzo
             slots=(ArmorVisuals[])slots.Clone(); defaults.SetValue(targetVisuals,slots);
             Replace(slots,3,head,sourceVisuals,targetVisuals);
 
-            var auxiliaryArmor=npc.GetComponentsInChildren<ArmorVisuals>(true).FirstOrDefault(a => a.name.StartsWith("Hair",StringComparison.Ordinal));
-            Replace(slots,4,auxiliaryArmor?auxiliaryArmor.GetComponent<SkinnedMeshRenderer>():null,sourceVisuals,targetVisuals);
+            var hair=npc.GetComponentsInChildren<ArmorVisuals>(true).FirstOrDefault(a => a.name.StartsWith("Hair",StringComparison.Ordinal));
+            Replace(slots,4,hair?hair.GetComponent<SkinnedMeshRenderer>():null,sourceVisuals,targetVisuals);
             // Without a hair armour piece the hair style index is reset to 0 so it does not point
             // at the donor's hair.
-            if (!auxiliaryArmor) body.VisualData.HairStyleIndex=0;
+            if (!hair) body.VisualData.HairStyleIndex=0;
             targetVisuals.UseDefaultVisuals=true;
         }
 
@@ -308,12 +302,12 @@ namespace OpenCierzo
                 if (old) { old.gameObject.SetActive(false); UnityEngine.Object.Destroy(old.gameObject); }
                 return;
             }
-            var bones=target.Head.GetComponent<SkinnedMeshRenderer>();
+            var nativeHead=target.Head.GetComponent<SkinnedMeshRenderer>();
             var rig=target.GetComponentsInChildren<Transform>(true);
-            if (!bones) throw new InvalidOperationException("Native humanoid bone reference missing.");
+            if (!nativeHead) throw new InvalidOperationException("Native humanoid bone reference missing.");
             Func<Transform,Transform> match=bone=>{
                 if (!bone) return null;
-                var matches=bones.bones
+                var matches=nativeHead.bones
                     .Where(b=>b && b.name==bone.name)
                     .Distinct()
                     .ToArray();
@@ -327,8 +321,8 @@ namespace OpenCierzo
             {
                 // The head must keep the native bone array index for index, since missing matches
                 // below fall back to the native bone at the same position.
-                if (source.bones.Length!=bones.bones.Length ||
-                    source.bones.Where((b,i)=>b && (!bones.bones[i] || b.name!=bones.bones[i].name)).Any())
+                if (source.bones.Length!=nativeHead.bones.Length ||
+                    source.bones.Where((b,i)=>b && (!nativeHead.bones[i] || b.name!=nativeHead.bones[i].name)).Any())
                     throw new InvalidOperationException("Authored guard head does not preserve native equipment bone layout.");
             }
             var retargeted=source.bones.Select(match).ToArray();
@@ -338,7 +332,7 @@ namespace OpenCierzo
                 // Head bones that failed to match take the native bone in the same slot; this
                 // relies on the layout check above.
                 for (int i=0;i<retargeted.Length;i++)
-                    if (!retargeted[i]) retargeted[i]=bones.bones[i];
+                    if (!retargeted[i]) retargeted[i]=nativeHead.bones[i];
             }
             // Destroying the old visual would take any bone under it with it, so the copy must not
             // bind to bones inside the old object.

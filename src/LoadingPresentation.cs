@@ -75,7 +75,7 @@ namespace OpenCierzo
         internal static void RememberSave(PlayerSaveData data)
         {
             context.RememberSave(data == null ? null : data.AreaName,
-                data != null && (bool)WorldPersistence.IsOutside(data.Position), data == null || data.NewSave);
+                data != null && WorldPersistence.IsOutside(data.Position), data == null || data.NewSave);
         }
 
         static void Requested(string ___m_lastLoadedLevelName, bool ___m_loadingLevel, int __0)
@@ -189,7 +189,7 @@ namespace OpenCierzo
                 NetworkLevelLoader.Instance.SetContinueAfterLoading();
             // The native callback owns the final 100%, so while this shell holds the picture, any
             // value of 1 or more is held at 0.95.
-            if (__0 >= 1f) __0 = 0.95f; // native callback owns the final 100%
+            if (__0 >= 1f) __0 = 0.95f;
         }
 
         static bool Stop(LoadingFade __instance)

@@ -279,13 +279,13 @@ namespace OpenCierzo
             if (!ready) return false;
             // The gate's lateral axis, perpendicular to outward in the horizontal plane; the
             // lateral distance from the seam narrows the town region to the gate's width.
-            Vector3 inward = Vector3.Cross(Vector3.up, outward);
+            Vector3 right = Vector3.Cross(Vector3.up, outward);
             // Signed distance of the target past the gate seam along the outward direction;
             // negative values lie on the town side. Passing the same value as body and goal asks
             // the policy about a single point.
             float along = Vector3.Dot(center - seam, outward);
             bool town = TownRoutePolicy.UseContinuousTown(true, along, along,
-                            Math.Abs(Vector3.Dot(center - seam, inward)));
+                            Math.Abs(Vector3.Dot(center - seam, right)));
             NavMeshHit camp;
             if (town && Sample(center, out camp, 3f)) filter.agentTypeID = townType;
             return true;
@@ -770,8 +770,8 @@ namespace OpenCierzo
             // The routing flag blocks re-entry: Transfer and RequestDestination call back into the
             // AI's destination logic, which would otherwise call Route again.
             if (!ready || routing || !ai || !ai.enabled || !ai.gameObject.activeInHierarchy) return;
-            Character attacker = ai.Character; NavMeshAgent agent = ai.NavMeshAgent;
-            if (!attacker || attacker.IsDead || !attacker.IsStartInitDone || !attacker.IsLateInitDone || !agent) return;
+            Character character = ai.Character; NavMeshAgent agent = ai.NavMeshAgent;
+            if (!character || character.IsDead || !character.IsStartInitDone || !character.IsLateInitDone || !agent) return;
             Actor state;
             if (!actors.TryGetValue(ai, out state)) { state = new Actor { OriginalType = agent.agentTypeID }; actors.Add(ai, state); }
             float now = Time.unscaledTime;
@@ -779,16 +779,16 @@ namespace OpenCierzo
             // 3.0 a new check is allowed from 3.2 on.
             if (!destinationChanged && now < state.NextCheck) return; state.NextCheck = now + .2f;
             Vector3 body = ai.transform.position, wanted = ai.CurrentDestination;
-            Vector3 inward = Vector3.Cross(Vector3.up, outward);
-            // Despite its name this is the outward distance past the seam: positive values are
-            // outside the town. For example, a body 10 m beyond the gate gives 10.
-            float bodyInward = Vector3.Dot(body - seam, outward);
-            float wantedInward = Vector3.Dot(wanted - seam, outward);
-            float lateral = Math.Abs(Vector3.Dot(body - seam, inward));
+            Vector3 right = Vector3.Cross(Vector3.up, outward);
+            // The outward distance past the seam: positive values are outside the town. For
+            // example, a body 10 m beyond the gate gives 10.
+            float bodyOutward = Vector3.Dot(body - seam, outward);
+            float wantedOutward = Vector3.Dot(wanted - seam, outward);
+            float lateral = Math.Abs(Vector3.Dot(body - seam, right));
             // One along-gate border decides whether the body and its goal use
             // the continuous town mesh.
-            bool town = TownRoutePolicy.UseContinuousTown(state.Town, bodyInward, wantedInward, lateral);
-            if (town && !destinationChanged) attacker.UpdateSlopeCast();
+            bool town = TownRoutePolicy.UseContinuousTown(state.Town, bodyOutward, wantedOutward, lateral);
+            if (town && !destinationChanged) character.UpdateSlopeCast();
             // While recovering, the actor stays in recovery until he has reached the escape target
             // within the arrival distance, is on a floor passing RecoveryFloor, and has rebound to
             // town; any failure picks or keeps an escape target instead.
@@ -818,7 +818,7 @@ namespace OpenCierzo
             // point; a town actor whose goal lies more than 75 m outward walks to the exit point.
             // Both points were sampled at 55 m and 82 m in Poll, so the 75 m trigger sits between
             // them.
-            bool needsExit = !state.Town && wantedInward <= 0f || state.Town && wantedInward > 75f;
+            bool needsExit = !state.Town && wantedOutward <= 0f || state.Town && wantedOutward > 75f;
             if (!state.Town && !needsExit) return;
             if (!agent.enabled) { agent.enabled = true; if (!agent.isOnNavMesh) { agent.enabled = false; return; } }
             if (!agent.isOnNavMesh) return;

@@ -1,11 +1,8 @@
-using BepInEx;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.SceneManagement;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace OpenCierzo
 {
@@ -166,10 +163,9 @@ namespace OpenCierzo
 
     internal static class TownRoutePolicy
     {
-        /// <summary>Takes the one continuous town path when both endpoints are outdoors, or during
-        /// the short moment after a town handoff before the traveler has settled outdoors.
-        /// Moving between two Great Deeds keeps the ordinary guarded route unless the point is close
-        /// enough to be part of the same seamless service yard.</summary>
+        /// <summary>Whether an actor uses the continuous town mesh: always behind the seam, and in
+        /// front of it only within a band around the gate, which is wider for an actor already on
+        /// the town mesh.</summary>
         internal static bool UseContinuousTown(bool town, float side, float goalSide, float across)
         {
             // Anything behind the seam (inward) always uses the continuous town path.
@@ -182,10 +178,9 @@ namespace OpenCierzo
             return side < 76f && across < 43f;
         }
 
-        /// <summary>Decides whether this step should use the town floor. Inside town the town map
-        /// gets the traveler to the wall edge. Just after a Deed exit is the only other town-map
-        /// moment, and only while the goal is the granting town; after the post is reached, the
-        /// same small outdoor handoff uses the ordinary route.</summary>
+        /// <summary>Decides whether this step should use the town floor: always deep inside the
+        /// seam, at the handoff only toward a town-side destination, and otherwise as the actor
+        /// is bound now.</summary>
         internal static bool UseTown(bool town, float side, float destinationSide, bool atHandoff)
         {
             // Deeper than 1 unit inside the seam matches the town mesh's 1 unit cut, so the town
@@ -197,9 +192,8 @@ namespace OpenCierzo
             return town;
         }
 
-        /// <summary>Whether a route this step should lead through the approach handoff: not crossing
-        /// into the grant, and the traveler currently granted. Outdoors after a relocation the grant
-        /// is already declined when the route is read, so the rule reduces to being inside a town.</summary>
+        /// <summary>Whether a route this step should lead through the handoff point, which is
+        /// needed whenever the destination lies on the other side of the seam.</summary>
         internal static bool NeedsHandoff(bool town, float destinationSide)
         {
             // From town the handoff is needed for outdoor destinations, and from outdoors for
@@ -207,10 +201,8 @@ namespace OpenCierzo
             return town ? destinationSide > 0 : destinationSide <= 0;
         }
 
-        /// <summary>Planar closeness (seam-local side/across, already ignoring height) satisfies
-        /// the handoff only inside this band. Outside it the route has left the seam and its plan
-        /// is stale; the height test alone would accept any Y difference, so a dead old-seam plan
-        /// then masquerades as satisfied arrival and the real destination's plan is never read.</summary>
+        /// <summary>A sampled navigation point stands for a position only within this band, across
+        /// and in height; either test alone would accept a point far off in the other.</summary>
         internal static bool ValidTransfer(float planarDistance, float heightDifference)
         {
             return planarDistance <= 0.6f && Math.Abs(heightDifference) <= 0.6f;
@@ -221,20 +213,15 @@ namespace OpenCierzo
             return planarDistance <= 0.8f && Math.Abs(heightDifference) <= 0.8f;
         }
 
-        /// <summary>Arrival at a Central waypoint is a goal, not a way station: the traveler stops
-        /// at a point the capsule actually fits. A wider step radius convicts the marked later leg
-        /// when the travel is really finished, silencing the arrival fanfare and sending the
-        /// correction band up at nothing. Height stays wider than the footing band because the bell
-        /// marker is raised above the traveler's feet, which the handoff ignores.</summary>
+        /// <summary>Arrival at a recovery target: the planar distance left beyond the arrival
+        /// distance must be small, while height uses the wider footing band.</summary>
         internal static bool RecoveryArrived(float planarDistance, float heightDifference)
         {
             return planarDistance <= 0.25f && Math.Abs(heightDifference) <= 0.8f;
         }
 
-        /// <summary>Standing at a grant waypoint's post is a planar question: the post stands on the
-        /// gate floor while the room's navigation came from the sharded build, so comparing
-        /// heights would refuse to recognize a traveler who is plainly there. The floor plan
-        /// still supplies the height the traveler is placed at on arrival.</summary>
+        /// <summary>Standing at a post is measured from the floor found under the post, across
+        /// and in height.</summary>
         internal static bool AtPost(float planarDistance, float floorHeightDifference)
         {
             // A cutoff of 0.65 sits between the 0.6 transfer band and the 0.8 footing band.
