@@ -171,7 +171,7 @@ namespace OpenCierzo
             // Keys are sorted ordinally so both sides get a deterministic order; viewIDs is
             // parallel to viewKeys.
             var keys = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(map.Keys, k => k, StringComparer.Ordinal));
-            return new CoopSnapshot { version = "1.2.0", epoch = epoch, viewKeys = keys,
+            return new CoopSnapshot { version = CoopSession.Version, epoch = epoch, viewKeys = keys,
                 viewIDs = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(keys, k => map[k])),
                 items = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(env.ItemList, CoopRow.From)),
                 actors = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(env.CharList, CoopActor.From)),
@@ -182,7 +182,7 @@ namespace OpenCierzo
         internal Dictionary<string, int> Map()
         {
             // The version must match exactly, and at most 1000 view entries are accepted.
-            if (version != "1.2.0" || string.IsNullOrEmpty(epoch) || viewKeys == null || viewIDs == null || viewKeys.Length != viewIDs.Length || viewKeys.Length > 1000 || items == null || actors == null || activators == null || drops == null)
+            if (version != CoopSession.Version || string.IsNullOrEmpty(epoch) || viewKeys == null || viewIDs == null || viewKeys.Length != viewIDs.Length || viewKeys.Length > 1000 || items == null || actors == null || activators == null || drops == null)
                 throw new InvalidOperationException("Invalid or incompatible co-op snapshot.");
             var map = new Dictionary<string, int>();
             var ids = new System.Collections.Generic.HashSet<int>();

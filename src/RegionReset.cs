@@ -49,9 +49,9 @@ namespace OpenCierzo {
 
             HashSet<string> loose = ResourceCatalog.Read(save.InteractionActivatorList);
             HashSet<string> exact = ResourceCatalog.Read(save.InteractionActivatorList,
-                "Torletra.OpenCierzo.LooseSources.v1");
+                WorldPersistence.LooseRecord);
             HashSet<string> fixtures = ResourceCatalog.Read(save.InteractionActivatorList,
-                "Torletra.OpenCierzo.Fixtures.v1");
+                WorldPersistence.FixtureRecord);
             HashSet<string> actors = ActorCatalog.Read(save.InteractionActivatorList);
             HashSet<string> ids = new HashSet<string>(loose.Concat(exact).Concat(fixtures).Concat(actors));
             HashSet<string> outdoor = SavedItemPlacement.OutdoorItems(save.ItemList,
@@ -62,9 +62,9 @@ namespace OpenCierzo {
             // the clock is written back just below.
             save.InteractionActivatorList = save.InteractionActivatorList.Where(r =>
                 !ids.Contains(r.Identifier.ToString()) && !ResourceCatalog.IsRecord(r)
-                && !object.Equals(r.Identifier, "Torletra.OpenCierzo.LooseSources.v1")
-                && !object.Equals(r.Identifier, "Torletra.OpenCierzo.Fixtures.v1")
-                && !object.Equals(r.Identifier, "Torletra.OpenCierzo.Actors.v1")
+                && !object.Equals(r.Identifier, WorldPersistence.LooseRecord)
+                && !object.Equals(r.Identifier, WorldPersistence.FixtureRecord)
+                && !object.Equals(r.Identifier, ActorCatalog.Record)
                 && !ActorEvents.IsRecord(r)
                 && !object.Equals(r.Identifier, Record)
                 && !RecoveryLedger.IsLedger(r)).ToList();

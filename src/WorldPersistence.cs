@@ -169,7 +169,7 @@ namespace OpenCierzo
                     InteractionActivatorList = Activators.Where(r =>
                         ids.Contains(r.Identifier.ToString()) || ResourceCatalog.IsRecord(r) ||
                         r.Identifier.Equals(FixtureRecord) || r.Identifier.Equals(LooseRecord) ||
-                        r.Identifier.Equals("Torletra.OpenCierzo.Actors.v1") || ActorEvents.IsRecord(r) || r.Identifier.Equals("Torletra.OpenCierzo.RegionVisit.v1")).ToList(),
+                        r.Identifier.Equals(ActorCatalog.Record) || ActorEvents.IsRecord(r) || r.Identifier.Equals(RegionReset.Record)).ToList(),
                     DropTablesList = DropTables.Where(r => RegionReset.BelongsTo(r, ids)).ToList(),
                     UsedSoulSpots = UsedSoulSpots.Where(id => RegionReset.Owned(id, ids)).ToList()
                 }, gate);
@@ -213,7 +213,7 @@ namespace OpenCierzo
                 // an identifier win.
                 foreach (BasicSaveData record in old)
                     if (!record.Identifier.Equals(GateRecord) && !record.Identifier.Equals(FixtureRecord) &&
-                        !record.Identifier.Equals(LooseRecord) && !record.Identifier.Equals("Torletra.OpenCierzo.Actors.v1") && !ActorEvents.IsRecord(record) && !record.Identifier.Equals("Torletra.OpenCierzo.RegionVisit.v1") && !RecoveryLedger.IsLedger(record) && !ResourceCatalog.IsRecord(record) && known.Add(record.Identifier.ToString()))
+                        !record.Identifier.Equals(LooseRecord) && !record.Identifier.Equals(ActorCatalog.Record) && !ActorEvents.IsRecord(record) && !record.Identifier.Equals(RegionReset.Record) && !RecoveryLedger.IsLedger(record) && !ResourceCatalog.IsRecord(record) && known.Add(record.Identifier.ToString()))
                         current.Add(record);
             }
         }
@@ -416,7 +416,7 @@ namespace OpenCierzo
                 ResourceCatalog.Write(__instance.InteractionActivatorList, Plugin.Instance.ResourceIDs);
                 ResourceCatalog.Write(__instance.InteractionActivatorList, Plugin.Instance.FixtureIDs, FixtureRecord);
                 ResourceCatalog.Write(__instance.InteractionActivatorList, Plugin.Instance.LooseIDs, LooseRecord);
-                ResourceCatalog.Write(__instance.InteractionActivatorList, Plugin.Instance.ActorIDs, "Torletra.OpenCierzo.Actors.v1");
+                ResourceCatalog.Write(__instance.InteractionActivatorList, Plugin.Instance.ActorIDs, ActorCatalog.Record);
                 ActorEvents.Save(__instance);
                 RegionReset.Save(__instance);
                 if (RecoveryEnabled) RecoveryLedger.Capture(__instance);

@@ -150,7 +150,7 @@ namespace OpenCierzo.Tests
             wounded.Stats.SetHealth(40f);
             var save = Save();
             var ids = save.InteractionActivatorList.Select(r => r.Identifier.ToString()).ToList();
-            foreach (var record in new[] { WorldPersistence.GateRecord, "Torletra.OpenCierzo.Actors.v1", RegionReset.Record, RecoveryLedger.RecordId })
+            foreach (var record in new[] { WorldPersistence.GateRecord, ActorCatalog.Record, RegionReset.Record, RecoveryLedger.RecordId })
                 Assert.Contains(record, ids);
             Assert.Contains(save.InteractionActivatorList, r => ActorEvents.IsRecord(r));
             Assert.Equal(76, save.CharList.Count);
