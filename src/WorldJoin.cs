@@ -1,306 +1,313 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Reflection;
-using uNature.Core.FoliageClasses;
-using uNature.Core.Utility;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace OpenCierzo
 {
     /// <summary>
-    /// Byte locations of the gate mesh in the game's level3 data files. Each entry in IndexOffsets
-    /// lines up with the entry at the same position in IndexCounts and BaseVertices, one entry per
-    /// submesh.
+    /// Joins a walled town scene to its outdoor region along a seam. Everything is measured in the
+    /// horizontal plane from the seam point, with outward pointing from the town into the region.
     /// </summary>
-    internal static class GateMeshRecipe
+    internal static class WorldJoin
     {
-        // Location of the gate mesh inside the game's level3 data files.
-        internal const long VertexOffset = 43340104;
-        internal const int VertexBytes = 2290752;
-        internal const int VertexCount = 63632;
-        internal static readonly int[] IndexOffsets =
-            { 52937630, 52937942, 52947086, 52947182 };
-        internal static readonly int[] IndexCounts = { 156, 4572, 48, 48 };
-        internal static readonly int[] BaseVertices = { 0, 0, 0, 0 };
-    }
+        internal const string GatePath = "Environment/Assets/Buildings/Deck/Walls/mdl_env_cierzoWallAssets/mdl_env_buildingWoodWallGateA";
 
-    internal sealed class GateData
-    {
-        internal readonly List<float[]> Vertices = new List<float[]>();
-        internal readonly List<int[]> Triangles = new List<int[]>();
+        // Prepare a normal hollow entrance. No hidden teleport surfaces,
+        // barriers or gate instancing are introduced.
+        internal static HingedGate Build(Scene city, Scene region, Vector3 seam,
+            Vector3 outward, Action<MonoBehaviour> quarantine, Action<string> log)
+        {
+            // Both boundary audits are taken before any collider is disabled, so the later Verify
+            // calls compare against the untouched state.
+            BoundaryAudit cityBounds = new BoundaryAudit(
+                Plugin.Find(city, "Environment/MapBounds"), "Cube (2)");
+            BoundaryAudit regionBounds = new BoundaryAudit(
+                Plugin.Find(region, "Environment/MapBounds"), "Cube (76)");
+            Transform cityTerrain = Plugin.Find(city, "Environment/Assets/Terrain");
+            Transform regionTerrain = Plugin.Find(region, "Environment/Assets/Terrain");
+            GroundJoin join = new GroundJoin(cityTerrain, regionTerrain, seam, outward);
+            // Validation runs on both terrains before anything is trimmed, so a mismatched join
+            // throws while both scenes are still unchanged.
+            TerrainSeam.Validate(cityTerrain, seam, -outward, join);
+            TerrainSeam.Validate(regionTerrain, seam, outward, join);
+
+            Transform gate = Plugin.Find(city, GatePath);
+            // Floors are sampled 6 units either side of the seam. The town uses -outward and the
+            // region uses +outward.
+            Vector3 cityGround = Plugin.Ground(seam - outward * 6f, city);
+            Vector3 regionGround = Plugin.Ground(seam + outward * 6f, region);
+
+            // A difference of more than 5 units in floor height is refused rather than bridged.
+            // For example, floors at 10 and 16 throw.
+            if (Mathf.Abs(cityGround.y - regionGround.y) > 5f)
+                throw new InvalidOperationException(
+                    "The joined gate floors are too far apart in height: " +
+                    cityGround.y + " / " + regionGround.y);
+
+            // Suspend only the duplicate town root held by the region scene.
+            Plugin.Find(region, "Environment/Assets/Cierzo")
+                .gameObject.SetActive(false);
+
+            // Terrain and water have to be trimmed before the props pass. Physics.SyncTransforms
+            // then makes the raycasts in TerrainHeight see the trimmed colliders.
+            int cityTiles = TerrainSeam.Trim(cityTerrain, seam, -outward,
+                quarantine, join);
+            int regionTiles = TerrainSeam.Trim(regionTerrain, seam, outward,
+                quarantine, join);
+            WaterSeam.Trim(city, seam, -outward, log);
+            WaterSeam.Trim(region, seam, outward, log);
+            Physics.SyncTransforms();
+            PruneTownBackdrop(Plugin.Find(city, "Environment/Assets"),
+                cityTerrain, regionTerrain, gate, seam, outward, log);
+            // The town keeps the -outward side and the region keeps the +outward side. Only the
+            // town pass excludes the gate's grandparent subtree.
+            PruneProps(Plugin.Find(city, "Environment/Assets"), cityTerrain,
+                gate, seam, -outward, cityGround.y);
+            PruneProps(Plugin.Find(region, "Environment/Assets"), regionTerrain,
+                null, seam, outward, regionGround.y);
+            RemoveFloatingTrees(Plugin.Find(city, "Environment/Assets"),
+                cityTerrain, regionTerrain, seam, outward, log);
+            RemoveFloatingTrees(Plugin.Find(region, "Environment/Assets"),
+                cityTerrain, regionTerrain, seam, outward, log);
+
+            // The boundaries are opened only after the scenery passes have finished, so they open
+            // onto ground that has already been cleared.
+            BoundaryOpening.OpenFront(Plugin.Find(city, "Environment/MapBounds"),
+                "Cube (2)", log);
+            BoundaryOpening.OpenFront(Plugin.Find(region, "Environment/MapBounds"),
+                "Cube (76)", log);
+            // FoliageSeam.Trim uses reflection and throws if its private field is missing. This
+            // happens before the gate is built and before the audits are verified.
+            FoliageSeam.Trim(city, seam, outward, log);
+            HingedGate interactiveGate = new HingedGate(gate);
+
+            cityBounds.Verify(log);
+            regionBounds.Verify(log);
+            Physics.SyncTransforms();
+            log.Invoke("Physical join built: city terrain tiles=" + cityTiles +
+                "; region terrain tiles=" + regionTiles + "; seam=" + seam +
+                "; original textured ground blended across entrance. " +
+                "Automatic gate teleporting is disabled.");
+            return interactiveGate;
+        }
 
         /// <summary>
-        /// Converts an IEEE 754 half-precision value to float. Subnormals use 2^-24 × fraction.
-        /// Infinity and NaN (exponent 31) throw.
+        /// Disables tree and wooden-wall LOD groups near the seam. Trees anywhere past the seam
+        /// plane are removed. A wall is removed only when it is more than 12 units past the seam,
+        /// or when its base floats more than 2 units above the terrain.
         /// </summary>
-        internal static float Half(ushort value)
+        private static void PruneTownBackdrop(Transform assets,
+            Transform cityTerrain, Transform regionTerrain, Transform gate,
+            Vector3 seam, Vector3 outward, Action<string> log)
         {
-            int sign = value >> 15 == 0 ? 1 : -1, exponent = value >> 10 & 31,
-                fraction = value & 1023;
-            if (exponent == 31) throw new InvalidDataException(
-                "Non-finite gate vertex attribute.");
-            return (float)(sign * Math.Pow(2, exponent == 0 ? -24 : exponent - 25) *
-                           (exponent == 0 ? fraction : 1024 + fraction));
-        }
-
-        internal static GateData Load(string folder)
-        {
-            byte[] data;
-            // Vertex data is read from the .resS stream and index data from level3 itself.
-            using (BinaryReader r = new BinaryReader(File.OpenRead(
-                Path.Combine(folder, "level3.resS"))))
+            int changed = 0;
+            // Remove the original town's visible tree/wall LOD groups beyond
+            // the joined entrance. Supported front walls are retained.
+            foreach (LODGroup group in assets.GetComponentsInChildren<LODGroup>(true))
             {
-                r.BaseStream.Position = GateMeshRecipe.VertexOffset;
-                data = r.ReadBytes(GateMeshRecipe.VertexBytes);
-                if (data.Length != GateMeshRecipe.VertexBytes)
-                    throw new EndOfStreamException("Gate vertex data is incomplete.");
-            }
-            GateData result = new GateData();
-            // Remaps source vertex indices to compact local indices in the order they are first
-            // used, so only the vertices that are referenced are decoded.
-            Dictionary<int, int> map = new Dictionary<int, int>();
-            using (BinaryReader r = new BinaryReader(File.OpenRead(Path.Combine(folder,
-                "level3"))))
-            {
-                for (int sub = 0; sub < GateMeshRecipe.IndexCounts.Length; sub++)
+                Transform t = group.transform;
+                // Inactive groups are skipped, so running the pass again does not count them
+                // twice.
+                if (!t.gameObject.activeInHierarchy || t == gate || t.IsChildOf(gate)) continue;
+                string n = t.name.ToLowerInvariant();
+                bool wholeGroup = n.Contains("tree");
+                bool wall = n.Contains("buildingwoodwall");
+                if (!wholeGroup && !wall) continue;
+                Vector3 offset = t.position - seam; offset.y = 0f;
+                float side = Vector3.Dot(offset, outward);
+                // 22500 is 150 squared, so only groups within 150 units horizontally are
+                // considered, and nothing more than 12 units behind the seam.
+                if (offset.sqrMagnitude > 22500f || side < -12f)
+                    continue;
+                bool detachedGroup = wholeGroup ? side > 0f : side > 12f;
+                string reason = "city backdrop beyond joined entrance";
+                if (!detachedGroup)
                 {
-                    r.BaseStream.Position = GateMeshRecipe.IndexOffsets[sub];
-                    int[] tri = new int[GateMeshRecipe.IndexCounts[sub]];
-                    for (int i = 0; i < tri.Length; i++)
+                    LOD[] lods = group.GetLODs();
+                    bool any = false; Bounds b = new Bounds();
+                    // Only the renderers of the first LOD level are used to measure the base.
+                    // Destroyed (null) renderers are skipped.
+                    if (lods.Length > 0) foreach (Renderer r in lods[0].renderers)
+                        if (r) { if (!any) { b = r.bounds; any = true; } else b.Encapsulate(r.bounds); }
+                    float ground;
+                    if (any && TerrainHeight(t.position, cityTerrain, regionTerrain, out ground) &&
+                        b.min.y - ground > 2f)
                     {
-                        int source = r.ReadUInt16() + GateMeshRecipe.BaseVertices[sub];
-                        if (source < 0 || source >= GateMeshRecipe.VertexCount)
-                            throw new InvalidDataException("Invalid gate index.");
-                        int local;
-                        if (!map.TryGetValue(source, out local))
-                        {
-                            local = map.Count;
-                            map.Add(source, local);
-                            // Each vertex is 36 bytes: three floats of position, three halves at
-                            // byte 12, four halves at byte 20 and four halves at byte 28. Slot 14
-                            // of the 15 is left at 0.
-                            int o = source * 36;
-                            float[] v = new float[15];
-                            for (int c = 0; c < 3; c++)
-                                v[c] = BitConverter.ToSingle(data, o + c * 4);
-                            for (int c = 0; c < 3; c++)
-                                v[3 + c] = Half(BitConverter.ToUInt16(
-                                    data, o + 12 + c * 2));
-                            for (int c = 0; c < 4; c++)
-                                v[6 + c] = Half(BitConverter.ToUInt16(
-                                    data, o + 20 + c * 2));
-                            for (int c = 0; c < 4; c++)
-                                v[10 + c] = Half(BitConverter.ToUInt16(
-                                    data, o + 28 + c * 2));
-                            foreach (float f in v)
-                                if (float.IsNaN(f) || float.IsInfinity(f))
-                                    throw new InvalidDataException(
-                                        "Invalid gate data.");
-                            result.Vertices.Add(v);
-                        }
-                        tri[i] = local;
+                        detachedGroup = true;
+                        reason = "unsupported base " + (b.min.y - ground).ToString("F2") +
+                            "m above joined terrain";
                     }
-                    result.Triangles.Add(tri);
+                }
+                if (detachedGroup)
+                {
+                    log.Invoke("Removed scenery group " + t.name + " at " +
+                        t.position + ": " + reason);
+                    t.gameObject.SetActive(false); changed++;
                 }
             }
-            // 2458 is the expected number of distinct vertices referenced. Any other count means
-            // the data does not match and the load is rejected.
-            if (result.Vertices.Count != 2458)
-                throw new InvalidDataException("Unexpected gate geometry.");
-            return result;
+            log.Invoke("Town backdrop cleanup removed " + changed +
+                " tree/wall groups; gate and supported front walls retained.");
         }
-    }
-
-    internal static class BoundaryOpening
-    {
-        // Disabling the colliders leaves the inspected map-boundary object in
-        // place and clears only the physical barriers at the gate.
-        internal static int OpenFront(Transform root, string inspectedName,
-                                     Action<string> log)
+        /// <summary>
+        /// Returns the highest terrain hit facing upward beneath the point. The ray is cast from
+        /// 300 units above to 300 units below. Hits on anything outside the two terrains are
+        /// ignored.
+        /// </summary>
+        private static bool TerrainHeight(Vector3 point, Transform cityTerrain,
+            Transform regionTerrain, out float height)
         {
-            // Only the collider that is enabled on each child of the named boundary is disabled
-            // and counted. The object stays in place.
-            int changed = 0;
-            Transform boundary = root.Find(inspectedName);
-            if (!boundary)
-                throw new InvalidOperationException(
-                    "Missing inspected entrance boundary: " + inspectedName);
-            foreach (Collider c in boundary.GetComponentsInChildren<Collider>(true))
-                if (c.enabled)
+            height = float.NegativeInfinity;
+            foreach (RaycastHit hit in Physics.RaycastAll(point + Vector3.up * 300f,
+                         Vector3.down, 600f, -1, QueryTriggerInteraction.Ignore))
+            {
+                // A normal.y of 0.3 or less rejects walls and steep cliff faces, so the height
+                // always comes from a surface that can actually support something.
+                if (!hit.collider ||
+                    (!hit.collider.transform.IsChildOf(cityTerrain) &&
+                     !hit.collider.transform.IsChildOf(regionTerrain)) ||
+                    hit.normal.y <= .3f) continue;
+                height = Mathf.Max(height, hit.point.y);
+            }
+            // Returns false when nothing qualifying was hit. Callers then keep the object, because
+            // no gap can be measured.
+            return !float.IsNegativeInfinity(height);
+        }
+
+        /// <summary>
+        /// Removes trees within 50 units of the seam and no more than 22 units along outward whose
+        /// lowest point hangs more than 0.3 units above the terrain. It covers both object trees
+        /// and terrain tree instances.
+        /// </summary>
+        private static void RemoveFloatingTrees(Transform assets,
+            Transform cityTerrain, Transform regionTerrain, Vector3 seam,
+            Vector3 outward, Action<string> log)
+        {
+            HashSet<Transform> processed = new HashSet<Transform>();
+            int removed = 0, checkedObjectTrees = 0;
+            foreach (MeshRenderer renderer in assets.GetComponentsInChildren<MeshRenderer>(true))
+            {
+                Transform root = null;
+                // Walks up from the renderer to find the first named tree node. Container names
+                // such as "trees", "tree" and anything containing "group" are skipped. The walk
+                // continues past LOD child nodes so the whole tree is treated as one object.
+                for (Transform t = renderer.transform; t && t != assets; t = t.parent)
+                {
+                    string n = t.name.ToLowerInvariant();
+                    if (!n.Contains("tree") || n == "trees" || n == "tree" ||
+                        n.Contains("group")) continue;
+                    root = t;
+                    if (!n.Contains("lod")) break;
+                }
+                LODGroup group = renderer.GetComponentInParent<LODGroup>();
+                // An enclosing LODGroup takes priority, so every LOD level of one tree shares a
+                // single root.
+                if (root && group) root = group.transform;
+                // Each root is tested only once. The set suppresses the other renderers of the
+                // same tree.
+                if (!root || !root.gameObject.activeInHierarchy ||
+                    !processed.Add(root)) continue;
+                Vector3 offset = root.position - seam; offset.y = 0f;
+                // 2500 is 50 squared.
+                if (offset.sqrMagnitude > 2500f ||
+                    Mathf.Abs(Vector3.Dot(offset, outward)) > 22f) continue;
+                checkedObjectTrees++;
+                bool any = false; Bounds bounds = new Bounds();
+                // The bounds include inactive child renderers, so a hidden LOD level can lower the
+                // measured base.
+                foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
+                    if (!any) { bounds = r.bounds; any = true; }
+                    else bounds.Encapsulate(r.bounds);
+                float ground;
+                if (any && TerrainHeight(root.position, cityTerrain,
+                        regionTerrain, out ground) && bounds.min.y - ground > .3f)
+                {
+                    log.Invoke("Removed floating tree " + root.name + " at " +
+                        root.position + "; root gap=" +
+                        (bounds.min.y - ground).ToString("F2"));
+                    root.gameObject.SetActive(false); removed++;
+                }
+            }
+            // Native Terrain tree instances need the same support test.
+            foreach (TerrainCollider collider in assets.GetComponentsInChildren<TerrainCollider>(true))
+            {
+                TerrainData data = collider.terrainData;
+                if (!data) continue;
+                TreeInstance[] trees = data.treeInstances;
+                List<TreeInstance> retained = new List<TreeInstance>();
+                foreach (TreeInstance tree in trees)
+                {
+                    // Tree positions are normalised from 0 to 1 within the terrain. Scaling by
+                    // data.size and then transforming gives world space. For example, 0.5 on a
+                    // terrain 1000 units wide is 500 units from its corner.
+                    Vector3 p = collider.transform.TransformPoint(
+                        Vector3.Scale(tree.position, data.size));
+                    Vector3 o = p - seam; o.y = 0f;
+                    bool near = o.sqrMagnitude <= 2500f &&
+                        Mathf.Abs(Vector3.Dot(o, outward)) <= 22f;
+                    float g;
+                    if (near && TerrainHeight(p, cityTerrain, regionTerrain, out g) &&
+                        p.y - g > .3f)
+                    {
+                        log.Invoke("Removed floating terrain tree at " + p +
+                            "; root gap=" + (p.y - g).ToString("F2"));
+                        removed++;
+                    }
+                    else retained.Add(tree);
+                }
+                // The array is written back only when something changed, which avoids rebuilding
+                // trees that were not touched.
+                if (retained.Count != trees.Length)
+                    data.treeInstances = retained.ToArray();
+            }
+            log.Invoke("Entrance tree check in " + assets.gameObject.scene.name +
+                ": checked " + checkedObjectTrees + " object trees; removed " +
+                removed + " floating object/terrain trees.");
+        }
+        private static bool Excluded(Transform t, Transform terrain, Transform gate)
+        {
+            // The gate subtree is taken from the gate's grandparent. A gate without two ancestors
+            // would throw here.
+            return t.IsChildOf(terrain) || (gate && t.IsChildOf(gate.parent.parent));
+        }
+        /// <summary>
+        /// Hides renderers and disables colliders that lie wholly on the side of the seam away from
+        /// keepNormal. The floor argument sets the height of the doorway band.
+        /// </summary>
+        private static void PruneProps(Transform assets, Transform terrain,
+                                       Transform gate, Vector3 seam, Vector3 keepNormal, float floor)
+        {
+            // The band is a box 15 by 3 by 5 units centred 1.7 units above the floor. It covers
+            // floor+0.2 to floor+3.2.
+            Bounds doorwayBand = new Bounds(
+                new Vector3(seam.x, floor + 1.7f, seam.z),
+                new Vector3(15f, 3f, 5f));
+            foreach (Renderer r in assets.GetComponentsInChildren<Renderer>(true))
+                if (!Excluded(r.transform, terrain, gate) &&
+                    TerrainSeam.Side(r.bounds, seam, keepNormal) < 0)
+                    r.enabled = false;
+            foreach (Collider c in assets.GetComponentsInChildren<Collider>(true))
+            {
+                if (Excluded(c.transform, terrain, gate)) continue;
+                // Colliders past the seam go; on the kept side only solid
+                // colliders that rise into the doorway band are removed.
+                if (TerrainSeam.Side(c.bounds, seam, keepNormal) < 0)
                 {
                     c.enabled = false;
-                    changed++;
+                    continue;
                 }
-            log.Invoke("Opened " + changed + " entrance boundary colliders at " +
-                       root.gameObject.scene.name + "/MapBounds/" + inspectedName +
-                       "; other boundaries unchanged.");
-            return changed;
-        }
-    }
-
-    internal static class OutdoorFoliage
-    {
-        private static uNature.Core.FoliageClasses.FoliageCore_Chunk[] imported =
-            new uNature.Core.FoliageClasses.FoliageCore_Chunk[0];
-        /// <summary>
-        /// Set only after a Join succeeds. Append does nothing until it is set.
-        /// </summary>
-        internal static bool Ready;
-        // Instance IDs of the tiles enabled as authored, read before the donor quarantine.
-        private static readonly HashSet<int> authored = new HashSet<int>();
-
-        internal static void Capture(Scene region)
-        {
-            authored.Clear();
-            foreach (GameObject root in region.GetRootGameObjects())
-            foreach (FoliageManagerInstance tile in root.GetComponentsInChildren
-                     <FoliageManagerInstance>(true))
-                if (tile.enabled) authored.Add(tile.GetInstanceID());
-        }
-
-        internal static void Clear()
-        {
-            Ready = false;
-            authored.Clear();
-            imported = new uNature.Core.FoliageClasses.FoliageCore_Chunk[0];
-        }
-
-        private static FieldInfo Field(Type t, string name)
-        {
-            FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic |
-                                      BindingFlags.Public);
-            if (f == null) throw new MissingFieldException(t.FullName, name);
-            return f;
-        }
-
-        // Attach the region's authored outdoor grass tiles to the city
-        // renderer at their own positions, reusing the original maps with
-        // the grass across the gate seam masked.
-        internal static void Join(Scene region, Vector3 seam, Vector3 outward,
-                                  Action<string> log)
-        {
-            // Joining twice would attach the tiles twice, so a second call throws until Clear is
-            // called.
-            if (Ready) throw new InvalidOperationException(
-                "Outdoor foliage is already joined.");
-            FieldInfo posField = Field(typeof(FoliageManagerInstance), "_pos");
-            FieldInfo grassField = Field(typeof(FoliageManagerInstance), "_grassMap");
-            FieldInfo mapField = Field(typeof(FoliageManagerInstance), "_worldMaps");
-            FieldInfo worldField = Field(typeof(FoliageCore_Chunk), "worldPosition");
-            FieldInfo attachedField = Field(typeof(FoliageCore_Chunk),
-                "attachedFoliageInstance");
-            FieldInfo openField = Field(typeof(FoliageCore_Chunk),
-                "foliageInstancedAttached");
-            FoliageCore_MainManager main = FoliageCore_MainManager.instance;
-            if (!main) throw new InvalidOperationException(
-                "City foliage renderer is missing.");
-            List<FoliageCore_Chunk> joined = new List<FoliageCore_Chunk>();
-            foreach (GameObject root in region.GetRootGameObjects())
-            foreach (FoliageManagerInstance tile in root.GetComponentsInChildren
-                     <FoliageManagerInstance>(true))
-            {
-                // Tiles disabled as authored are skipped. Any enabled tile without a grass map or
-                // height map aborts the whole join.
-                if (!authored.Contains(tile.GetInstanceID())) continue;
-                FoliageGrassMap regionGrass = (FoliageGrassMap)grassField.GetValue(tile);
-                FoliageWorldMaps regionMaps = (FoliageWorldMaps)mapField.GetValue(tile);
-                if (regionGrass == null || !regionGrass.map || regionMaps == null ||
-                    regionMaps.heightMapFast == null || !regionMaps.heightMapFast.map)
-                    throw new InvalidOperationException("Missing authored outdoor foliage maps: " +
-                        tile.name);
-                FoliageCore_Chunk sourceChunk = tile.attachedTo;
-                if (!sourceChunk) throw new InvalidOperationException(
-                    "Outdoor foliage tile has no chunk: " + tile.name);
-                Vector3 r = tile.transform.position;
-                Vector3 left = Vector3.Cross(Vector3.up, outward);
-                Color32[] pixels = (Color32[])regionGrass.mapPixels.Clone();
-                int size = regionGrass.mapWidth;
-                if (pixels.Length != size * size) throw new InvalidOperationException(
-                    "Unexpected outdoor grass map size.");
-                float scale = 512f / size;
-                for (int y = 0; y < size; y++)
-                    for (int x = 0; x < size; x++)
-                    {
-                        Vector3 p = r + new Vector3((x + .5f) * scale, 0,
-                            (y + .5f) * scale) - seam;
-                        // The margin is 1.5 texels. With a 256-texel map, grass is kept only
-                        // beyond 3 units outward, and within 13 units of the seam only when it is
-                        // at least 21 units to the side.
-                        if (FoliageJoinMath.KeepGrass(Vector3.Dot(p, outward),
-                                Vector3.Dot(p, left), scale * 1.5f, 10f)) continue;
-                        pixels[x + y * size] = new Color32(0, 0, 0, 0);
-                    }
-                Texture2D maskTexture = Copy(regionGrass.map, pixels,
-                    "OpenCierzo_OutdoorGrass");
-                grassField.SetValue(tile, new FoliageGrassMap(maskTexture,
-                    pixels, tile));
-                // The tile position and the chunk world position are rewritten, and the chunk is
-                // wired to this tile, so the town renderer draws it in place.
-                posField.SetValue(tile, r);
-                worldField.SetValue(sourceChunk, sourceChunk.transform.position);
-                attachedField.SetValue(sourceChunk, tile);
-                openField.SetValue(sourceChunk, true);
-                if (tile.meshInstances == null) throw new InvalidOperationException(
-                    "Outdoor grass GPU meshes unavailable.");
-                joined.Add(sourceChunk);
+                if (c.isTrigger) continue;
+                Bounds bounds = c.bounds;
+                if (!bounds.Intersects(doorwayBand)) continue;
+                // Colliders whose top is within 0.3 units of the floor are kept, so ground slabs
+                // and thresholds still hold the player up.
+                if (c.bounds.max.y <= floor + .3f) continue;
+                c.enabled = false;
+                // The renderers under a removed blocker are hidden too, so no visible wall is left
+                // without collision.
+                foreach (Renderer r in c.GetComponentsInChildren<Renderer>(true))
+                    r.enabled = false;
             }
-            if (joined.Count == 0) throw new InvalidOperationException(
-                "No authored outdoor foliage tiles found.");
-            imported = joined.ToArray();
-            Ready = true;
-            uNature.Core.FoliageClasses.FoliageMeshManager.RegenerateQueueInstances();
-            log.Invoke("Joined " + joined.Count +
-                " authored outdoor grass tiles to the city renderer, with original " +
-                "height maps, translated tile positions and the gate seam masked.");
-        }
-
-        private static Texture2D Copy(Texture2D original, Color32[] pixels, string name)
-        {
-            Texture2D masked = OwnedAssets.Keep(new Texture2D(original.width,
-                original.height, TextureFormat.RGBA32, false, true));
-            masked.name = name;
-            masked.filterMode = original.filterMode;
-            masked.wrapMode = original.wrapMode;
-            masked.SetPixels32(pixels);
-            masked.Apply(false, false);
-            return masked;
-        }
-
-        internal static void PrepareCache(ref uNature.Core.FoliageClasses.FoliageCore_Chunk[] cache)
-        {
-            // A cache that holds anything other than the 9 standard chunks is discarded, so
-            // appended chunks never persist in it.
-            if (cache != null && cache.Length != 9) cache = null;
-        }
-
-        /// <summary>
-        /// Keeps the first 9 chunks of the result and appends the imported chunks after them. For
-        /// example, 9 plus 4 imported gives 13.
-        /// </summary>
-        internal static void Append(ref uNature.Core.FoliageClasses.FoliageCore_Chunk[] result)
-        {
-            if (!Ready || result == null) return;
-            uNature.Core.FoliageClasses.FoliageCore_Chunk[] expanded =
-                new uNature.Core.FoliageClasses.FoliageCore_Chunk[9 + imported.Length];
-            Array.Copy(result, expanded, Math.Min(9, result.Length));
-            Array.Copy(imported, 0, expanded, 9, imported.Length);
-            result = expanded;
-        }
-    }
-
-    internal static class FoliageJoinMath
-    {
-        /// <summary>
-        /// Grass is kept only more than margin outward, and then either at least seamWidth+margin
-        /// out or at least 18+margin to the side.
-        /// </summary>
-        internal static bool KeepGrass(float distance, float lateral, float margin,
-                                       float seamWidth)
-        {
-            return distance > margin &&
-                (distance >= seamWidth + margin || Math.Abs(lateral) >= 18f + margin);
         }
     }
 }
