@@ -182,7 +182,7 @@ namespace OpenCierzo { internal static class Guards {
   return !Plugin.Instance.IsRemovedTravel(__instance)&&!Plugin.Instance.ResourceInteractionBlocked(__instance);
  }
  static bool GateInput(Character __instance){
-  return !Plugin.Instance.IsTestPlayer(__instance)||!Plugin.Instance.GateFocusFor(__instance);
+  return !Plugin.Instance.IsLocalPlayer(__instance)||!Plugin.Instance.GateFocusFor(__instance);
  }
  /// <summary>
  /// Donor renderers never take mesh updates. Any adaptation failure cancels the update and reports
@@ -201,7 +201,7 @@ namespace OpenCierzo { internal static class Guards {
  static bool GateDisplay(CharacterUI __instance,InteractionDisplay ___m_interactionPanel,Character ___m_targetCharacter,bool ___m_isInputReady){
   // The panel is only taken over when input is ready, the panel has started, and the target is a
   // test player with gate focus. Otherwise the original display logic runs unchanged.
-  if(!___m_isInputReady||!___m_interactionPanel||!___m_interactionPanel.StartDone||!Plugin.Instance.IsTestPlayer(___m_targetCharacter)||!Plugin.Instance.GateFocusFor(___m_targetCharacter)){return true;}
+  if(!___m_isInputReady||!___m_interactionPanel||!___m_interactionPanel.StartDone||!Plugin.Instance.IsLocalPlayer(___m_targetCharacter)||!Plugin.Instance.GateFocusFor(___m_targetCharacter)){return true;}
   ___m_interactionPanel.SetValues(Plugin.Instance.GateText,String.Empty);
   ___m_interactionPanel.InteractButton(false);
   ___m_interactionPanel.SetProgressRatio(0.0f);

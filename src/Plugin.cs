@@ -45,7 +45,7 @@ namespace OpenCierzo {
                 if(!CoopSession.Supported){Fail("Open Cierzo requires one or two local players.",null);return;}
                 // signed is the distance of the first local player past the gate wall along the
                 // outward direction; positive means outside the town.
-                Vector3 character=player.transform.position;float signed=Vector3.Dot(character-seam,outward);outside=signed>0f;
+                Vector3 playerPosition=player.transform.position;float signed=Vector3.Dot(playerPosition-seam,outward);outside=signed>0f;
                 if(outside)RegionReset.Visit();
                 regionalEnvironment.Update(signed);
                 // The boundary follows the player farthest inside; with no living player
@@ -104,12 +104,12 @@ namespace OpenCierzo {
                 StaticBatchRelocator.ValidateAccessor();
                 // The city gate and arrival points are 1.5 m and 5 m forward of the city's area
                 // switch, measured on the flat plane.
-                var switch_=Find(cityScene,"Environment/AreaSwitchChersonese");cityRotation=Quaternion.LookRotation(Flat(switch_.forward));
-                Transform cityWall=Find(cityScene,"Environment/Assets/Buildings/Deck/Walls/mdl_env_cierzoWallAssets/mdl_env_buildingWoodWallGateA");
+                var areaSwitch=Find(cityScene,"Environment/AreaSwitchChersonese");cityRotation=Quaternion.LookRotation(Flat(areaSwitch.forward));
+                Transform cityWall=Find(cityScene,WorldJoin.GatePath);
                 // outward points away from the city along the gate wall's flattened back; the wall
                 // position is the seam dividing town from region.
                 outward=-Flat(cityWall.forward);seam=cityWall.position;
-                cityGate=switch_.position+Flat(switch_.forward)*1.5f;cityArrival=Find(cityScene,"Environment/Spawn1").position+Flat(switch_.forward)*5f;
+                cityGate=areaSwitch.position+Flat(areaSwitch.forward)*1.5f;cityArrival=Find(cityScene,"Environment/Spawn1").position+Flat(areaSwitch.forward)*5f;
                 if(patches==null){patches=new Harmony(Id);Guards.Install(patches);DroppedItemRecovery.Install(patches);}
                 Armed=true;Loading=true;started=Time.realtimeSinceStartup;WorldPersistence.Waiting=true;regionalEnvironment.CaptureHost(cityScene);
                 SetStatus("Preloading Chersonese. A pause or hitch is expected. Saving resumes after the world is ready.");
@@ -331,7 +331,7 @@ namespace OpenCierzo {
             exit.gameObject.SetActive(false);
         }
         internal bool IsRemovedTravel(InteractionTriggerBase trigger){return Armed&&trigger&&removedTravelTriggers.Contains(trigger.GetInstanceID());}
-        internal bool IsTestPlayer(Character character){return character&&SplitScreenManager.Instance&&SplitScreenManager.Instance.LocalPlayers.Any(p=>p.AssignedCharacter==character);}internal bool GateIsOpen{get{return physicalGate!=null&&physicalGate.IsOpen;}}
+        internal bool IsLocalPlayer(Character character){return character&&SplitScreenManager.Instance&&SplitScreenManager.Instance.LocalPlayers.Any(p=>p.AssignedCharacter==character);}internal bool GateIsOpen{get{return physicalGate!=null&&physicalGate.IsOpen;}}
         internal static bool SessionEligible{get{return!SplitScreenManager.Instance||SplitScreenManager.Instance.LocalPlayerCount<=2;}}
         internal static bool PersistenceEligible{get{return CoopSession.Authority;}}
         internal string GateText{get{return GatePermission.Allowed?physicalGate.Prompt:"Gate Locked";}}internal bool GateFocus{get{return GateFocusFor(player);}}
