@@ -107,8 +107,7 @@ namespace OpenCierzo
                 // hierarchy; only the NPC's authored equipment is carried over.
                 var body = UnityEngine.Object.Instantiate(template,
                     storage.transform, false);
-                var ownedName = npc.name + "_Combat";
-                body.name = ownedName;
+                body.name = npc.name + "_Combat";
                 var character = body.GetComponent<Character>();
                 var ai = body.GetComponent<CharacterAI>();
                 character.SetUID(uid);
@@ -148,12 +147,12 @@ namespace OpenCierzo
                         body.transform, false);
                 if (!authoredRoot) throw new InvalidOperationException(
                     "Native humanoid melee AI root is missing.");
-                var donor = authoredRoot.GetComponentInChildren<
+                var combat = authoredRoot.GetComponentInChildren<
                     AISCombatMelee>(true);
-                if (!donor) throw new InvalidOperationException(
+                if (!combat) throw new InvalidOperationException(
                     "Native humanoid melee combat state is missing.");
                 CityGuardIdle idle;
-                var root = CityGuardAI.ReplaceRoot(authoredRoot, donor,
+                var root = CityGuardAI.ReplaceRoot(authoredRoot, combat,
                     out idle);
                 ai.AIStatesPrefab = root;
                 ai.DistanceToUpdate = Vector2.zero;
@@ -164,7 +163,6 @@ namespace OpenCierzo
                 // post to count as back.
                 ai.DistToReachedTarget = 0.30f;
 
-                var combat = donor;
                 combat.ContagionRange = 0;
                 // Donor prefabs serialize explicitly required weapons. Clear
                 // them so a defender still fights without startup gear.
@@ -511,9 +509,7 @@ namespace OpenCierzo
                 }
                 paths.RestoreFallenGuard(guard.AI, guard.Post);
                 paths.BindGuard(guard.AI);
-                var priorTarget = guard.Target;
-                bool talking = guard.Npc.Talking;
-                var target = CityGuardTarget.Choose(priorTarget, talking,
+                var target = CityGuardTarget.Choose(guard.Target, guard.Npc.Talking,
                     enemies.OrderBy(c => (c.transform.position -
                         guard.Body.transform.position).sqrMagnitude),
                     Intruder, c => CanReach(guard, c));

@@ -9,7 +9,8 @@ using UnityEngine.SceneManagement;
 
 namespace OpenCierzo
 {
-    /// <summary>Preserves one authored scene copy beside the target subgroup.</summary>
+    /// <summary>Brings the region's authored actors, squads and actor events into the town scene
+    /// and replays their native startup once their saved states are restored.</summary>
     internal sealed class WorldActors : IDisposable
     {
         private readonly List<GameObject> roots = new List<GameObject>();
@@ -52,7 +53,7 @@ namespace OpenCierzo
             internal bool Collisions;
         }
 
-        private static System.Reflection.FieldInfo SquadField(string name)
+        private static FieldInfo SquadField(string name)
         {
             var result = typeof(AISquadManager).GetField(name, Private);
             if (result == null)
@@ -148,13 +149,9 @@ namespace OpenCierzo
                 name.StartsWith("OnCollision", StringComparison.Ordinal))
                 return Ready;
 
-            // Update, LateUpdate and FixedUpdate are held until Ready. The OnTrigger and
-            // OnCollision names never reach this branch, because the check above already answers
-            // them with Ready.
+            // Update, LateUpdate and FixedUpdate are held until Ready.
             if (name == "Update" || name == "LateUpdate" ||
-                name == "FixedUpdate" ||
-                name.StartsWith("OnTrigger", StringComparison.Ordinal) ||
-                name.StartsWith("OnCollision", StringComparison.Ordinal)) {
+                name == "FixedUpdate") {
                 // The captured squad manager ticks only while actors are ready and the player is
                 // outdoors, so town combat never runs the outdoor spawn scheduler.
                 if (c == manager) return Ready && spawnGameplay;
@@ -637,7 +634,7 @@ namespace OpenCierzo
                 spawnPoints.Length + " active native spawn points; native reserve/static pass completed. Encounter spawning starts after final outdoor arrival.");
         }
 
-        internal IEnumerable<UnityEngine.Vector3> SpawnPositions =>
+        internal IEnumerable<Vector3> SpawnPositions =>
             spawnPoints.Select(p => p.transform.position);
 
         internal void Tick(bool outdoor, Action<string> log)
