@@ -92,8 +92,8 @@ namespace OpenCierzo
             foreach (int area in exterior.areas.Distinct())
             {
                 if (area == 1) continue;
-                Mesh one = TownPathMesh.Approach(exterior, seam, outward, area);
-                if (one) AddSource(sources, one, area, ref bounds, ref haveBounds);
+                Mesh approachPath = TownPathMesh.Approach(exterior, seam, outward, area);
+                if (approachPath) AddSource(sources, approachPath, area, ref bounds, ref haveBounds);
             }
 
             // The real city door is a separate, closable prop. Do not bridge it
@@ -244,23 +244,23 @@ namespace OpenCierzo
             if (!ready || !ai || !ai.Character || ai.Character.IsDead ||
                 !((string)ai.Character.UID).StartsWith("OCGuard_", StringComparison.Ordinal)) return false;
             Vector3 body = ai.transform.position;
-            Vector3 floor, indoors;
+            Vector3 floor, postFloor;
             // This applies only to a guard with no floor within 2 m of his body whose post has a
             // valid floor.
-            if (PhysicalFloor(body, out floor, 2f, 2f) || !PostFloor(post, out indoors)) return false;
+            if (PhysicalFloor(body, out floor, 2f, 2f) || !PostFloor(post, out postFloor)) return false;
             // Require a definite downward valley, not an ordinary step.
-            Vector3 sameFoot = new Vector3(body.x, indoors.y, body.z);
+            Vector3 sameFoot = new Vector3(body.x, postFloor.y, body.z);
             NavMeshHit local;
             // Probing at post height above the body must find floor more than 5 m above him, which
             // distinguishes a fall from a stair step.
             if (!PhysicalFloor(sameFoot, out floor, 4f, 4f) || floor.y - body.y <= 5f ||
-                !Sample(indoors, out local, 1.5f)) return false;
+                !Sample(postFloor, out local, 1.5f)) return false;
             NavMeshAgent agent = ai.NavMeshAgent;
             if (!agent) return false;
             // The agent is disabled before teleporting so it cannot snap the body back. Binding it
             // again, or transferring a guard already bound, then re-enables it on the town mesh.
             agent.enabled = false;
-            ai.Character.Teleport(indoors + Vector3.up * .05f, ai.transform.rotation);
+            ai.Character.Teleport(postFloor + Vector3.up * .05f, ai.transform.rotation);
             Actor state;
             if (actors.TryGetValue(ai, out state)) state.Recovering = state.Blocked = state.Escape = false;
             ai.Character.UpdateSlopeCast();
@@ -485,12 +485,12 @@ namespace OpenCierzo
             // A candidate must move the guard at least max(0.75, needed + 0.25) m. Otherwise he
             // would already count as arrived and recovery would never progress.
             float needed = Math.Max(.25f, Math.Max(ai.DistToReachedTarget, ai.NavMeshAgent.stoppingDistance));
-            Vector3 err = state.Recovery - body;
+            Vector3 remaining = state.Recovery - body;
             // Keep an explicit escape target that is still valid and not yet
             // reached rather than resampling around the current body.
             if (!fresh && state.Escape)
             {
-                if (new Vector2(err.x, err.z).magnitude > .25f &&
+                if (new Vector2(remaining.x, remaining.z).magnitude > .25f &&
                     RecoveryFloor(state.Recovery, filter) && ClearRecovery(ai, state.Recovery)) return;
             }
             state.Recovery = body; state.Escape = false;
@@ -526,9 +526,9 @@ namespace OpenCierzo
                     }
                     // The squared 3D offset ranks candidates, so among candidates that pass, the
                     // nearest one wins.
-                    float currentError = step.sqrMagnitude;
-                    if (currentError >= best) continue;
-                    best = currentError; state.Recovery = recoveryFloor; state.Escape = true;
+                    float squaredOffset = step.sqrMagnitude;
+                    if (squaredOffset >= best) continue;
+                    best = squaredOffset; state.Recovery = recoveryFloor; state.Escape = true;
                 }
             if (fresh)
                 log("Combat terrain recovery: " + ai.Character.UID + "; " +
