@@ -76,29 +76,29 @@ namespace OpenCierzo
             if (bytes.Length > MaxBytes ||
                 !string.Equals(parts[1], Hash(bytes), StringComparison.Ordinal))
                 throw new InvalidDataException("Recovery snapshot checksum failed.");
-            EnvironmentSave src;
+            EnvironmentSave snapshot;
             using (var stream = new MemoryStream(bytes, false))
             using (var reader = XmlReader.Create(stream, new XmlReaderSettings
             {
                 DtdProcessing = DtdProcessing.Prohibit,
                 XmlResolver = null,
-                MaxCharactersInDocument = 16 * 1024 * 1024
-            })) src = (EnvironmentSave)Serializer.Deserialize(reader);
+                MaxCharactersInDocument = MaxBytes
+            })) snapshot = (EnvironmentSave)Serializer.Deserialize(reader);
             // A snapshot is only merged into the same area and game time it was taken from. This
             // stops records from another save or another area from being injected.
-            if (src.AreaName != save.AreaName || src.GameTime != save.GameTime)
+            if (snapshot.AreaName != save.AreaName || snapshot.GameTime != save.GameTime)
                 throw new InvalidDataException("Recovery snapshot belongs to a different area or save time.");
 
-            var merged = Merge(save.ItemList, src.ItemList);
+            var merged = Merge(save.ItemList, snapshot.ItemList);
             var activators = Merge(save.InteractionActivatorList,
-                src.InteractionActivatorList.Where(r => !IsLedger(r)).ToList());
-            var drops = Merge(save.DropTablesList, src.DropTablesList);
+                snapshot.InteractionActivatorList.Where(r => !IsLedger(r)).ToList());
+            var drops = Merge(save.DropTablesList, snapshot.DropTablesList);
             var characters = new List<CharacterSaveData>(save.CharList);
             var ids = new HashSet<string>(characters.Select(c => c.UID));
             if (ids.Count != characters.Count)
                 throw new InvalidDataException("Duplicate native character UID.");
             var incomingCharacters = new HashSet<string>();
-            foreach (var character in src.CharList)
+            foreach (var character in snapshot.CharList)
             {
                 if (string.IsNullOrEmpty(character.UID) || !incomingCharacters.Add(character.UID))
                     throw new InvalidDataException("Invalid recovery character UID.");
@@ -209,8 +209,8 @@ namespace OpenCierzo
             nextAttempt.Remove(id);
         }
 
-        internal bool Reconcile(float now, System.Func<string, string, RestorePresence> probe,
-            System.Func<string, bool> parentExists, System.Action<List<BasicSaveData>> restore,
+        internal bool Reconcile(float now, Func<string, string, RestorePresence> probe,
+            Func<string, bool> parentExists, Action<List<BasicSaveData>> restore,
             bool canSubmit = true)
         {
             bool complete = true;
@@ -420,15 +420,15 @@ namespace OpenCierzo
             var display = (InteractionDisplay)AccessTools.Field(typeof(CharacterUI),
                 "m_interactionPanel").GetValue(ui);
             if (!display)
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "Missing native interaction display for loading message.");
             var press = (InputDisplay)AccessTools.Field(typeof(InteractionDisplay),
                 "m_interactionPress").GetValue(display);
-            if (!press) throw new System.InvalidOperationException(
+            if (!press) throw new InvalidOperationException(
                 "Missing native interaction prompt for loading message.");
             var source = (UnityEngine.UI.Text)AccessTools.Field(typeof(InputDisplay),
                 "m_lblActionText").GetValue(press);
-            if (!source || !source.font) throw new System.InvalidOperationException(
+            if (!source || !source.font) throw new InvalidOperationException(
                 "Missing native prompt font for loading message.");
             try
             {
