@@ -90,7 +90,7 @@ namespace OpenCierzo
         }
         // Dialogue, guards and companions remain native NPC behaviours. Object
         // state inside character presentations stays outside this admitted set.
-        private static bool Dialogue(Transform t)
+        private static bool UnderCharacter(Transform t)
         {
             // Any Character or SNPC on the object or an ancestor marks it as character-owned, so
             // nothing under a character is admitted or reactivated.
@@ -111,7 +111,7 @@ namespace OpenCierzo
         }
 
         /// <summary>
-        /// Must run while the town scene still holds its native state: enabled flags, active state
+        /// Must run while the region scene still holds its native state: enabled flags, active state
         /// and playing particles are recorded here and later replayed.
         /// </summary>
         internal void Capture(Scene scene)
@@ -122,14 +122,14 @@ namespace OpenCierzo
                 // Character and proxy subtrees are marked first, even inactive ones, so later
                 // activation of those objects can be suppressed.
                 foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
-                    if (Dialogue(t) || Proxy(t))
+                    if (UnderCharacter(t) || Proxy(t))
                         forbiddenActivation.Add(t.gameObject.GetInstanceID());
                 foreach (MonoBehaviour c in root.GetComponentsInChildren<MonoBehaviour>(true))
                 {
                     // Only enabled scripts on active objects seed holders, and paths listed in
                     // ActorPaths are skipped.
                     if (!c.enabled || !c.gameObject.activeInHierarchy ||
-                        Dialogue(c.transform) || ActorPaths.Contains(OutdoorEnvironment.PathOf(c.transform)))
+                        UnderCharacter(c.transform) || ActorPaths.Contains(OutdoorEnvironment.PathOf(c.transform)))
                         continue;
                     string p = OutdoorEnvironment.PathOf(c.transform);
                     // For the two fountain water sources the parent is taken as the holder, so the
@@ -174,17 +174,17 @@ namespace OpenCierzo
             foreach (GameObject holder in fixtureHolders)
             {
                 MonoBehaviour[] scripts = holder.GetComponentsInChildren<MonoBehaviour>(true)
-                    .Where(s => s && !Dialogue(s.transform) && Allowed(s)).ToArray();
+                    .Where(s => s && !UnderCharacter(s.transform) && Allowed(s)).ToArray();
                 candidates.Add(new Candidate {
                     Root = holder,
                     Scripts = scripts,
                     Behaviours = holder.GetComponentsInChildren<Behaviour>(true)
-                        .Where(b => b && !Dialogue(b.transform)).ToDictionary(b => (Behaviour)b, b => b.enabled),
+                        .Where(b => b && !UnderCharacter(b.transform)).ToDictionary(b => b, b => b.enabled),
                     Colliders = holder.GetComponentsInChildren<Collider>(true)
-                        .Where(c => !Dialogue(c.transform)).ToDictionary(c => (Collider)c, c => c.enabled),
+                        .Where(c => !UnderCharacter(c.transform)).ToDictionary(c => c, c => c.enabled),
                     InitiallyActive = new HashSet<MonoBehaviour>(scripts.Where(s => s.gameObject.activeInHierarchy)),
                     Particles = holder.GetComponentsInChildren<ParticleSystem>(true)
-                        .Where(p => !Dialogue(p.transform) && p.gameObject.activeInHierarchy && (p.isPlaying || p.main.playOnAwake)).ToArray(),
+                        .Where(p => !UnderCharacter(p.transform) && p.gameObject.activeInHierarchy && (p.isPlaying || p.main.playOnAwake)).ToArray(),
                 });
             }
         }
@@ -346,8 +346,8 @@ namespace OpenCierzo
                     if (s && s.gameObject.activeInHierarchy) Invoke(s, "Start");
                 // LateInit on contraptions runs after all Start calls, so it sees the endpoints
                 // shifted above.
-                foreach (Contraption c2 in c.Scripts.OfType<Contraption>())
-                    if (c2 && c2.gameObject.activeInHierarchy) Invoke(c2, "LateInit");
+                foreach (Contraption contraption in c.Scripts.OfType<Contraption>())
+                    if (contraption && contraption.gameObject.activeInHierarchy) Invoke(contraption, "LateInit");
                 foreach (EventActivator activator in c.Scripts.OfType<EventActivator>())
                     if (activator && activator.gameObject.activeInHierarchy)
                     {
@@ -381,7 +381,7 @@ namespace OpenCierzo
         {
             if (stopping) return;
             // Quest/boss graph starts are separate from the NodeTree waiter's Start. The
-            // Holy Trigger condition therefore needs its native StartTree() callback.
+            // waiter's quest condition therefore needs its native StartTree() callback.
             foreach (NodeTreeWaitForLoading waiter in admitted.OfType<NodeTreeWaitForLoading>())
                 if (waiter && waiter.enabled)
                 {

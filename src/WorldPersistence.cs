@@ -15,7 +15,7 @@ namespace OpenCierzo
         private static PlayerSaveData selectedPlayer;
         private static Vector3 savedPosition, savedForward;
         private static bool resumeOutside;
-        private static WorldPersistence.WorldRecords pending, retained;
+        private static WorldRecords pending, retained;
         private static bool itemsSubmitted, charactersApplied;
         private static ItemRecovery recovery;
         private sealed class LocalPose { internal PlayerSaveData Data; internal Vector3 Position, Forward; }
