@@ -77,7 +77,7 @@ internal static class TerrainSeam {
       if (!source) continue;
       // The terrain data is copied so the holes never alter the shared asset.
       var data = OwnedAssets.Keep(UnityEngine.Object.Instantiate(source));
-      data.name = "OpenCierzo_TestGround";
+      data.name = "OpenCierzo_TrimmedGround";
       int resolution = data.holesResolution;
       if (resolution <= 0)
         throw new InvalidOperationException("Terrain collision has no editable hole mask.");
@@ -157,14 +157,13 @@ internal static class TerrainSeam {
                 || Mathf.Abs(Vector3.Dot(wb - point, normal)) > 0.002f) continue;
             float ta = blend.Lateral(wa), tb = blend.Lateral(wb);
             var fractions = SeamIntervals.Fractions(ta, tb);
-            int prv = a;
+            int previous = a;
             foreach (float f in fractions) {
-              float ff = f;
-              int cur = append(a, b, ff);
-              expanded.Add(prv); expanded.Add(cur); expanded.Add(outside);
-              prv = cur;
+              int current = append(a, b, f);
+              expanded.Add(previous); expanded.Add(current); expanded.Add(outside);
+              previous = current;
             }
-            expanded.Add(prv); expanded.Add(b); expanded.Add(outside);
+            expanded.Add(previous); expanded.Add(b); expanded.Add(outside);
             sampled = true;
             break;
           }
