@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
@@ -136,14 +137,14 @@ namespace OpenCierzo
     internal static class CoopItemSync
     {
         static readonly Dictionary<int, List<CoopItemQueue.Entry>> held = new Dictionary<int, List<CoopItemQueue.Entry>>();
-        static System.Reflection.MethodInfo send;
+        static MethodInfo send;
         static bool releasing;
 
         internal static void Install(Harmony h)
         {
             send = AccessTools.Method(typeof(ItemManager), "SendItemSyncToPlayer", new[] { typeof(int), typeof(string), typeof(ItemManager.ItemSyncType), typeof(string) });
             if (send == null || send.GetMethodBody() == null) throw new MissingMethodException("Native item send synchronization");
-            h.Patch(send, prefix: new HarmonyMethod(typeof(CoopItemSync).GetMethod(nameof(Filter), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)));
+            h.Patch(send, prefix: new HarmonyMethod(typeof(CoopItemSync).GetMethod(nameof(Filter), BindingFlags.Static | BindingFlags.NonPublic)));
         }
 
         static void Filter(int __0, ref string __1, ItemManager.ItemSyncType __2, string __3)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 
@@ -83,7 +84,7 @@ namespace OpenCierzo
         }
         internal Entry[] Drain()
         {
-            var result = System.Linq.Enumerable.ToArray(pending.Values);
+            var result = pending.Values.ToArray();
             pending.Clear();
             return result;
         }
@@ -146,7 +147,7 @@ namespace OpenCierzo
                 visual = r.VisualData,
                 position = r.Position, forward = r.Forward, health = r.Health, encounter = r.EncounterTime,
                 mana = r.ManaPoint, money = r.Money,
-                statuses = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(r.StatusList ?? new System.Collections.Generic.List<BasicSaveData>(), CoopRow.From)) };
+                statuses = (r.StatusList ?? new List<BasicSaveData>()).Select(CoopRow.From).ToArray() };
         }
         internal CharacterSaveData Native()
         {
@@ -155,7 +156,7 @@ namespace OpenCierzo
             if (string.IsNullOrEmpty(uid) || float.IsNaN(health) || float.IsInfinity(health) || !Finite(position) || !Finite(forward)) throw new InvalidOperationException("Invalid co-op actor state.");
             return new CharacterSaveData { UID = uid, NewSave = fresh, IsAiActive = active, VisualData = visual,
                 Position = position, Forward = forward, Health = health, EncounterTime = encounter,
-                ManaPoint = mana, Money = money, StatusList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(statuses ?? new CoopRow[0], r => r.Native())) };
+                ManaPoint = mana, Money = money, StatusList = (statuses ?? new CoopRow[0]).Select(r => r.Native()).ToList() };
         }
         private static bool Finite(Vector3 v) { return !float.IsNaN(v.x) && !float.IsInfinity(v.x) && !float.IsNaN(v.y) && !float.IsInfinity(v.y) && !float.IsNaN(v.z) && !float.IsInfinity(v.z); }
     }
@@ -170,13 +171,13 @@ namespace OpenCierzo
             var env = new EnvironmentSave(); env.PrepareSave();
             // Keys are sorted ordinally so both sides get a deterministic order; viewIDs is
             // parallel to viewKeys.
-            var keys = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(map.Keys, k => k, StringComparer.Ordinal));
+            var keys = map.Keys.OrderBy(k => k, StringComparer.Ordinal).ToArray();
             return new CoopSnapshot { version = CoopSession.Version, epoch = epoch, viewKeys = keys,
-                viewIDs = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(keys, k => map[k])),
-                items = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(env.ItemList, CoopRow.From)),
-                actors = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(env.CharList, CoopActor.From)),
-                activators = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(env.InteractionActivatorList, CoopRow.From)),
-                drops = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(env.DropTablesList, CoopRow.From)),
+                viewIDs = keys.Select(k => map[k]).ToArray(),
+                items = env.ItemList.Select(CoopRow.From).ToArray(),
+                actors = env.CharList.Select(CoopActor.From).ToArray(),
+                activators = env.InteractionActivatorList.Select(CoopRow.From).ToArray(),
+                drops = env.DropTablesList.Select(CoopRow.From).ToArray(),
                 souls = (env.UsedSoulSpots ?? new List<string>()).ToArray() };
         }
         internal Dictionary<string, int> Map()
@@ -185,7 +186,7 @@ namespace OpenCierzo
             if (version != CoopSession.Version || string.IsNullOrEmpty(epoch) || viewKeys == null || viewIDs == null || viewKeys.Length != viewIDs.Length || viewKeys.Length > 1000 || items == null || actors == null || activators == null || drops == null)
                 throw new InvalidOperationException("Invalid or incompatible co-op snapshot.");
             var map = new Dictionary<string, int>();
-            var ids = new System.Collections.Generic.HashSet<int>();
+            var ids = new HashSet<int>();
             for (int i = 0; i < viewKeys.Length; i++)
             {
                 // Each key and each view ID must be unique, and IDs must lie in 1 to MAX_VIEW_IDS
@@ -198,10 +199,10 @@ namespace OpenCierzo
         internal EnvironmentSave Native()
         {
             return new EnvironmentSave { AreaName = "CierzoNewTerrain",
-                ItemList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(items, r => r.Native())),
-                CharList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(actors, r => r.Native())),
-                InteractionActivatorList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(activators, r => r.Native())),
-                DropTablesList = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(drops, r => r.Native())),
+                ItemList = items.Select(r => r.Native()).ToList(),
+                CharList = actors.Select(r => r.Native()).ToList(),
+                InteractionActivatorList = activators.Select(r => r.Native()).ToList(),
+                DropTablesList = drops.Select(r => r.Native()).ToList(),
                 UsedSoulSpots = new List<string>(souls ?? new string[0]) };
         }
     }

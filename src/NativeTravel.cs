@@ -37,11 +37,11 @@ namespace OpenCierzo
         {
             foreach (var root in scene.GetRootGameObjects())
             {
-                var points = root.GetComponentInChildren<SpawnPointManager>(true);
-                if (points)
+                var manager = root.GetComponentInChildren<SpawnPointManager>(true);
+                if (manager)
                 {
-                    SourceSpawnManager = points;
-                    NativeTravel.points = points.SpawnPoints;
+                    SourceSpawnManager = manager;
+                    points = manager.SpawnPoints;
                     return;
                 }
             }
@@ -104,15 +104,15 @@ namespace OpenCierzo
                 if (points == null || regionSpawn >= points.Length || !points[regionSpawn])
                     throw new InvalidOperationException("Outdoor arrival spawn was not found: " + regionSpawn);
                 var spawn = points[regionSpawn];
-                var forward = spawn.forward;
+                var facing = spawn.forward;
                 // Flattening the facing keeps the player upright, and a near-vertical spawn falls
                 // back to world forward so LookRotation gets a nonzero vector.
-                forward.y = 0;
+                facing.y = 0;
                 SourceSpawnManager.InitSpawnTransGroups(regionSpawn);
-                if (forward.sqrMagnitude < 0.001f) forward = Vector3.forward;
+                if (facing.sqrMagnitude < 0.001f) facing = Vector3.forward;
                 // Offset is applied along the flattened facing, then grounded in the region, e.g.
                 // offset 2 moves the player 2 units ahead of the spawn.
-                player.Teleport(Plugin.Ground(spawn.position + forward.normalized * offset, region), Quaternion.LookRotation(forward));
+                player.Teleport(Plugin.Ground(spawn.position + facing.normalized * offset, region), Quaternion.LookRotation(facing));
             }
             else if (resumePose) player.Teleport(pose, Quaternion.LookRotation(forward));
             // points is dropped as well, so a later outdoor arrival needs a fresh Capture.

@@ -59,7 +59,7 @@ namespace OpenCierzo
                     // Enabled states are recorded at capture so Activate can restore them after
                     // release.
                     flags = map.GetComponentsInChildren<Behaviour>(true).Where(b => b)
-                        .ToDictionary(b => (Behaviour)b, b => b.enabled);
+                        .ToDictionary(b => b, b => b.enabled);
                     foreach (var script in flags.Keys.OfType<MonoBehaviour>())
                         if (script is StaticMapMarkerHolder || script is MapMarkerSimpleDisplay ||
                             script is UILocalize || script.GetType().Namespace == "UnityEngine.UI")
@@ -81,7 +81,7 @@ namespace OpenCierzo
                 throw new InvalidOperationException("Native map marker bindings are unavailable.");
             display = MapDisplay.Instance;
             host = (StaticMapMarkerHolder)Holder.GetValue(display);
-            var markers = (System.Collections.Generic.List<MapMarkerSimpleDisplay>)Markers.GetValue(display);
+            var markers = (List<MapMarkerSimpleDisplay>)Markers.GetValue(display);
             hostMarkers = markers.ToArray();
             active = true;
             foreach (var script in scripts) release(script);
@@ -152,7 +152,7 @@ namespace OpenCierzo
             var previous = (StaticMapMarkerHolder)Holder.GetValue(display);
             if (previous && previous != markerHolder) previous.gameObject.SetActive(false);
             Holder.SetValue(display, markerHolder);
-            var markers = (System.Collections.Generic.List<MapMarkerSimpleDisplay>)Markers.GetValue(display);
+            var markers = (List<MapMarkerSimpleDisplay>)Markers.GetValue(display);
             markers.Clear(); markers.AddRange(outside ? importedMarkers : hostMarkers);
             if (markerHolder) markerHolder.gameObject.SetActive(true);
             if (imported && imported != markerHolder) imported.gameObject.SetActive(false);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace OpenCierzo
@@ -107,10 +108,10 @@ namespace OpenCierzo
         {
             Vector3[] vertices = door.vertices;
             EdgeUV mapping = WoodMapping(door);
-            var points = new System.Collections.Generic.List<RimPoint>();
+            var points = new List<RimPoint>();
             // Only vertices used by triangles are considered, each once, so unused or repeated
             // indices cannot add rim points.
-            var unique = new System.Collections.Generic.HashSet<int>(door.triangles);
+            var unique = new HashSet<int>(door.triangles);
             foreach (int i in unique)
             {
                 float fixedCoord = axis == 0 ? vertices[i].x : vertices[i].y;
@@ -137,7 +138,7 @@ namespace OpenCierzo
             }
             // Winding is flipped per axis and side so each cap faces along its outward normal.
             bool reverse = axis == 0 ? sign < 0 : sign > 0;
-            var triangles = new System.Collections.Generic.List<int>();
+            var triangles = new List<int>();
             for (int i = 1; i < hull.Count - 1; i++)
             {
                 // Fan from hull point 0; valid because the hull is convex.
@@ -210,11 +211,11 @@ namespace OpenCierzo
         /// Monotone chain convex hull in U/V; collinear points are dropped, and the result runs
         /// counter-clockwise without repeating the start.
         /// </summary>
-        internal static System.Collections.Generic.List<RimPoint> Build(System.Collections.Generic.List<RimPoint> input)
+        internal static List<RimPoint> Build(List<RimPoint> input)
         {
-            var points = new System.Collections.Generic.List<RimPoint>(input);
+            var points = new List<RimPoint>(input);
             points.Sort((a, b) => { int x = a.U.CompareTo(b.U); return x == 0 ? a.V.CompareTo(b.V) : x; });
-            var unique = new System.Collections.Generic.List<RimPoint>();
+            var unique = new List<RimPoint>();
             foreach (var p in points)
             {
                 // Sorted neighbours closer than 0.0001 in both coordinates collapse to one point.
@@ -222,7 +223,7 @@ namespace OpenCierzo
                     Math.Abs(p.V - unique[unique.Count - 1].V) > .0001f)
                     unique.Add(p);
             }
-            var hull = new System.Collections.Generic.List<RimPoint>();
+            var hull = new List<RimPoint>();
             foreach (var p in unique)
             {
                 while (hull.Count >= 2 && Cross(hull[hull.Count - 2], hull[hull.Count - 1], p) <= .000001f)
@@ -288,10 +289,10 @@ namespace OpenCierzo
             internal Vector3 Point, Normal;
             internal GroundJoin Blend;
             internal bool Cut;
-            internal readonly System.Collections.Generic.Dictionary<Mesh, Mesh> Copies = new System.Collections.Generic.Dictionary<Mesh, Mesh>();
+            internal readonly Dictionary<Mesh, Mesh> Copies = new Dictionary<Mesh, Mesh>();
             internal MeshCollider Collider;
             internal MeshFilter Filter;
-            internal readonly System.Collections.Generic.List<Mesh> Retired = new System.Collections.Generic.List<Mesh>();
+            internal readonly List<Mesh> Retired = new List<Mesh>();
 
             /// <summary>
             /// Destroys copies whose source mesh is destroyed, unless still requested, rendered or
@@ -315,7 +316,7 @@ namespace OpenCierzo
             }
         }
 
-        private static readonly System.Collections.Generic.Dictionary<int, Tile> Tiles = new System.Collections.Generic.Dictionary<int, Tile>();
+        private static readonly Dictionary<int, Tile> Tiles = new Dictionary<int, Tile>();
 
         internal static void Clear() { Tiles.Clear(); }
 

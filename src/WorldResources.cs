@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -26,8 +27,8 @@ namespace OpenCierzo
             internal Dictionary<Rigidbody, bool[]> Bodies;
         }
 
-        private static readonly System.Reflection.FieldInfo QuestOnGather =
-            typeof(SelfFilledItemContainer).GetField("m_questEventOnGather", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        private static readonly FieldInfo QuestOnGather =
+            typeof(SelfFilledItemContainer).GetField("m_questEventOnGather", BindingFlags.Instance | BindingFlags.NonPublic);
         private readonly HashSet<Component> retiredSources = new HashSet<Component>();
         private readonly List<Candidate> candidates = new List<Candidate>();
         private readonly List<Item> active = new List<Item>();
@@ -282,7 +283,7 @@ namespace OpenCierzo
             return !Contains(helper) || lootStartup.AllowNativeStart(helper);
         }
 
-        internal bool AllowInteractionStart(MonoBehaviour helper, System.Reflection.MethodBase method)
+        internal bool AllowInteractionStart(MonoBehaviour helper, MethodBase method)
         {
             // Only Start on the exact interaction types inside moved roots is gated. All other
             // calls pass.
@@ -365,9 +366,9 @@ namespace OpenCierzo
             // are not called twice.
             while (type != null && type != typeof(MonoBehaviour))
             {
-                System.Reflection.MethodInfo method = type.GetMethod("Awake",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public |
-                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly,
+                MethodInfo method = type.GetMethod("Awake",
+                    BindingFlags.Instance | BindingFlags.Public |
+                    BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
                     null, Type.EmptyTypes, null);
                 if (method != null)
                 {
