@@ -22,7 +22,7 @@ namespace OpenCierzo
             if (grassField == null)
                 throw new MissingFieldException("FoliageManagerInstance._grassMap");
             int changed = 0;
-            Vector3 left = Vector3.Cross(Vector3.up, outward).normalized;
+            Vector3 right = Vector3.Cross(Vector3.up, outward).normalized;
             foreach (GameObject root in city.GetRootGameObjects())
             foreach (FoliageManagerInstance instance in root.GetComponentsInChildren
                      <FoliageManagerInstance>(true))
@@ -36,7 +36,7 @@ namespace OpenCierzo
                 FoliageGrassMap grass = instance.grassMap;
                 if (grass == null || !grass.map) continue;
                 int size = grass.mapWidth;
-                // The clone is edited rather than the original pixels, so the authored map is left
+                // The clone is edited rather than the original pixels, so the authored map is right
                 // as it was.
                 Color32[] pixels = (Color32[])grass.mapPixels.Clone();
                 if (pixels.Length != size * size) throw new InvalidOperationException(
@@ -51,7 +51,7 @@ namespace OpenCierzo
                         Vector3 p = origin + new Vector3((x + .5f) * scale, 0f,
                             (y + .5f) * scale) - seam;
                         float along = Vector3.Dot(p, outward);
-                        float across = Mathf.Abs(Vector3.Dot(p, left));
+                        float across = Mathf.Abs(Vector3.Dot(p, right));
                         // Clears everything past the seam. It also clears a corridor about
                         // 10+2·scale units deep and about 36+2·scale units wide on the town side,
                         // and a narrow gate path within 14 units of the seam.

@@ -23,32 +23,32 @@ namespace OpenCierzo
             var poly = new int[4];
             int n = 0;
             // The walk starts on the closing edge c→a, so every edge is visited exactly once.
-            int pc = c;
-            float dc = distances[c];
+            int previous = c;
+            float previousDistance = distances[c];
             for (int k = 0; k < 3; k++)
             {
-                int cc = v[k];
-                float dcc = distances[cc];
+                int current = v[k];
+                float currentDistance = distances[current];
                 // A crossing exists only when the two endpoints fall on different sides of the
                 // plane, and a distance of exactly 0 counts as inside.
-                if ((dc >= 0f) != (dcc >= 0f))
+                if ((previousDistance >= 0f) != (currentDistance >= 0f))
                 {
                     // The divisor cannot be zero here because the two signs differ. For example,
-                    // dc = 2 and dcc = -1 give t = 2/3 along pc→cc.
-                    float t = dc / (dc - dcc);
+                    // distances of 2 and -1 give t = 2/3 along previous→current.
+                    float t = previousDistance / (previousDistance - currentDistance);
                     // When t lands exactly on an endpoint, the existing vertex is reused instead
                     // of creating a duplicate through the callback.
-                    int emitted = t == 0f ? pc : t == 1f ? cc : edge(pc, cc, t);
+                    int emitted = t == 0f ? previous : t == 1f ? current : edge(previous, current, t);
                     // Skips a vertex equal to the one just added, which happens when a crossing
                     // lands on a vertex that is also kept.
                     if (n == 0 || poly[n - 1] != emitted) poly[n++] = emitted;
                 }
-                if (dcc >= 0f)
+                if (currentDistance >= 0f)
                 {
-                    if (n == 0 || poly[n - 1] != cc) poly[n++] = cc;
+                    if (n == 0 || poly[n - 1] != current) poly[n++] = current;
                 }
-                pc = cc;
-                dc = dcc;
+                previous = current;
+                previousDistance = currentDistance;
             }
             // Removes the wrap-around duplicate between the last and first corner.
             if (n > 1 && poly[n - 1] == poly[0]) n--;
