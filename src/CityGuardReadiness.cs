@@ -2,8 +2,8 @@ using System;
 using UnityEngine;
 
 namespace OpenCierzo {
-    // post-module readiness gate. complete native startup before reporting
-    // the guard usable.
+    // Readiness gate: native startup must be complete before the guard is reported
+    // usable.
     internal static class CityGuardReadiness {
         /// <summary>
         /// The AI classification failure throws, while inventory and init delays only return false

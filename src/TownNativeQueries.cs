@@ -65,7 +65,7 @@ internal static class TownNativeQueries {
         }
         // Exactly one enabled check on m_navMeshAgent must be rewritten in CharacterAI.Update; any
         // other count aborts patching because the gate would no longer mean the same thing.
-        if(replacements != 1) throw new System.InvalidOperationException("Native AI movement gate differs from the inspected game build: "+replacements);
+        if(replacements != 1) throw new InvalidOperationException("Native AI movement gate differs from the inspected game build: "+replacements);
     }
 
     // CharacterAI.UpdateMovement: during a current recovery the owner keeps
@@ -227,7 +227,7 @@ internal static class TownNativeQueries {
         // Exactly one match is expected in each patched method; zero or several means the game
         // code no longer has the inspected shape, and patching fails instead of silently rewiring
         // the wrong call.
-        if(replacements != 1) throw new System.InvalidOperationException("Native AI agent activation differs from the inspected game build: "+replacements);
+        if(replacements != 1) throw new InvalidOperationException("Native AI agent activation differs from the inspected game build: "+replacements);
     }
     static void EnableAgent(NavMeshAgent agent, bool enabled, CharacterAI ai) {
         // Disabling always reaches the agent; only enabling may be taken over, and only when the
