@@ -47,15 +47,15 @@ namespace OpenCierzo {
             // the clock moved forward; for example, a visit at 100 with now at 400 passes -300.
             if (!AreaManager.Instance.IsAreaExpired("ChersoneseNewTerrain", (float)(lastVisit - now))) return;
 
-            HashSet<string> loose = ResourceCatalog.Read(save.InteractionActivatorList);
-            HashSet<string> exact = ResourceCatalog.Read(save.InteractionActivatorList,
+            HashSet<string> resources = ResourceCatalog.Read(save.InteractionActivatorList);
+            HashSet<string> loose = ResourceCatalog.Read(save.InteractionActivatorList,
                 WorldPersistence.LooseRecord);
             HashSet<string> fixtures = ResourceCatalog.Read(save.InteractionActivatorList,
                 WorldPersistence.FixtureRecord);
             HashSet<string> actors = ActorCatalog.Read(save.InteractionActivatorList);
-            HashSet<string> ids = new HashSet<string>(loose.Concat(exact).Concat(fixtures).Concat(actors));
+            HashSet<string> ids = new HashSet<string>(resources.Concat(loose).Concat(fixtures).Concat(actors));
             HashSet<string> outdoor = SavedItemPlacement.OutdoorItems(save.ItemList,
-                new HashSet<string>(loose.Concat(exact)), actors);
+                new HashSet<string>(resources.Concat(loose)), actors);
             save.ItemList = save.ItemList.Where(r => !outdoor.Contains(r.Identifier.ToString())).ToList();
             save.CharList = save.CharList.Where(c => !ActorCatalog.Outdoor(c, actors)).ToList();
             // Catalog, ledger and clock rows are stripped along with the world rows they describe;
