@@ -8,8 +8,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-namespace Photon.Pun { public enum RpcTarget { All, Others, MasterClient } }
-
 public enum ReceiverGroup { Others, All, MasterClient }
 public class RaiseEventOptions { public int[] TargetActors; public ReceiverGroup Receivers; }
 public class PhotonPlayer { public int ID; public bool IsMasterClient => PhotonNetwork.masterClient != null && PhotonNetwork.masterClient.ID == ID; }
