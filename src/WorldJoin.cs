@@ -111,16 +111,16 @@ namespace OpenCierzo
                 // twice.
                 if (!t.gameObject.activeInHierarchy || t == gate || t.IsChildOf(gate)) continue;
                 string n = t.name.ToLowerInvariant();
-                bool wholeGroup = n.Contains("tree");
+                bool tree = n.Contains("tree");
                 bool wall = n.Contains("buildingwoodwall");
-                if (!wholeGroup && !wall) continue;
+                if (!tree && !wall) continue;
                 Vector3 offset = t.position - seam; offset.y = 0f;
                 float side = Vector3.Dot(offset, outward);
                 // 22500 is 150 squared, so only groups within 150 units horizontally are
                 // considered, and nothing more than 12 units behind the seam.
                 if (offset.sqrMagnitude > 22500f || side < -12f)
                     continue;
-                bool detachedGroup = wholeGroup ? side > 0f : side > 12f;
+                bool detachedGroup = tree ? side > 0f : side > 12f;
                 string reason = "city backdrop beyond joined entrance";
                 if (!detachedGroup)
                 {
@@ -242,15 +242,15 @@ namespace OpenCierzo
                     // terrain 1000 units wide is 500 units from its corner.
                     Vector3 p = collider.transform.TransformPoint(
                         Vector3.Scale(tree.position, data.size));
-                    Vector3 o = p - seam; o.y = 0f;
-                    bool near = o.sqrMagnitude <= 2500f &&
-                        Mathf.Abs(Vector3.Dot(o, outward)) <= 22f;
-                    float g;
-                    if (near && TerrainHeight(p, cityTerrain, regionTerrain, out g) &&
-                        p.y - g > .3f)
+                    Vector3 offset = p - seam; offset.y = 0f;
+                    bool near = offset.sqrMagnitude <= 2500f &&
+                        Mathf.Abs(Vector3.Dot(offset, outward)) <= 22f;
+                    float ground;
+                    if (near && TerrainHeight(p, cityTerrain, regionTerrain, out ground) &&
+                        p.y - ground > .3f)
                     {
                         log.Invoke("Removed floating terrain tree at " + p +
-                            "; root gap=" + (p.y - g).ToString("F2"));
+                            "; root gap=" + (p.y - ground).ToString("F2"));
                         removed++;
                     }
                     else retained.Add(tree);

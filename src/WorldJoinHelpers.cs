@@ -142,8 +142,8 @@ namespace OpenCierzo
 
     internal static class OutdoorFoliage
     {
-        private static uNature.Core.FoliageClasses.FoliageCore_Chunk[] imported =
-            new uNature.Core.FoliageClasses.FoliageCore_Chunk[0];
+        private static FoliageCore_Chunk[] imported =
+            new FoliageCore_Chunk[0];
         /// <summary>
         /// Set only after a Join succeeds. Append does nothing until it is set.
         /// </summary>
@@ -164,7 +164,7 @@ namespace OpenCierzo
         {
             Ready = false;
             authored.Clear();
-            imported = new uNature.Core.FoliageClasses.FoliageCore_Chunk[0];
+            imported = new FoliageCore_Chunk[0];
         }
 
         private static FieldInfo Field(Type t, string name)
@@ -213,8 +213,8 @@ namespace OpenCierzo
                 FoliageCore_Chunk sourceChunk = tile.attachedTo;
                 if (!sourceChunk) throw new InvalidOperationException(
                     "Outdoor foliage tile has no chunk: " + tile.name);
-                Vector3 r = tile.transform.position;
-                Vector3 left = Vector3.Cross(Vector3.up, outward);
+                Vector3 origin = tile.transform.position;
+                Vector3 right = Vector3.Cross(Vector3.up, outward);
                 Color32[] pixels = (Color32[])regionGrass.mapPixels.Clone();
                 int size = regionGrass.mapWidth;
                 if (pixels.Length != size * size) throw new InvalidOperationException(
@@ -223,13 +223,13 @@ namespace OpenCierzo
                 for (int y = 0; y < size; y++)
                     for (int x = 0; x < size; x++)
                     {
-                        Vector3 p = r + new Vector3((x + .5f) * scale, 0,
+                        Vector3 p = origin + new Vector3((x + .5f) * scale, 0,
                             (y + .5f) * scale) - seam;
                         // The margin is 1.5 texels. With a 256-texel map, grass is kept only
                         // beyond 3 units outward, and within 13 units of the seam only when it is
                         // at least 21 units to the side.
                         if (FoliageJoinMath.KeepGrass(Vector3.Dot(p, outward),
-                                Vector3.Dot(p, left), scale * 1.5f, 10f)) continue;
+                                Vector3.Dot(p, right), scale * 1.5f, 10f)) continue;
                         pixels[x + y * size] = new Color32(0, 0, 0, 0);
                     }
                 Texture2D maskTexture = Copy(regionGrass.map, pixels,
@@ -238,7 +238,7 @@ namespace OpenCierzo
                     pixels, tile));
                 // The tile position and the chunk world position are rewritten, and the chunk is
                 // wired to this tile, so the town renderer draws it in place.
-                posField.SetValue(tile, r);
+                posField.SetValue(tile, origin);
                 worldField.SetValue(sourceChunk, sourceChunk.transform.position);
                 attachedField.SetValue(sourceChunk, tile);
                 openField.SetValue(sourceChunk, true);
@@ -250,7 +250,7 @@ namespace OpenCierzo
                 "No authored outdoor foliage tiles found.");
             imported = joined.ToArray();
             Ready = true;
-            uNature.Core.FoliageClasses.FoliageMeshManager.RegenerateQueueInstances();
+            FoliageMeshManager.RegenerateQueueInstances();
             log.Invoke("Joined " + joined.Count +
                 " authored outdoor grass tiles to the city renderer, with original " +
                 "height maps, translated tile positions and the gate seam masked.");
@@ -268,7 +268,7 @@ namespace OpenCierzo
             return masked;
         }
 
-        internal static void PrepareCache(ref uNature.Core.FoliageClasses.FoliageCore_Chunk[] cache)
+        internal static void PrepareCache(ref FoliageCore_Chunk[] cache)
         {
             // A cache that holds anything other than the 9 standard chunks is discarded, so
             // appended chunks never persist in it.
@@ -279,11 +279,11 @@ namespace OpenCierzo
         /// Keeps the first 9 chunks of the result and appends the imported chunks after them. For
         /// example, 9 plus 4 imported gives 13.
         /// </summary>
-        internal static void Append(ref uNature.Core.FoliageClasses.FoliageCore_Chunk[] result)
+        internal static void Append(ref FoliageCore_Chunk[] result)
         {
             if (!Ready || result == null) return;
-            uNature.Core.FoliageClasses.FoliageCore_Chunk[] expanded =
-                new uNature.Core.FoliageClasses.FoliageCore_Chunk[9 + imported.Length];
+            FoliageCore_Chunk[] expanded =
+                new FoliageCore_Chunk[9 + imported.Length];
             Array.Copy(result, expanded, Math.Min(9, result.Length));
             Array.Copy(imported, 0, expanded, 9, imported.Length);
             result = expanded;
