@@ -2,11 +2,11 @@ using System;
 using UnityEngine;
 
 namespace OpenCierzo {
-    // Pure two-point city policy. It rejects friendly, inactive, dead and
+    // Pure rules of the city defense. It rejects friendly, inactive, dead and
     // non-combat actors.
     internal static class CityDefensePolicy {
         /// <summary>
-        /// Side below -1 means outside the boundary; exactly -1 is not an intruder.
+        /// Side below -1 means more than one unit inside the town; exactly -1 is not an intruder.
         /// </summary>
         internal static bool Intruder(bool imported,bool alive,bool active,bool combatActor,
             bool friendly,float side) {

@@ -200,7 +200,7 @@ namespace OpenCierzo { internal static class Guards {
  }
  static bool GateDisplay(CharacterUI __instance,InteractionDisplay ___m_interactionPanel,Character ___m_targetCharacter,bool ___m_isInputReady){
   // The panel is only taken over when input is ready, the panel has started, and the target is a
-  // test player with gate focus. Otherwise the original display logic runs unchanged.
+  // local player with gate focus. Otherwise the original display logic runs unchanged.
   if(!___m_isInputReady||!___m_interactionPanel||!___m_interactionPanel.StartDone||!Plugin.Instance.IsLocalPlayer(___m_targetCharacter)||!Plugin.Instance.GateFocusFor(___m_targetCharacter)){return true;}
   ___m_interactionPanel.SetValues(Plugin.Instance.GateText,String.Empty);
   ___m_interactionPanel.InteractButton(false);

@@ -49,8 +49,8 @@ namespace OpenCierzo
             if (b) return b.enabled;
             Renderer r = c as Renderer;
             if (r) return r.enabled;
-            Collider k = c as Collider;
-            return k ? (bool?)k.enabled : null;
+            Collider collider = c as Collider;
+            return collider ? (bool?)collider.enabled : null;
         }
 
         internal void Capture(Scene scene)
