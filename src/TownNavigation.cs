@@ -257,14 +257,14 @@ namespace OpenCierzo
                 !Sample(postFloor, out local, 1.5f)) return false;
             NavMeshAgent agent = ai.NavMeshAgent;
             if (!agent) return false;
-            // The agent is disabled before teleporting so it cannot snap the body back. Binding it
-            // again, or transferring a guard already bound, then re-enables it on the town mesh.
+            // The agent is disabled before teleporting so it cannot snap the body back. Transferring
+            // the guard onto the town mesh again, tracked or not, then re-enables it there.
             agent.enabled = false;
             ai.Character.Teleport(postFloor + Vector3.up * .05f, ai.transform.rotation);
             Actor state;
             if (actors.TryGetValue(ai, out state)) state.Recovering = state.Blocked = state.Escape = false;
             ai.Character.UpdateSlopeCast();
-            if (state != null && state.Town) Transfer(ai, state, true); else BindGuard(ai);
+            if (state != null) Transfer(ai, state, true); else BindGuard(ai);
             log("Fallen city defender returned to a validated post floor: " + ai.Character.UID +
                 "; previous=" + body + "; restored=" + ai.transform.position +
                 "; identity, wounds and equipment retained.");
@@ -365,7 +365,7 @@ namespace OpenCierzo
             state.Recovering = state.Blocked = state.Escape = false;
             state.ReturnLast = -1f; state.ReturnQuiet = 0f;
             ai.Character.UpdateSlopeCast();
-            if (state.Town) Transfer(ai, state, true); else BindGuard(ai);
+            Transfer(ai, state, true);
             log("Stranded city defender restored after 20 locally quiet seconds without return progress: " + ai.Character.UID +
                 "; previous=" + body + "; home=" + home + "; same identity, wounds and equipment retained.");
             return true;
